@@ -1,0 +1,13 @@
+/*
+ * One breakdown row, holding a label, display value and icon.
+ */
+using UnityEngine;
+
+namespace ValheimPureQoLModPack.Utils;
+
+public class StatEntry
+{
+    public string Label;
+    public string Value;
+    public Sprite Icon;
+}
