@@ -11,7 +11,7 @@ using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
-using ValheimPureQoLModPack.Patches.EquipmentSlotsPatches;
+using static ValheimPureQoLModPack.Patches.EquipmentSlotsPatches;
 using ValheimPureQoLModPack.Patches.SettingsPatches;
 using ValheimPureQoLModPack.Patches;
 using ValheimPureQoLModPack.Utils;

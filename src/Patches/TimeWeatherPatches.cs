@@ -67,13 +67,13 @@ namespace ValheimPureQoLModPack.Patches
         public static class FixedUpdatePatch
         {
             // m_debugTimeOfDay is the switch the game already watches; it is re-applied every frame so
-            // nothing else can switch it off behind its back, and released again once back to Real.
+            // nothing else can switch it off behind its back, and released again once back to Normal.
             [HarmonyPrefix]
             public static void Prefix(EnvMan __instance)
             {
-                TimeOfDayMode mode = Enabled ? Plugin.TimeOfDay.Value : TimeOfDayMode.Real;
+                TimeOfDayMode mode = Enabled ? Plugin.TimeOfDay.Value : TimeOfDayMode.Normal;
 
-                if (mode != TimeOfDayMode.Real)
+                if (mode != TimeOfDayMode.Normal)
                 {
                     __instance.m_debugTimeOfDay = true;
                     // AlwaysDay pins the clock at 0.5. Any other fixed mode pins it at 0.

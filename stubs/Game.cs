@@ -1,0 +1,863 @@
+// Stand-in for the game's own classes: only the members the plug-in calls, holding plain state
+// so the patched methods can run. It keeps none of the game's rules beyond what the patches need.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+
+public struct Vector2i : IEquatable<Vector2i>
+{
+    public int x, y;
+    public Vector2i(int x, int y) { this.x = x; this.y = y; }
+    public static bool operator ==(Vector2i a, Vector2i b) => a.x == b.x && a.y == b.y;
+    public static bool operator !=(Vector2i a, Vector2i b) => !(a == b);
+    public bool Equals(Vector2i o) => this == o;
+    public override bool Equals(object o) => o is Vector2i v && v == this;
+    public override int GetHashCode() => HashCode.Combine(x, y);
+    public override string ToString() => $"({x}, {y})";
+}
+
+public static class Utils
+{
+    public static Transform FindChild(Transform aParent, string aName)
+    {
+        foreach (Transform child in aParent)
+        {
+            if (child.gameObject.name == aName) return child;
+            var found = FindChild(child, aName);
+            if (found != null) return found;
+        }
+        return null;
+    }
+}
+
+public class Game : MonoBehaviour
+{
+    public PlayerProfile m_playerProfile = new();
+    public PlayerProfile GetPlayerProfile() => m_playerProfile;
+    public static Game instance;
+    public static bool isModded = true;
+}
+
+public class ItemDrop : MonoBehaviour
+{
+    public ItemData m_itemData = new();
+
+    [Serializable]
+    public class ItemData
+    {
+        public enum ItemType
+        {
+            None = 0, Material = 1, Consumable = 2, OneHandedWeapon = 3, Bow = 4, Shield = 5, Helmet = 6,
+            Chest = 7, Ammo = 9, Customization = 10, Legs = 11, Hands = 12, Trophy = 13, TwoHandedWeapon = 14,
+            Torch = 15, Misc = 16, Shoulder = 17, Utility = 18, Tool = 19, Attach_Atgeir = 20, Fish = 21,
+            TwoHandedWeaponLeft = 22, AmmoNonEquipable = 23, Trinket = 24, Feet = 25, Ring = 26, Tabard = 27,
+        }
+
+        [Serializable]
+        public class SharedData
+        {
+            public string m_name = "";
+            public ItemType m_itemType = ItemType.Misc;
+            public int m_maxStackSize = 1;
+            public int m_maxQuality = 1;
+            public float m_weight = 1f;
+            public bool m_useDurability;
+            public float m_maxDurability = 100f;
+            public Sprite[] m_icons = Array.Empty<Sprite>();
+        }
+
+        public SharedData m_shared = new();
+        public int m_stack = 1;
+        public int m_quality = 1;
+        public int m_variant;
+        public int m_worldLevel;
+        public float m_durability = 100f;
+        public bool m_equipped;
+        public Vector2i m_gridPos;
+        public GameObject m_dropPrefab;
+
+        public ItemData Clone() => (ItemData)MemberwiseClone();
+        public bool IsEquipable() => m_shared.m_itemType is ItemType.OneHandedWeapon or ItemType.Bow or ItemType.Shield
+            or ItemType.Helmet or ItemType.Chest or ItemType.Legs or ItemType.Hands or ItemType.TwoHandedWeapon
+            or ItemType.Torch or ItemType.Shoulder or ItemType.Utility or ItemType.Tool or ItemType.Attach_Atgeir
+            or ItemType.TwoHandedWeaponLeft or ItemType.Trinket or ItemType.Feet or ItemType.Ring or ItemType.Tabard;
+        public float GetWeight(int stackOverride = -1) => m_shared.m_weight * (stackOverride >= 0 ? stackOverride : m_stack);
+        public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[Math.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
+    }
+}
+
+/// <summary>A grid of items; what the patches need of the game's inventory and nothing more.</summary>
+public class Inventory
+{
+    public string m_name;
+    public Sprite m_bkg;
+    public int m_width;
+    public int m_height;
+    public List<ItemDrop.ItemData> m_inventory = new();
+    public Action m_onChanged;
+
+    public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_bkg = bkg; m_width = w; m_height = h; }
+
+    public int GetWidth() => m_width;
+    public int GetHeight() => m_height;
+    public string GetName() => m_name;
+    public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
+    public float m_totalWeight;
+    public void Changed() => m_onChanged?.Invoke();
+    public void Changed(bool isEquipmentChange, bool isPositionChange) => Changed();
+    public void SetHeight(int height) => m_height = height;
+    public void UpdateTotalWeight() => m_totalWeight = m_inventory.Sum(i => i.GetWeight());
+    public float GetTotalWeight() => m_totalWeight;
+    public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
+    public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
+    public int NrOfItems() => m_inventory.Count;
+
+    public Vector2i FindEmptySlot(bool topFirst)
+    {
+        if (topFirst)
+        {
+            for (int y = 0; y < m_height; y++)
+                for (int x = 0; x < m_width; x++)
+                    if (GetItemAt(x, y) == null) return new Vector2i(x, y);
+        }
+        else
+        {
+            for (int y = m_height - 1; y >= 0; y--)
+                for (int x = 0; x < m_width; x++)
+                    if (GetItemAt(x, y) == null) return new Vector2i(x, y);
+        }
+        return new Vector2i(-1, -1);
+    }
+    public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
+    public bool HaveEmptySlot() => m_inventory.Count < m_width * m_height;
+
+    public ItemDrop.ItemData FindFreeStackItem(string name, int quality, float worldLevel) =>
+        m_inventory.FirstOrDefault(i => i.m_shared.m_name == name && i.m_quality == quality && i.m_worldLevel == (int)worldLevel && i.m_stack < i.m_shared.m_maxStackSize);
+    public int FindFreeStackSpace(string name, float worldLevel) =>
+        m_inventory.Where(i => i.m_shared.m_name == name && i.m_worldLevel == (int)worldLevel).Sum(i => i.m_shared.m_maxStackSize - i.m_stack);
+
+    public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
+    {
+        if (stack <= 0) stack = item.m_stack;
+        int space = FindFreeStackSpace(item.m_shared.m_name, item.m_worldLevel) + GetEmptySlots() * item.m_shared.m_maxStackSize;
+        return space >= stack;
+    }
+
+    public bool AddItem(ItemDrop.ItemData item)
+    {
+        while (item.m_stack > 0)
+        {
+            var stack = FindFreeStackItem(item.m_shared.m_name, item.m_quality, item.m_worldLevel);
+            if (stack != null)
+            {
+                int moved = Math.Min(item.m_stack, stack.m_shared.m_maxStackSize - stack.m_stack);
+                stack.m_stack += moved;
+                item.m_stack -= moved;
+                continue;
+            }
+            var cell = FindEmptySlot(true);
+            if (cell.x < 0) { Changed(); return false; }
+            return AddItem(item, cell);
+        }
+        Changed();
+        return true;
+    }
+
+    public bool AddItem(ItemDrop.ItemData item, Vector2i pos)
+    {
+        if (pos.x < 0 || pos.y < 0 || pos.x >= m_width || pos.y >= m_height) return false;
+        var there = GetItemAt(pos.x, pos.y);
+        if (there != null)
+        {
+            if (there.m_shared.m_name != item.m_shared.m_name || there.m_stack + item.m_stack > there.m_shared.m_maxStackSize) return false;
+            there.m_stack += item.m_stack;
+        }
+        else
+        {
+            item.m_gridPos = pos;
+            m_inventory.Add(item);
+        }
+        Changed();
+        return true;
+    }
+
+    public bool RemoveItem(ItemDrop.ItemData item)
+    {
+        bool removed = m_inventory.Remove(item);
+        if (removed) Changed();
+        return removed;
+    }
+
+    public bool RemoveItem(ItemDrop.ItemData item, int amount)
+    {
+        if (!m_inventory.Contains(item)) return false;
+        item.m_stack -= Math.Min(amount, item.m_stack);
+        if (item.m_stack <= 0) m_inventory.Remove(item);
+        Changed();
+        return true;
+    }
+
+    public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y, bool skipValidPositionCheck = false)
+    {
+        if (!skipValidPositionCheck && (x < 0 || y < 0 || x >= m_width || y >= m_height)) return false;
+        var part = item.Clone();
+        part.m_stack = amount;
+        return AddItem(part, new Vector2i(x, y));
+    }
+
+    public void MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item, int amount, int x, int y)
+    {
+        if (!fromInventory.ContainsItem(item) || GetItemAt(x, y) != null) return;
+        if (amount >= item.m_stack) { fromInventory.m_inventory.Remove(item); item.m_gridPos = new Vector2i(x, y); m_inventory.Add(item); }
+        else { var part = item.Clone(); part.m_stack = amount; item.m_stack -= amount; part.m_gridPos = new Vector2i(x, y); m_inventory.Add(part); }
+        fromInventory.Changed();
+        Changed();
+    }
+
+    public void MoveAll(Inventory fromInventory)
+    {
+        foreach (var item in fromInventory.GetAllItems().ToList())
+        {
+            if (AddItem(item, item.m_gridPos) || AddItem(item)) fromInventory.m_inventory.Remove(item);
+        }
+        fromInventory.Changed();
+        Changed();
+    }
+
+}
+
+public class Character : MonoBehaviour
+{
+    public static readonly List<Character> s_characters = new();
+    public ZNetView m_nview;
+    public string m_name = "";
+    public static List<Character> GetAllCharacters() => s_characters;
+    public virtual bool IsPlayer() => false;
+    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
+}
+
+public class Humanoid : Character
+{
+    public Inventory m_inventory = new("Inventory", null, 8, 4);
+    public VisEquipment m_visEquipment;
+    public ItemDrop.ItemData m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_trinketItem;
+
+    public Inventory GetInventory() => m_inventory;
+
+    public virtual bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (item == null || !item.IsEquipable() || !m_inventory.ContainsItem(item)) return false;
+        item.m_equipped = true;
+        return true;
+    }
+
+    public virtual void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (item != null) item.m_equipped = false;
+    }
+
+    public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && item.m_equipped;
+    public virtual bool SetupVisEquipment(VisEquipment visEq, bool isRagdoll) => true;
+}
+
+public class Player : Humanoid
+{
+    public static Player m_localPlayer;
+    public static readonly List<Player> s_players = new();
+    public bool m_isLoading;
+    public readonly Dictionary<string, string> m_customData = new();
+    public readonly List<(MessageHud.MessageType type, string text)> Messages = new();
+
+    public long m_playerID = 1;
+    public Skills m_skills = new();
+    public override bool IsPlayer() => true;
+    public long GetPlayerID() => m_playerID;
+    public Skills GetSkills() => m_skills;
+    public bool RemoveEquipAction(ItemDrop.ItemData item) => false;
+    public static List<Player> GetAllPlayers() => s_players;
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) => Messages.Add((type, msg));
+
+    public void SetInventorySize(int rows)
+    {
+        m_inventory.m_height = rows;
+        DropInvalidItems();
+    }
+
+    public void DropInvalidItems()
+    {
+        foreach (var item in m_inventory.GetAllItems().ToList())
+            if (item.m_gridPos.y >= m_inventory.GetHeight() || item.m_gridPos.x >= m_inventory.GetWidth())
+                m_inventory.RemoveItem(item);
+    }
+
+    public void AddUniqueKeyValue(string key, string value) => m_customData[key] = value;
+    public bool TryGetUniqueKeyValue(string key, out string value) => m_customData.TryGetValue(key, out value);
+
+    public void OnSpawned(bool spawnValkyrie) { }
+    public void OnInventoryChanged() { }
+    public void CreateTombStone()
+    {
+        var go = new GameObject("Player_tombstone");
+        var tomb = go.AddComponent<TombStone>();
+        tomb.m_container = go.AddComponent<Container>();
+        tomb.m_container.m_inventory = new Inventory("Grave", null, m_inventory.GetWidth(), m_inventory.GetHeight());
+        tomb.m_container.m_inventory.MoveAll(m_inventory);
+    }
+}
+
+public class VisEquipment : MonoBehaviour
+{
+    public int m_helmetItem, m_chestItem, m_legItem, m_shoulderItem;
+    public void SetHelmetItem(int hash) => m_helmetItem = hash;
+    public void SetChestItem(int hash) => m_chestItem = hash;
+    public void SetLegItem(int hash) => m_legItem = hash;
+    public void SetShoulderItem(int hash, int variant, int quality) => m_shoulderItem = hash;
+}
+
+public class MessageHud : MonoBehaviour
+{
+    public enum MessageType { TopLeft = 1, Center = 2 }
+    public static MessageHud instance;
+}
+
+public class Container : MonoBehaviour
+{
+    public string m_name = "Container";
+    public int m_width = 3, m_height = 2;
+    public Inventory m_inventory;
+    public ZNetView m_nview;
+    public Inventory GetInventory() => m_inventory ??= new Inventory(m_name, null, m_width, m_height);
+    public bool m_inUse;
+    public bool IsOwner() => m_nview == null || m_nview.IsOwner();
+    public void RPC_TakeAllResponse(long uid, bool granted)
+    {
+        if (granted && Player.m_localPlayer != null) Player.m_localPlayer.GetInventory().MoveAll(GetInventory());
+    }
+}
+
+public class TombStone : MonoBehaviour
+{
+    public Container m_container;
+    public long m_owner;
+    public bool IsOwner() => Player.m_localPlayer != null && m_owner == Player.m_localPlayer.GetPlayerID();
+    public bool EasyFitInInventory(Player player)
+    {
+        int free = player.GetInventory().GetEmptySlots();
+        return m_container.GetInventory().NrOfItems() <= free;
+    }
+}
+
+public class InventoryGui : MonoBehaviour
+{
+    public static InventoryGui instance;
+    public RectTransform m_player;
+    public RectTransform m_container;
+    public InventoryGrid m_playerGrid;
+    public SkillsDialog m_skillsDialog;
+    public TextsDialog m_textsDialog;
+    public GameObject m_trophiesPanel;
+    public RectTransform m_achievementsPanel;
+    public UIGroupHandler[] m_uiGroups = Array.Empty<UIGroupHandler>();
+    public SplitDialog m_splitDialog;
+    public void SetActiveGroup(UIGroupHandler group, bool gamepad) { }
+    public void OnCloseAchievements() => m_achievementsPanel?.gameObject.SetActive(false);
+    public void UpdateCraftingPanel(bool focusView = false) { }
+    public InventoryGrid m_containerGrid;
+    public Container m_currentContainer;
+    public GameObject m_dragGo;
+    public ItemDrop.ItemData m_dragItem;
+    public Inventory m_dragInventory;
+    public int m_dragAmount;
+    public Button m_stackAllButton;
+    public Button m_takeAllButton;
+    public RectTransform m_player_rect;
+    bool _visible;
+
+    public static bool IsVisible() => instance != null && instance._visible;
+    public void Show(Container container, int activeGroup = 1) { _visible = true; m_currentContainer = container; }
+    public void Hide() => _visible = false;
+    public bool IsContainerOpen() => m_currentContainer != null;
+
+    public void SetInventorySize(int rows)
+    {
+        if (m_playerGrid != null) m_playerGrid.m_height = rows;
+    }
+
+    public void SetupDragItem(ItemDrop.ItemData item, Inventory inventory, int amount)
+    {
+        m_dragItem = item;
+        m_dragInventory = inventory;
+        m_dragAmount = amount;
+        m_dragGo = item == null ? null : m_dragGo ?? new GameObject("drag");
+    }
+
+    public void OnSelectedItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos, InventoryGrid.Modifier mod)
+    {
+        if (m_dragItem == null) return;
+        var target = grid.GetInventory();
+        if (m_dragInventory != target) m_dragInventory.RemoveItem(m_dragItem);
+        else target.m_inventory.Remove(m_dragItem);
+        target.AddItem(m_dragItem, pos);
+        SetupDragItem(null, null, 1);
+    }
+
+    public void OnTakeAll()
+    {
+        if (m_currentContainer != null && Player.m_localPlayer != null)
+            m_currentContainer.RPC_TakeAllResponse(0L, true);
+    }
+}
+
+public class InventoryGrid : MonoBehaviour
+{
+    public enum Modifier { Select, Split, Move, Drop }
+
+    public Inventory m_inventory;
+    public int m_width = 8, m_height = 4;
+    public float m_elementSpace = 70f;
+    public Vector2i m_selected;
+    public List<InventoryElement> m_elements = new();
+    public GameObject m_elementPrefab;
+    public RectTransform m_gridRoot;
+
+    public Inventory GetInventory() => m_inventory;
+
+    public void UpdateInventory(Inventory inventory, Player player, ItemDrop.ItemData dragItem)
+    {
+        m_inventory = inventory;
+        UpdateGui(player, dragItem);
+    }
+
+    public void UpdateGui(Player player, ItemDrop.ItemData dragItem)
+    {
+        int count = m_inventory.GetWidth() * m_inventory.GetHeight();
+        while (m_elements.Count < count)
+        {
+            int i = m_elements.Count;
+            var go = new GameObject("Element", typeof(RectTransform));
+            go.transform.SetParent(m_gridRoot != null ? m_gridRoot : transform);
+            var element = go.AddComponent<InventoryElement>();
+            element.m_pos = new Vector2i(i % m_inventory.GetWidth(), i / m_inventory.GetWidth());
+            m_elements.Add(element);
+        }
+    }
+
+    public void UpdateGamepad() { }
+
+    public InventoryElement GetElement(int x, int y, int width) => m_elements.FirstOrDefault(e => e.m_pos.x == x && e.m_pos.y == y);
+    public InventoryElement GetGamepadSelectedElement() => GetElement(m_selected.x, m_selected.y, m_width);
+}
+
+public class InventoryElement : MonoBehaviour
+{
+    public Vector2i m_pos;
+    public Vector2i Position => m_pos;
+    public GameObject m_go => gameObject;
+    public Image m_icon;
+    public TMPro.TMP_Text m_amount;
+    public TMPro.TMP_Text m_quality;
+    public Image m_equiped;
+    public Image m_queued;
+    public GameObject m_selected;
+    public UITooltip m_tooltip;
+    public bool m_used;
+}
+
+public class UITooltip : MonoBehaviour
+{
+    public GameObject m_tooltipPrefab;
+    public RectTransform m_anchor;
+    public Vector2 m_fixedPosition;
+    public void Set(string topic, string text, RectTransform anchor, Vector2 fixedPosition = default) { Set(topic, text); m_anchor = anchor; m_fixedPosition = fixedPosition; }
+    public string m_topic = "";
+    public string m_text = "";
+    public void Set(string topic, string text) { m_topic = topic; m_text = text; }
+}
+
+public class UIGroupHandler : MonoBehaviour
+{
+    public GameObject m_defaultElement;
+}
+
+public class ZNetView : MonoBehaviour
+{
+    public ZDO m_zdo = new();
+    public bool m_isOwner = true;
+    public bool IsValid() => m_zdo != null;
+    public bool IsOwner() => m_isOwner;
+    public ZDO GetZDO() => m_zdo;
+}
+
+public class ZDO
+{
+    readonly Dictionary<int, object> _values = new();
+    public float GetFloat(int hash, float defaultValue = 0f) => _values.TryGetValue(hash, out var v) ? (float)v : defaultValue;
+    public void Set(int hash, float value) => _values[hash] = value;
+    public int GetInt(int hash, int defaultValue = 0) => _values.TryGetValue(hash, out var v) ? (int)v : defaultValue;
+    public void Set(int hash, int value) => _values[hash] = value;
+    public string GetString(int hash, string defaultValue = "") => _values.TryGetValue(hash, out var v) ? (string)v : defaultValue;
+    public void Set(int hash, string value) => _values[hash] = value;
+    public long GetLong(int hash, long defaultValue = 0) => _values.TryGetValue(hash, out var v) ? (long)v : defaultValue;
+    public void Set(int hash, long value) => _values[hash] = value;
+}
+
+public static class ZDOVars
+{
+    public static readonly int s_fuel = "fuel".GetStableHashCode();
+    public static readonly int s_tag = "tag".GetStableHashCode();
+}
+
+public static class StringExtensionMethods
+{
+    public static int GetStableHashCode(this string str)
+    {
+        unchecked
+        {
+            int h1 = 5381, h2 = h1;
+            for (int i = 0; i < str.Length; i += 2)
+            {
+                h1 = ((h1 << 5) + h1) ^ str[i];
+                if (i + 1 < str.Length) h2 = ((h2 << 5) + h2) ^ str[i + 1];
+            }
+            return h1 + h2 * 1566083941;
+        }
+    }
+}
+
+/// <summary>Word table: "$key" tokens in a text are replaced by the words added for them.</summary>
+public class Localization
+{
+    public class Cache
+    {
+        readonly Dictionary<string, string> _entries = new();
+        public bool TryGet(string key, out string value) => _entries.TryGetValue(key, out value);
+        public void Put(string key, string value) => _entries[key] = value;
+        public void EvictAll() => _entries.Clear();
+    }
+
+    static Localization _instance;
+    public static Localization instance => _instance ??= new Localization();
+    public readonly Dictionary<string, string> m_translations = new();
+    public readonly Cache m_cache = new();
+    string _language = "English";
+
+    public string GetSelectedLanguage() => _language;
+
+    public bool SetupLanguage(string language)
+    {
+        _language = language;
+        m_cache.EvictAll();
+        return true;
+    }
+
+    public void AddWord(string key, string text) => m_translations[key] = text;
+
+    public string Localize(string text)
+    {
+        if (string.IsNullOrEmpty(text)) return text;
+        if (m_cache.TryGet(text, out var done)) return done;
+        string result = System.Text.RegularExpressions.Regex.Replace(text, @"\$([A-Za-z0-9_]+)",
+            m => m_translations.TryGetValue(m.Groups[1].Value, out var word) ? word : "[" + m.Groups[1].Value + "]");
+        m_cache.Put(text, result);
+        return result;
+    }
+
+    public string Localize(string text, params string[] words)
+    {
+        string result = Localize(text);
+        for (int i = 0; i < words.Length; i++) result = result.Replace("$" + (i + 1), Localize(words[i])).Replace("{" + i + "}", Localize(words[i]));
+        return result;
+    }
+
+    public void Localize(Transform root)
+    {
+        foreach (var text in root.GetComponentsInChildren<TMPro.TMP_Text>(true))
+            text.text = Localize(text.text);
+    }
+}
+
+public enum PlayerStatType
+{
+    Deaths, Builds, EnemyKills, PlayerKills, BossKills, Days, LongestLife, TimeInBase, TimeOutOfBase,
+    ItemsPlanted, ItemsPlantedSkill, PortalsUsed, Teleports, Cheats,
+}
+
+public class PlayerProfile
+{
+    public static bool s_bypassCheatChecks;
+
+    public class PlayerStats
+    {
+        public Dictionary<string, float>[] m_enemyStats = { new(), new() };
+        public Dictionary<PlayerStatType, float> m_stats = Enum.GetValues<PlayerStatType>().ToDictionary(t => t, _ => 0f);
+        public float this[PlayerStatType type] { get => m_stats[type]; set => m_stats[type] = value; }
+    }
+
+    public PlayerStats[] m_playerStats = { new(), new() };
+    public string m_playerName = "Player";
+    public long m_playerID = 1;
+
+    public string GetName() => m_playerName;
+    public long GetPlayerID() => m_playerID;
+}
+
+public class PrivateArea : MonoBehaviour
+{
+    public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false) => true;
+}
+
+public class Fireplace : MonoBehaviour
+{
+    public ZNetView m_nview;
+    public ItemDrop m_fuelItem;
+    public bool m_infiniteFuel;
+    public float m_secPerFuel = 3f;
+    public float m_maxFuel = 10f;
+
+    public void UpdateFireplace()
+    {
+        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || m_infiniteFuel) return;
+        var zdo = m_nview.GetZDO();
+        zdo.Set(ZDOVars.s_fuel, Math.Max(0f, zdo.GetFloat(ZDOVars.s_fuel) - Time.deltaTime / m_secPerFuel));
+    }
+}
+
+public class CookingStation : MonoBehaviour
+{
+    public ZNetView m_nview;
+    public ItemDrop m_fuelItem;
+    public bool m_useFuel;
+    public float m_secPerFuel = 5000f;
+
+    public void UpdateFuel(float dt)
+    {
+        if (!m_useFuel || m_nview == null || !m_nview.IsOwner()) return;
+        var zdo = m_nview.GetZDO();
+        zdo.Set(ZDOVars.s_fuel, Math.Max(0f, zdo.GetFloat(ZDOVars.s_fuel) - dt / m_secPerFuel));
+    }
+}
+
+public class Smelter : MonoBehaviour
+{
+    public ZNetView m_nview;
+    public ItemDrop m_fuelItem;
+    public int m_maxFuel = 3;
+    public int m_maxOre = 10;
+    public void Awake() { }
+}
+
+public class WearNTear : MonoBehaviour
+{
+    public ZNetView m_nview;
+    public float m_rainTimer;
+    public float m_health = 100f;
+    public bool m_underWater;
+    public bool IsUnderWater() => m_underWater;
+
+    public void UpdateWear(float time)
+    {
+        if (m_rainTimer > 0f && !IsUnderWater()) m_health -= 5f;
+    }
+}
+
+public class Fermenter : MonoBehaviour
+{
+    public enum Status { Empty, Fermenting, Exposed, Ready }
+
+    public class ItemConversion
+    {
+        public ItemDrop m_from;
+        public ItemDrop m_to;
+        public int m_producedItems = 4;
+    }
+
+    public ZNetView m_nview;
+    public float m_fermentationDuration = 2400f;
+    public bool m_hasRoof = true;
+    public bool m_exposed;
+    public List<ItemConversion> m_conversion = new();
+    public int m_content = -1;
+    public double m_fermentationTime;
+
+    void Awake() { }
+    public int GetContent() => m_content + 1;
+    public ItemConversion GetItemConversion(int item) => item > 0 && item <= m_conversion.Count ? m_conversion[item - 1] : null;
+    public double GetFermentationTime() => m_fermentationTime;
+    public Status GetStatus() => m_content < 0 ? Status.Empty : m_fermentationTime >= m_fermentationDuration ? Status.Ready : Status.Fermenting;
+    public string GetHoverText() => m_content < 0 ? "Fermenter (empty)" : "Fermenter";
+}
+
+public class TabHandler : MonoBehaviour
+{
+    [Serializable]
+    public class Tab
+    {
+        public Button m_button;
+        public RectTransform m_page;
+        public bool m_default;
+        public UnityEngine.Events.UnityEvent m_onClick;
+    }
+
+    public List<Tab> m_tabs = new();
+}
+
+public class Settings : MonoBehaviour
+{
+    public static Settings instance;
+    public Button m_backButton;
+    public Button m_okButton;
+
+    /// <summary>The game sets up its tabs when the window opens; the patch adds the mod's tab here.</summary>
+    public void InitializeTabs()
+    {
+        foreach (var tab in GetComponentsInChildren<TabHandler>(true).SelectMany(h => h.m_tabs))
+            tab.m_page?.GetComponent<Valheim.SettingsGui.ISettingsTab>()?.Initialize();
+    }
+}
+
+namespace Valheim.SettingsGui
+{
+    public delegate void OkActionCompletedHandler();
+
+    public interface ISettingsTab
+    {
+        event Action<string, int> SharedSettingChanged;
+        void Initialize();
+        void Terminate();
+        void OnTabOpen(Button backButton, Button okButton);
+        void OnOkAsync(OkActionCompletedHandler okActionCompletedCallback);
+        void OnBack();
+        void OnSharedSettingChanged(string setting, int value);
+    }
+
+    public class GameplaySettings : MonoBehaviour { }
+
+    public class SettingsTooltip : MonoBehaviour
+    {
+        public GameObject m_tooltip;
+        public Selectable m_selectableOverride;
+        public RectTransform m_positionOverride;
+        public string m_topic = "";
+        public string m_text = "";
+        public void SetTexts(string topic, string text) { m_topic = topic; m_text = text; }
+    }
+}
+
+public class SkillsDialog : MonoBehaviour
+{
+    public RectTransform m_listRoot;
+    public GameObject m_elementPrefab;
+    public RectTransform m_tooltipAnchor;
+    public float m_spacing = 80f;
+    public float m_baseListSize = 400f;
+    public TMPro.TMP_Text m_totalSkillText;
+}
+
+public class TextsDialog : MonoBehaviour { }
+
+public class SplitDialog : MonoBehaviour
+{
+    public bool IsActive => gameObject.activeSelf;
+    public Button m_splitOkButton;
+    public Button m_splitCancelButton;
+    public Slider m_splitSlider;
+    public TMPro.TMP_Text m_splitIconName;
+    public Image m_splitIcon;
+    public TMPro.TMP_Text m_splitAmount;
+}
+
+public class Skills : MonoBehaviour
+{
+    public enum SkillType { None = 0, Swords = 1, Knives = 2, Clubs = 3, Polearms = 4, Spears = 5, Blocking = 6, Axes = 7, Bows = 8, ElementalMagic = 9, BloodMagic = 10, Unarmed = 11, Pickaxes = 12, WoodCutting = 13, Crossbows = 14, Jump = 100, Sneak = 101, Run = 102, Swim = 103, Fishing = 104, Cooking = 105, Farming = 106, Crafting = 107, Ride = 110, All = 999 }
+
+    [Serializable]
+    public class SkillDef
+    {
+        public SkillType m_skill;
+        public Sprite m_icon;
+    }
+
+    public class Skill
+    {
+        public SkillDef m_info;
+        public float m_level;
+    }
+
+    public List<SkillDef> m_skills = new();
+    public readonly Dictionary<SkillType, Skill> m_skillData = new();
+    public List<Skill> GetSkillList() => m_skillData.Values.ToList();
+    public SkillDef GetSkillDef(SkillType type) => m_skills.FirstOrDefault(d => d.m_skill == type);
+}
+
+public class StatusEffect : MonoBehaviour
+{
+    public string m_name = "";
+    public Sprite m_icon;
+}
+
+public class SEMan
+{
+    public static readonly int s_statusEffectRested = "Rested".GetStableHashCode();
+}
+
+public class ObjectDB : MonoBehaviour
+{
+    public static ObjectDB instance;
+    public List<GameObject> m_items = new();
+    public List<StatusEffect> m_StatusEffects = new();
+    public GameObject GetItemPrefab(string name) => m_items.FirstOrDefault(i => i.name == name);
+    public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.FirstOrDefault(s => s.name.GetStableHashCode() == nameHash);
+}
+
+public class ZNetScene : MonoBehaviour
+{
+    public static ZNetScene instance;
+    public List<GameObject> m_prefabs = new();
+}
+
+public class CharacterDrop : MonoBehaviour
+{
+    [Serializable]
+    public class Drop
+    {
+        public GameObject m_prefab;
+        public float m_chance = 1f;
+    }
+
+    public List<Drop> m_drops = new();
+}
+
+public class Minimap : MonoBehaviour
+{
+    public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4, Shout, None, Boss, Player, RandomEvent, Ping, EventArea, Hildir1, Hildir2, Hildir3 }
+    public static Minimap instance;
+    public Sprite GetSprite(PinType type) => null;
+}
+
+public class Chat : MonoBehaviour
+{
+    public static Chat instance;
+    public bool m_focus;
+    public bool HasFocus() => m_focus;
+}
+
+public class Console : MonoBehaviour
+{
+    public static bool s_visible;
+    public static bool IsVisible() => s_visible;
+}
+
+public class TextInput : MonoBehaviour
+{
+    public static bool s_visible;
+    public static bool IsVisible() => s_visible;
+}
+
+public static class ZInput
+{
+    public static Vector3 pointerPosition => Input.mousePosition;
+}
+
+public class UIGamePad : MonoBehaviour { }

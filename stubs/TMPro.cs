@@ -1,0 +1,46 @@
+// Stand-in for TextMeshPro, the text renderer the game uses: only the members the plug-in calls.
+// Text is kept as a string; nothing is drawn.
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace TMPro
+{
+    public enum TextAlignmentOptions { TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516, MidlineLeft = 4097, Midline = 4098, MidlineRight = 4100, BottomLeft = 1025, Bottom = 1026, BottomRight = 1028 }
+    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate }
+    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
+    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2 }
+
+    public class TMP_Text : MaskableGraphic
+    {
+        public string text { get; set; } = "";
+        public float fontSize { get; set; } = 18f;
+        public float fontSizeMin { get; set; } = 10f;
+        public float fontSizeMax { get; set; } = 72f;
+        public bool enableAutoSizing { get; set; }
+        public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
+        public bool richText { get; set; } = true;
+        public TextAlignmentOptions alignment { get; set; }
+        public TextOverflowModes overflowMode { get; set; }
+        public FontStyles fontStyle { get; set; }
+        public float preferredWidth => text.Length * fontSize * 0.5f;
+        public float preferredHeight => fontSize * 1.2f * (1 + text.Split('\n').Length - 1);
+        public Vector2 GetPreferredValues(string t) => new(t.Length * fontSize * 0.5f, fontSize * 1.2f);
+        public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) { }
+    }
+
+    public class TextMeshProUGUI : TMP_Text { }
+
+    public class TMP_InputField : Selectable
+    {
+        public class SubmitEvent : UnityEngine.Events.UnityEvent<string> { }
+        public class OnChangeEvent : UnityEngine.Events.UnityEvent<string> { }
+        public string text { get; set; } = "";
+        public TMP_Text textComponent { get; set; }
+        public Graphic placeholder { get; set; }
+        public OnChangeEvent onValueChanged { get; set; } = new();
+        public SubmitEvent onEndEdit { get; set; } = new();
+        public bool isFocused { get; set; }
+        public void ActivateInputField() => isFocused = true;
+        public void DeactivateInputField() => isFocused = false;
+    }
+}
