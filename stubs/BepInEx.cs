@@ -267,4 +267,13 @@ namespace HarmonyLib
     /// </summary>
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method)]
     public class HarmonyWrapSafeAttribute : Attribute { }
+
+    /// <summary>
+    /// BepInEx's Harmony has UnpatchSelf; the NuGet Lib.Harmony has not, so it is added here as
+    /// undoing every patch made under this instance's id.
+    /// </summary>
+    public static class HarmonyUnpatchSelf
+    {
+        public static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id);
+    }
 }

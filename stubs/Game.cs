@@ -73,6 +73,8 @@ public class ItemDrop : MonoBehaviour
         public int m_quality = 1;
         public int m_variant;
         public int m_worldLevel;
+        public Dictionary<string, string> m_customData = new();
+        public bool IsSameType(ItemData other) => other != null && m_shared.m_name == other.m_shared.m_name && m_quality == other.m_quality && m_worldLevel == other.m_worldLevel;
         public float m_durability = 100f;
         public bool m_equipped;
         public Vector2i m_gridPos;
@@ -207,6 +209,27 @@ public class Inventory
         return AddItem(part, new Vector2i(x, y));
     }
 
+    public void MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item)
+    {
+        if (!fromInventory.ContainsItem(item)) return;
+        foreach (var stack in m_inventory.Where(i => i.IsSameType(item)).ToList())
+        {
+            int move = Math.Min(item.m_stack, stack.m_shared.m_maxStackSize - stack.m_stack);
+            if (move <= 0) continue;
+            stack.m_stack += move;
+            item.m_stack -= move;
+        }
+        if (item.m_stack > 0 && HaveEmptySlot())
+        {
+            fromInventory.m_inventory.Remove(item);
+            item.m_gridPos = FindEmptySlot(false);
+            m_inventory.Add(item);
+        }
+        else if (item.m_stack <= 0) fromInventory.m_inventory.Remove(item);
+        fromInventory.Changed();
+        Changed();
+    }
+
     public void MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item, int amount, int x, int y)
     {
         if (!fromInventory.ContainsItem(item) || GetItemAt(x, y) != null) return;
@@ -226,6 +249,22 @@ public class Inventory
         Changed();
     }
 
+    public int CountItems(string name, int quality = -1, bool matchWorldLevel = true) =>
+        m_inventory.Where(i => i.m_shared.m_name == name && (quality < 0 || i.m_quality == quality)).Sum(i => i.m_stack);
+    public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false) =>
+        m_inventory.FirstOrDefault(i => (isPrefabName ? i.m_dropPrefab?.name : i.m_shared.m_name) == name && (quality < 0 || i.m_quality == quality));
+    public void RemoveItem(string name, int amount, int itemQuality = -1, bool worldLevelBased = true)
+    {
+        foreach (var item in m_inventory.Where(i => i.m_shared.m_name == name && (itemQuality < 0 || i.m_quality == itemQuality)).ToList())
+        {
+            if (amount <= 0) break;
+            int take = Math.Min(amount, item.m_stack);
+            item.m_stack -= take;
+            amount -= take;
+            if (item.m_stack <= 0) m_inventory.Remove(item);
+        }
+        Changed();
+    }
 }
 
 public class Character : MonoBehaviour
@@ -273,6 +312,8 @@ public class Player : Humanoid
     public long m_playerID = 1;
     public Skills m_skills = new();
     public override bool IsPlayer() => true;
+    public string m_playerName = "Stranger";
+    public string GetPlayerName() => m_playerName;
     public long GetPlayerID() => m_playerID;
     public Skills GetSkills() => m_skills;
     public bool RemoveEquipAction(ItemDrop.ItemData item) => false;
@@ -330,7 +371,16 @@ public class Container : MonoBehaviour
     public ZNetView m_nview;
     public Inventory GetInventory() => m_inventory ??= new Inventory(m_name, null, m_width, m_height);
     public bool m_inUse;
+    public enum PrivacySetting { Private, Group, Public }
+    public PrivacySetting m_privacy = PrivacySetting.Public;
+    public long m_creator;
     public bool IsOwner() => m_nview == null || m_nview.IsOwner();
+    public bool IsInUse() => m_inUse;
+    public bool CheckAccess(long playerID) => m_privacy == PrivacySetting.Public || m_creator == playerID;
+    public int SavedCount { get; private set; }
+    public void Save() => SavedCount++;
+    public void Load() { }
+    public void CheckForChanges() { }
     public void RPC_TakeAllResponse(long uid, bool granted)
     {
         if (granted && Player.m_localPlayer != null) Player.m_localPlayer.GetInventory().MoveAll(GetInventory());
@@ -447,6 +497,8 @@ public class InventoryGrid : MonoBehaviour
     public void UpdateGamepad() { }
 
     public InventoryElement GetElement(int x, int y, int width) => m_elements.FirstOrDefault(e => e.m_pos.x == x && e.m_pos.y == y);
+    public InventoryElement m_hovered;
+    public InventoryElement GetHoveredElement() => m_hovered;
     public InventoryElement GetGamepadSelectedElement() => GetElement(m_selected.x, m_selected.y, m_width);
 }
 
@@ -488,6 +540,8 @@ public class ZNetView : MonoBehaviour
     public bool IsValid() => m_zdo != null;
     public bool IsOwner() => m_isOwner;
     public ZDO GetZDO() => m_zdo;
+    public readonly List<(string method, object[] args)> SentRPCs = new();
+    public void InvokeRPC(string method, params object[] parameters) => SentRPCs.Add((method, parameters));
 }
 
 public class ZDO
@@ -501,12 +555,27 @@ public class ZDO
     public void Set(int hash, string value) => _values[hash] = value;
     public long GetLong(int hash, long defaultValue = 0) => _values.TryGetValue(hash, out var v) ? (long)v : defaultValue;
     public void Set(int hash, long value) => _values[hash] = value;
+    public long m_owner;
+    public long GetOwner() => m_owner;
+}
+
+public static class ZNet
+{
+    public static long s_uid = 1;
+    public static long GetUID() => s_uid;
+}
+
+public class Ship : MonoBehaviour
+{
+    public bool m_hasPlayers;
+    public bool CanBeRemoved() => !m_hasPlayers;
 }
 
 public static class ZDOVars
 {
     public static readonly int s_fuel = "fuel".GetStableHashCode();
     public static readonly int s_tag = "tag".GetStableHashCode();
+    public static readonly int s_inUse = "InUse".GetStableHashCode();
 }
 
 public static class StringExtensionMethods
@@ -630,6 +699,8 @@ public class CookingStation : MonoBehaviour
     public ItemDrop m_fuelItem;
     public bool m_useFuel;
     public float m_secPerFuel = 5000f;
+    public List<ItemConversion> m_conversion = new();
+    [Serializable] public class ItemConversion { public ItemDrop m_from; public ItemDrop m_to; public float m_cookTime = 10f; }
 
     public void UpdateFuel(float dt)
     {
@@ -645,6 +716,8 @@ public class Smelter : MonoBehaviour
     public ItemDrop m_fuelItem;
     public int m_maxFuel = 3;
     public int m_maxOre = 10;
+    public List<ItemConversion> m_conversion = new();
+    [Serializable] public class ItemConversion { public ItemDrop m_from; public ItemDrop m_to; }
     public void Awake() { }
 }
 
@@ -860,4 +933,13 @@ public static class ZInput
     public static Vector3 pointerPosition => Input.mousePosition;
 }
 
-public class UIGamePad : MonoBehaviour { }
+public class UIGamePad : MonoBehaviour
+{
+    public GameObject m_hint;
+}
+
+public class Piece : MonoBehaviour
+{
+    public static void GetAllPiecesInRadius(Vector3 p, float radius, List<Piece> pieces) =>
+        pieces.AddRange(FindObjectsByType<Piece>(FindObjectsSortMode.None).Where(x => Vector3.Distance(x.transform.position, p) < radius));
+}

@@ -331,3 +331,19 @@ namespace UnityEngine
         }
     }
 }
+
+namespace UnityEngine
+{
+    public class Collider : Component { }
+
+    public static class LayerMask
+    {
+        public static int GetMask(params string[] layerNames) => 0;
+    }
+
+    public static class Physics
+    {
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask) =>
+            Object.FindObjectsByType<Collider>(FindObjectsSortMode.None).Where(c => Vector3.Distance(c.transform.position, position) <= radius).ToArray();
+    }
+}

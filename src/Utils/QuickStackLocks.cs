@@ -267,7 +267,7 @@ namespace ValheimPureQoLModPack.Utils
         {
             var tint = NewImage(TintName, element.transform, out var tintImage);
             // First sibling draws beneath the slot's icon and count.
-            _ = tint.SetAsFirstSibling();
+            tint.SetAsFirstSibling();
 
             // Stretched over the whole element.
             tint.anchorMin = Vector2.zero;
