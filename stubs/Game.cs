@@ -428,6 +428,8 @@ public class InventoryGui : MonoBehaviour
     public static bool IsVisible() => instance != null && instance._visible;
     public void Show(Container container, int activeGroup = 1) { _visible = true; m_currentContainer = container; }
     public void Hide() => _visible = false;
+    /// <summary>Called by the host each frame.</summary>
+    public void Update() { }
     public bool IsContainerOpen() => m_currentContainer != null;
 
     public void SetInventorySize(int rows)

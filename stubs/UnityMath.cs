@@ -226,22 +226,10 @@ namespace UnityEngine
         public Texture2D(int width, int height) { this.width = width; this.height = height; }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height) { }
         public FilterMode filterMode { get; set; }
-        internal void Resize(int w, int h) { width = w; height = h; }
+        public bool Reinitialize(int w, int h) { width = w; height = h; return true; }
     }
     public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
     public enum FilterMode { Point, Bilinear, Trilinear }
-
-    public static class ImageConversion
-    {
-        /// <summary>Reads the size from a PNG header; the pixels are not decoded, as nothing is drawn.</summary>
-        public static bool LoadImage(Texture2D tex, byte[] data)
-        {
-            if (data == null || data.Length < 24 || data[0] != 0x89 || data[1] != (byte)'P') return false;
-            int Read(int at) => data[at] << 24 | data[at + 1] << 16 | data[at + 2] << 8 | data[at + 3];
-            tex.Resize(Read(16), Read(20));
-            return true;
-        }
-    }
 
     public class Material : Object { }
 
