@@ -43,6 +43,18 @@ public class Game : MonoBehaviour
 public class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new();
+    public int SavedCount { get; private set; }
+    public void Save() => SavedCount++;
+
+    public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
+    {
+        var drop = new GameObject(item.m_shared.m_name).AddComponent<ItemDrop>();
+        drop.transform.position = position;
+        drop.m_itemData = item.Clone();
+        if (amount > 0) drop.m_itemData.m_stack = amount;
+        drop.Save();
+        return drop;
+    }
 
     [Serializable]
     public class ItemData
@@ -80,7 +92,7 @@ public class ItemDrop : MonoBehaviour
         public Vector2i m_gridPos;
         public GameObject m_dropPrefab;
 
-        public ItemData Clone() => (ItemData)MemberwiseClone();
+        public ItemData Clone() { var c = (ItemData)MemberwiseClone(); c.m_customData = new(m_customData); return c; }
         public bool IsEquipable() => m_shared.m_itemType is ItemType.OneHandedWeapon or ItemType.Bow or ItemType.Shield
             or ItemType.Helmet or ItemType.Chest or ItemType.Legs or ItemType.Hands or ItemType.TwoHandedWeapon
             or ItemType.Torch or ItemType.Shoulder or ItemType.Utility or ItemType.Tool or ItemType.Attach_Atgeir
@@ -107,8 +119,7 @@ public class Inventory
     public string GetName() => m_name;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public float m_totalWeight;
-    public void Changed() => m_onChanged?.Invoke();
-    public void Changed(bool isEquipmentChange, bool isPositionChange) => Changed();
+    public void Changed(bool isEquipmentChange = false, bool isPositionChange = false) => m_onChanged?.Invoke();
     public void SetHeight(int height) => m_height = height;
     public void UpdateTotalWeight() => m_totalWeight = m_inventory.Sum(i => i.GetWeight());
     public float GetTotalWeight() => m_totalWeight;
@@ -499,10 +510,23 @@ public class InventoryGrid : MonoBehaviour
     public void UpdateGamepad() { }
 
     public InventoryElement GetElement(int x, int y, int width) => m_elements.FirstOrDefault(e => e.m_pos.x == x && e.m_pos.y == y);
+    /// <summary>The game's left click on a cell; here it only hands the cell to the inventory screen.</summary>
+    public void OnLeftDown(UIInputHandler clickHandler)
+    {
+        var element = clickHandler.GetComponent<InventoryElement>();
+        if (element != null) InventoryGui.instance?.OnSelectedItem(this, m_inventory.GetItemAt(element.m_pos.x, element.m_pos.y), element.m_pos, Modifier.Select);
+    }
+    public Vector2i GetButtonPos(GameObject go)
+    {
+        var element = go.GetComponent<InventoryElement>();
+        return element != null ? element.m_pos : new Vector2i(-1, -1);
+    }
     public InventoryElement m_hovered;
     public InventoryElement GetHoveredElement() => m_hovered;
     public InventoryElement GetGamepadSelectedElement() => GetElement(m_selected.x, m_selected.y, m_width);
 }
+
+public class UIInputHandler : MonoBehaviour { }
 
 public class InventoryElement : MonoBehaviour
 {
