@@ -43,6 +43,7 @@ namespace ValheimPureQoLModPack.Patches
         private static Button _sortInventory;
         private static Button _sortChest;
         private static Button _restock;
+        private static Button _quickStack;
         private static GameObject _trash;
         /// <summary>
         /// The open trash-confirm dialog, or null. While it is set, hotkeys are ignored and further
@@ -58,6 +59,18 @@ namespace ValheimPureQoLModPack.Patches
             // follows ModEnabled and the per-feature switches. Toggling an option therefore shows
             // up on the next opening.
             bool modEnabled = Plugin.ModEnabled.Value;
+
+            Safely.Run("Quick stack", () =>
+            {
+                // Named "QuickStackButton", as PlaceMiniButtons finds it, and clicked like the
+                // hotkey in LockedSlots or LockedItems mode: no one item named.
+                if (_quickStack == null)
+                    _quickStack = CreateInventoryButton(__instance, "QuickStackButton", "qol_quickstack_button", () =>
+                    {
+                        __instance.SetupDragItem(null, null, 1);
+                        QuickStackHelper.DoQuickStack(Player.m_localPlayer);
+                    });
+            });
 
             Safely.Run("Restock", () =>
             {
@@ -87,6 +100,8 @@ namespace ValheimPureQoLModPack.Patches
             if (_trash != null)
                 Safely.Run("Trash", () => SetTrashLabel(_trash.transform));
 
+            if (_quickStack != null)
+                _quickStack.gameObject.SetActive(modEnabled && Plugin.QuickStackEnabled.Value);
             if (_restock != null)
                 _restock.gameObject.SetActive(modEnabled && Plugin.RestockEnabled.Value);
             if (_sortInventory != null)
