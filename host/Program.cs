@@ -25,5 +25,10 @@ Input.Pressed.Clear();
 foreach (var item in inventory.GetAllItems())
     System.Console.WriteLine($"{item.m_shared.m_name} x{item.m_stack} at {item.m_gridPos.x},{item.m_gridPos.y}");
 
+// One camera frame: the zoom limits follow the ZoomOut settings.
+var camera = new GameObject("Camera").AddComponent<GameCamera>();
+camera.UpdateCamera(Time.deltaTime);
+System.Console.WriteLine($"Camera zoom limit {camera.m_maxDistance}, on a boat {camera.m_maxDistanceBoat}");
+
 UnityEngine.Object.Destroy(plugin);
 System.Console.WriteLine("Unloaded.");

@@ -286,6 +286,8 @@ public class Character : MonoBehaviour
     public static List<Character> GetAllCharacters() => s_characters;
     public virtual bool IsPlayer() => false;
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
+    public bool m_swimming;
+    public bool IsSwimming() => m_swimming;
 }
 
 public class Humanoid : Character
@@ -299,6 +301,9 @@ public class Humanoid : Character
     public virtual bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null || !item.IsEquipable() || !m_inventory.ContainsItem(item)) return false;
+        // Hands stay empty in water.
+        if (IsSwimming() && item.m_shared.m_itemType is not (ItemDrop.ItemData.ItemType.Helmet or ItemDrop.ItemData.ItemType.Chest
+            or ItemDrop.ItemData.ItemType.Legs or ItemDrop.ItemData.ItemType.Shoulder or ItemDrop.ItemData.ItemType.Utility)) return false;
         item.m_equipped = true;
         return true;
     }
@@ -309,6 +314,14 @@ public class Humanoid : Character
     }
 
     public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && item.m_equipped;
+
+    /// <summary>Called each frame by the game; in water the hand items are put away.</summary>
+    public void UpdateEquipment(float dt)
+    {
+        if (!IsSwimming()) return;
+        UnequipItem(m_rightItem, false);
+        UnequipItem(m_leftItem, false);
+    }
     public virtual bool SetupVisEquipment(VisEquipment visEq, bool isRagdoll) => true;
 }
 
@@ -323,6 +336,10 @@ public class Player : Humanoid
     public long m_playerID = 1;
     public Skills m_skills = new();
     public override bool IsPlayer() => true;
+    public bool m_riding;
+    public bool IsRiding() => m_riding;
+    /// <summary>Called each frame by the host; the game's swim check here only feeds the equipment update.</summary>
+    public void Update() { if (IsSwimming()) UpdateEquipment(Time.deltaTime); }
     public string m_playerName = "Stranger";
     public string GetPlayerName() => m_playerName;
     public long GetPlayerID() => m_playerID;
@@ -968,4 +985,13 @@ public class Piece : MonoBehaviour
 {
     public static void GetAllPiecesInRadius(Vector3 p, float radius, List<Piece> pieces) =>
         pieces.AddRange(FindObjectsByType<Piece>(FindObjectsSortMode.None).Where(x => Vector3.Distance(x.transform.position, p) < radius));
+}
+
+public class GameCamera : MonoBehaviour
+{
+    public static GameCamera instance;
+    public float m_maxDistance = 6f;
+    public float m_maxDistanceBoat = 6f;
+    /// <summary>Called each frame by the host; the camera is not moved here.</summary>
+    public void UpdateCamera(float dt) { }
 }
