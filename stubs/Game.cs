@@ -337,6 +337,12 @@ public class Player : Humanoid
     public Skills m_skills = new();
     public override bool IsPlayer() => true;
     public bool m_riding;
+    public bool m_inInterior;
+    public Heightmap.Biome m_currentBiome = Heightmap.Biome.Meadows;
+    public Ship m_controlledShip;
+    public bool InInterior() => m_inInterior;
+    public Heightmap.Biome GetCurrentBiome() => m_currentBiome;
+    public Ship GetControlledShip() => m_controlledShip;
     public bool IsRiding() => m_riding;
     /// <summary>Called each frame by the host; the game's swim check here only feeds the equipment update.</summary>
     public void Update() { if (IsSwimming()) UpdateEquipment(Time.deltaTime); }
@@ -582,6 +588,7 @@ public class ZNetView : MonoBehaviour
     public bool m_isOwner = true;
     public bool IsValid() => m_zdo != null;
     public bool IsOwner() => m_isOwner;
+    public void ClaimOwnership() => m_isOwner = true;
     public ZDO GetZDO() => m_zdo;
     public readonly List<(string method, object[] args)> SentRPCs = new();
     public void InvokeRPC(string method, params object[] parameters) => SentRPCs.Add((method, parameters));
@@ -598,6 +605,10 @@ public class ZDO
     public void Set(int hash, string value) => _values[hash] = value;
     public long GetLong(int hash, long defaultValue = 0) => _values.TryGetValue(hash, out var v) ? (long)v : defaultValue;
     public void Set(int hash, long value) => _values[hash] = value;
+    public bool GetBool(string name, bool defaultValue = false) => _values.TryGetValue(name.GetStableHashCode(), out var v) ? (bool)v : defaultValue;
+    public void Set(string name, bool value) => _values[name.GetStableHashCode()] = value;
+    public Vector3 GetVec3(string name, Vector3 defaultValue) => _values.TryGetValue(name.GetStableHashCode(), out var v) ? (Vector3)v : defaultValue;
+    public void Set(string name, Vector3 value) => _values[name.GetStableHashCode()] = value;
     public long m_owner;
     public long GetOwner() => m_owner;
 }
@@ -612,6 +623,73 @@ public class Ship : MonoBehaviour
 {
     public bool m_hasPlayers;
     public bool CanBeRemoved() => !m_hasPlayers;
+    public enum Speed { Stop, Back, Slow, Half, Full }
+    public Speed m_speed;
+    public ZNetView m_nview;
+    public Rigidbody m_body;
+    public Vector3 m_sailForce;
+    public float m_backwardForce = 1f, m_rudderValue, m_waterLevelOffset, m_disableLevel = 0.5f;
+    public List<Player> m_players = new();
+    /// <summary>The game's physics step; here it applies no force of its own.</summary>
+    public void CustomFixedUpdate(float fixedDeltaTime) { }
+}
+
+public class ShipControlls : MonoBehaviour
+{
+    public Ship m_ship;
+    public string GetHoverText() => "$piece_ship_helm";
+}
+
+public class WaterVolume { }
+
+public static class Floating
+{
+    /// <summary>A flat sea at the game's water height.</summary>
+    public static float GetWaterLevel(Vector3 p, ref WaterVolume previousAndOut) => 30f;
+}
+
+public class Heightmap
+{
+    [Flags] public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512 }
+}
+
+public class EnvSetup
+{
+    public string m_name = "";
+}
+
+public class EnvEntry
+{
+    public string m_environment = "";
+    public EnvSetup m_env;
+    public float m_weight = 1f;
+    public bool m_ashlandsOverride, m_deepnorthOverride;
+}
+
+public class EnvMan : MonoBehaviour
+{
+    public static EnvMan instance;
+    public bool m_debugTimeOfDay, m_debugWind;
+    public float m_debugTime, m_debugWindAngle, m_debugWindIntensity = 1f;
+    public long m_dayLengthSec = 1200;
+    public List<EnvSetup> m_environments = new();
+    public string m_environmentOverride = "";
+    /// <summary>Called by the host each physics step; the sky is not drawn here.</summary>
+    public void FixedUpdate() { }
+    /// <summary>The clock-to-day map, left even here.</summary>
+    public float RescaleDayFraction(float fraction) => fraction;
+    public double GetMorningStartSec(int day) => day * (double)m_dayLengthSec + m_dayLengthSec * 0.15;
+    public string GetEnvironmentOverride() => m_environmentOverride;
+    public EnvSetup GetEnv(string name) => m_environments.Find(e => e.m_name == name);
+    /// <summary>The game draws by weight; this stand-in takes the heaviest entry, so a pick is repeatable.</summary>
+    public EnvSetup SelectWeightedEnvironment(List<EnvEntry> environments) =>
+        environments.OrderByDescending(e => e.m_weight).Select(e => e.m_env).FirstOrDefault();
+}
+
+public class Menu : MonoBehaviour
+{
+    public static bool s_visible;
+    public static bool IsVisible() => s_visible;
 }
 
 public static class ZDOVars
@@ -950,6 +1028,8 @@ public class Minimap : MonoBehaviour
     public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4, Shout, None, Boss, Player, RandomEvent, Ping, EventArea, Hildir1, Hildir2, Hildir3 }
     public static Minimap instance;
     public Sprite GetSprite(PinType type) => null;
+    public static bool s_open;
+    public static bool IsOpen() => s_open;
 }
 
 public class Chat : MonoBehaviour

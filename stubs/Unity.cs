@@ -337,6 +337,19 @@ namespace UnityEngine
 {
     public class Collider : Component { }
 
+    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
+
+    /// <summary>Moves nothing by itself: forces only change the velocities that code reads back.</summary>
+    public class Rigidbody : Component
+    {
+        public float mass = 1f;
+        public Vector3 linearVelocity, angularVelocity;
+        public Vector3 position { get => transform.position; set => transform.position = value; }
+        public Vector3 worldCenterOfMass => position;
+        public void AddForce(Vector3 force, ForceMode mode) =>
+            linearVelocity += mode == ForceMode.Impulse ? force * (1f / mass) : force * Time.fixedDeltaTime * (1f / mass);
+    }
+
     public static class LayerMask
     {
         public static int GetMask(params string[] layerNames) => 0;
