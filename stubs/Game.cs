@@ -78,6 +78,8 @@ public class ItemDrop : MonoBehaviour
             public bool m_useDurability;
             public float m_maxDurability = 100f;
             public Sprite[] m_icons = Array.Empty<Sprite>();
+            public float m_foodBurnTime = 1800f;
+            public Skills.SkillType m_skillType = Skills.SkillType.Swords;
         }
 
         public SharedData m_shared = new();
@@ -93,6 +95,8 @@ public class ItemDrop : MonoBehaviour
         public GameObject m_dropPrefab;
 
         public ItemData Clone() { var c = (ItemData)MemberwiseClone(); c.m_customData = new(m_customData); return c; }
+        public bool IsWeapon() => m_shared.m_itemType is ItemType.OneHandedWeapon or ItemType.Bow or ItemType.TwoHandedWeapon
+            or ItemType.TwoHandedWeaponLeft or ItemType.Torch;
         public bool IsEquipable() => m_shared.m_itemType is ItemType.OneHandedWeapon or ItemType.Bow or ItemType.Shield
             or ItemType.Helmet or ItemType.Chest or ItemType.Legs or ItemType.Hands or ItemType.TwoHandedWeapon
             or ItemType.Torch or ItemType.Shoulder or ItemType.Utility or ItemType.Tool or ItemType.Attach_Atgeir
@@ -288,6 +292,8 @@ public class Character : MonoBehaviour
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
     public bool m_swimming;
     public bool IsSwimming() => m_swimming;
+    public bool m_dead;
+    public bool IsDead() => m_dead;
 }
 
 public class Humanoid : Character
@@ -337,6 +343,42 @@ public class Player : Humanoid
     public Skills m_skills = new();
     public override bool IsPlayer() => true;
     public bool m_riding;
+    public class Food
+    {
+        public ItemDrop.ItemData m_item;
+        public float m_time;
+    }
+    public List<Food> m_foods = new();
+    public List<Food> GetFoods() => m_foods;
+    public bool m_inCutscene, m_placeMode;
+    public bool InCutscene() => m_inCutscene;
+    public bool InPlaceMode() => m_placeMode;
+    public bool ToggleBlock { get; set; }
+    /// <summary>Eats a consumable: its food entry is refilled and one is taken from the stack; anything else is refused.</summary>
+    public bool UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
+    {
+        var food = m_foods.Find(f => f.m_item.m_shared.m_name == item.m_shared.m_name);
+        if (item.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Consumable || food == null) return false;
+        food.m_time = item.m_shared.m_foodBurnTime;
+        (inventory ?? m_inventory).RemoveItem(item, 1);
+        return true;
+    }
+    public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem;
+    public bool IsEquipActionQueued(ItemDrop.ItemData item) => false;
+    public void ToggleEquipped(ItemDrop.ItemData item)
+    {
+        if (item.m_equipped) { UnequipItem(item); if (m_rightItem == item) m_rightItem = null; }
+        else if (EquipItem(item)) { UnequipItem(m_rightItem); m_rightItem = item; }
+    }
+    /// <summary>The input of one frame, kept as the character would act on it.</summary>
+    public bool m_attack, m_attackHold, m_blocking;
+    public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold,
+        bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false)
+    {
+        m_attack = attack;
+        m_attackHold = attackHold;
+        m_blocking = blockHold;
+    }
     public bool m_inInterior;
     public Heightmap.Biome m_currentBiome = Heightmap.Biome.Meadows;
     public Ship m_controlledShip;
@@ -684,6 +726,18 @@ public class EnvMan : MonoBehaviour
     /// <summary>The game draws by weight; this stand-in takes the heaviest entry, so a pick is repeatable.</summary>
     public EnvSetup SelectWeightedEnvironment(List<EnvEntry> environments) =>
         environments.OrderByDescending(e => e.m_weight).Select(e => e.m_env).FirstOrDefault();
+}
+
+public class StoreGui : MonoBehaviour
+{
+    public static bool s_visible;
+    public static bool IsVisible() => s_visible;
+}
+
+public class Hud : MonoBehaviour
+{
+    public static bool s_pieceSelection;
+    public static bool IsPieceSelectionVisible() => s_pieceSelection;
 }
 
 public class Menu : MonoBehaviour
