@@ -38,6 +38,27 @@ public class Game : MonoBehaviour
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
     public static Game instance;
     public static bool isModded = true;
+    public int m_profileSaves;
+    public void SavePlayerProfile(bool setLogoutPoint) => m_profileSaves++;
+}
+
+/// <summary>The game's popup stack; the newest popup is the one shown.</summary>
+public class UnifiedPopup : MonoBehaviour
+{
+    public static UnifiedPopup instance;
+    public static readonly Stack<PopupBase> s_popups = new();
+    public static bool IsAvailable() => instance != null;
+    public static void Push(PopupBase popup) => s_popups.Push(popup);
+    public static void Pop() => s_popups.Pop();
+}
+
+public class PopupBase { }
+
+public class YesNoPopup : PopupBase
+{
+    public readonly string m_header, m_text;
+    public readonly Action m_yes, m_no;
+    public YesNoPopup(string header, string text, Action yes, Action no) => (m_header, m_text, m_yes, m_no) = (header, text, yes, no);
 }
 
 public class ItemDrop : MonoBehaviour
@@ -386,6 +407,16 @@ public class Player : Humanoid
     public Heightmap.Biome GetCurrentBiome() => m_currentBiome;
     public Ship GetControlledShip() => m_controlledShip;
     public bool IsRiding() => m_riding;
+    /// <summary>What the game takes and raises, applied as asked.</summary>
+    public float m_stamina = 100f, m_eitr = 100f, m_maxCarryWeight = 300f;
+    public void UseStamina(float v) => m_stamina -= v;
+    public void UseEitr(float v) => m_eitr -= v;
+    public void RaiseSkill(Skills.SkillType skill, float value = 1f)
+    {
+        if (!m_skills.m_skillData.TryGetValue(skill, out var s)) m_skills.m_skillData[skill] = s = new Skills.Skill();
+        s.m_level += value;
+    }
+    public bool IsEncumbered() => m_inventory.GetTotalWeight() > m_maxCarryWeight;
     /// <summary>Called each frame by the host; the game's swim check here only feeds the equipment update.</summary>
     public void Update() { if (IsSwimming()) UpdateEquipment(Time.deltaTime); }
     public string m_playerName = "Stranger";
@@ -831,6 +862,7 @@ public enum PlayerStatType
 public class PlayerProfile
 {
     public static bool s_bypassCheatChecks;
+    public bool m_usedCheats;
 
     public class PlayerStats
     {
@@ -1075,6 +1107,48 @@ public class CharacterDrop : MonoBehaviour
     }
 
     public List<Drop> m_drops = new();
+    /// <summary>Rolls each drop's chance once; each that passes drops one.</summary>
+    public List<KeyValuePair<GameObject, int>> GenerateDropList() =>
+        m_drops.Where(d => UnityEngine.Random.value < d.m_chance).Select(d => new KeyValuePair<GameObject, int>(d.m_prefab, 1)).ToList();
+}
+
+/// <summary>Each spawn entry that has waited its interval adds its largest group, up to its cap.</summary>
+public class SpawnSystem : MonoBehaviour
+{
+    public class SpawnData
+    {
+        public float m_spawnInterval = 100f, m_waited;
+        public int m_maxSpawned = 1, m_groupSizeMin = 1, m_groupSizeMax = 1, m_spawned;
+    }
+    public void UpdateSpawnList(List<SpawnData> spawners, bool eventSpawners)
+    {
+        foreach (var s in spawners.Where(s => s.m_waited >= s.m_spawnInterval))
+        {
+            s.m_waited = 0f;
+            s.m_spawned = Math.Min(s.m_maxSpawned, s.m_spawned + s.m_groupSizeMax);
+        }
+    }
+}
+
+/// <summary>A nest: one creature per interval while under both caps.</summary>
+public class SpawnArea : MonoBehaviour
+{
+    public float m_spawnIntervalSec = 30f, m_waited;
+    public int m_maxNear = 3, m_maxTotal = 20, m_spawned;
+    public void UpdateSpawn()
+    {
+        if (m_waited < m_spawnIntervalSec || m_spawned >= Math.Min(m_maxNear, m_maxTotal)) return;
+        m_waited = 0f;
+        m_spawned++;
+    }
+}
+
+/// <summary>A spawn point: its creature comes back once the respawn time has passed.</summary>
+public class CreatureSpawner : MonoBehaviour
+{
+    public float m_respawnTimeMinuts = 20f, m_deadMinutes;
+    public bool m_spawned;
+    public void UpdateSpawner() => m_spawned |= m_deadMinutes >= m_respawnTimeMinuts;
 }
 
 public class Minimap : MonoBehaviour
