@@ -85,7 +85,7 @@ public class ItemDrop : MonoBehaviour
             None = 0, Material = 1, Consumable = 2, OneHandedWeapon = 3, Bow = 4, Shield = 5, Helmet = 6,
             Chest = 7, Ammo = 9, Customization = 10, Legs = 11, Hands = 12, Trophy = 13, TwoHandedWeapon = 14,
             Torch = 15, Misc = 16, Shoulder = 17, Utility = 18, Tool = 19, Attach_Atgeir = 20, Fish = 21,
-            TwoHandedWeaponLeft = 22, AmmoNonEquipable = 23, Trinket = 24, Feet = 25, Ring = 26, Tabard = 27,
+            TwoHandedWeaponLeft = 22, AmmoNonEquipable = 23, Trinket = 24,
         }
 
         [Serializable]
@@ -121,7 +121,7 @@ public class ItemDrop : MonoBehaviour
         public bool IsEquipable() => m_shared.m_itemType is ItemType.OneHandedWeapon or ItemType.Bow or ItemType.Shield
             or ItemType.Helmet or ItemType.Chest or ItemType.Legs or ItemType.Hands or ItemType.TwoHandedWeapon
             or ItemType.Torch or ItemType.Shoulder or ItemType.Utility or ItemType.Tool or ItemType.Attach_Atgeir
-            or ItemType.TwoHandedWeaponLeft or ItemType.Trinket or ItemType.Feet or ItemType.Ring or ItemType.Tabard;
+            or ItemType.TwoHandedWeaponLeft or ItemType.Trinket;
         public float GetWeight(int stackOverride = -1) => m_shared.m_weight * (stackOverride >= 0 ? stackOverride : m_stack);
         public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[Math.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
     }
@@ -332,12 +332,24 @@ public class Humanoid : Character
         if (IsSwimming() && item.m_shared.m_itemType is not (ItemDrop.ItemData.ItemType.Helmet or ItemDrop.ItemData.ItemType.Chest
             or ItemDrop.ItemData.ItemType.Legs or ItemDrop.ItemData.ItemType.Shoulder or ItemDrop.ItemData.ItemType.Utility)) return false;
         item.m_equipped = true;
+        switch (item.m_shared.m_itemType)
+        {
+            case ItemDrop.ItemData.ItemType.Helmet: m_helmetItem = item; break;
+            case ItemDrop.ItemData.ItemType.Chest: m_chestItem = item; break;
+            case ItemDrop.ItemData.ItemType.Legs: m_legItem = item; break;
+            case ItemDrop.ItemData.ItemType.Shoulder: m_shoulderItem = item; break;
+        }
         return true;
     }
 
     public virtual void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
-        if (item != null) item.m_equipped = false;
+        if (item == null) return;
+        item.m_equipped = false;
+        if (m_helmetItem == item) m_helmetItem = null;
+        if (m_chestItem == item) m_chestItem = null;
+        if (m_legItem == item) m_legItem = null;
+        if (m_shoulderItem == item) m_shoulderItem = null;
     }
 
     public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && item.m_equipped;
@@ -349,7 +361,16 @@ public class Humanoid : Character
         UnequipItem(m_rightItem, false);
         UnequipItem(m_leftItem, false);
     }
-    public virtual bool SetupVisEquipment(VisEquipment visEq, bool isRagdoll) => true;
+    /// <summary>Shows what is worn: each piece by its prefab name's hash, 0 for none.</summary>
+    public virtual bool SetupVisEquipment(VisEquipment visEq, bool isRagdoll)
+    {
+        static int Hash(ItemDrop.ItemData item) => item?.m_dropPrefab != null ? item.m_dropPrefab.name.GetStableHashCode() : 0;
+        visEq.SetHelmetItem(Hash(m_helmetItem));
+        visEq.SetChestItem(Hash(m_chestItem));
+        visEq.SetLegItem(Hash(m_legItem));
+        visEq.SetShoulderItem(Hash(m_shoulderItem), m_shoulderItem?.m_variant ?? 0, m_shoulderItem?.m_quality ?? 0);
+        return true;
+    }
 }
 
 public class Player : Humanoid
@@ -386,11 +407,13 @@ public class Player : Humanoid
     }
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem;
     public bool IsEquipActionQueued(ItemDrop.ItemData item) => false;
-    public void ToggleEquipped(ItemDrop.ItemData item)
+    public bool ToggleEquipped(ItemDrop.ItemData item)
     {
         if (item.m_equipped) { UnequipItem(item); if (m_rightItem == item) m_rightItem = null; }
-        else if (EquipItem(item)) { UnequipItem(m_rightItem); m_rightItem = item; }
+        else if (EquipItem(item) && item.IsWeapon()) { UnequipItem(m_rightItem); m_rightItem = item; }
+        return true;
     }
+    public override bool SetupVisEquipment(VisEquipment visEq, bool isRagdoll) => base.SetupVisEquipment(visEq, isRagdoll);
     /// <summary>The input of one frame, kept as the character would act on it.</summary>
     public bool m_attack, m_attackHold, m_blocking;
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold,
@@ -449,6 +472,7 @@ public class Player : Humanoid
     {
         var go = new GameObject("Player_tombstone");
         var tomb = go.AddComponent<TombStone>();
+        tomb.m_owner = GetPlayerID();
         tomb.m_container = go.AddComponent<Container>();
         tomb.m_container.m_inventory = new Inventory("Grave", null, m_inventory.GetWidth(), m_inventory.GetHeight());
         tomb.m_container.m_inventory.MoveAll(m_inventory);
@@ -458,6 +482,7 @@ public class Player : Humanoid
 public class VisEquipment : MonoBehaviour
 {
     public int m_helmetItem, m_chestItem, m_legItem, m_shoulderItem;
+    public Transform m_helmet;
     public void SetHelmetItem(int hash) => m_helmetItem = hash;
     public void SetChestItem(int hash) => m_chestItem = hash;
     public void SetLegItem(int hash) => m_legItem = hash;
@@ -1088,6 +1113,7 @@ public class ObjectDB : MonoBehaviour
     public List<GameObject> m_items = new();
     public List<StatusEffect> m_StatusEffects = new();
     public GameObject GetItemPrefab(string name) => m_items.FirstOrDefault(i => i.name == name);
+    public GameObject GetItemPrefab(int hash) => m_items.FirstOrDefault(i => i.name.GetStableHashCode() == hash);
     public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.FirstOrDefault(s => s.name.GetStableHashCode() == nameHash);
 }
 

@@ -13,39 +13,31 @@ using UnityEngine;
 namespace ValheimPureQoLModPack.Utils;
 
 /// <summary>
-/// Gives the inventory its visible wear: two rows under the grid, one cell for each way an item can be worn.
-/// Shield, amulet, ring, utility belt, cape and torch sit on the first, head, chest, legs, clothing, hands and feet on the
-/// second. Nothing new is tracked: an item counts as worn while Humanoid marks it equipped, and the row is filled in from
+/// Gives the inventory its visible wear: two rows under the grid. The first has one cell for each way an item can be worn
+/// (head, chest, legs, cape, utility, trinket); the second is the look row, whose first four cells match them. Nothing new is tracked: an item counts as worn while Humanoid marks it equipped, and the row is filled in from
 /// that flag every frame, so it cannot drift from the equipment. The row belongs to one player, so a second local player on
 /// the same client (the "Player Instances" mode) gets a normal inventory back instead of painting its slots over ours.
 /// </summary>
 public static class EquipmentSlots
 {
     /// <summary>
-    /// An item's position in this array is the column it uses. For example, Helmet is index 6, so
-    /// MoveIntoSlot puts a helmet at column 6 of SlotRow.
+    /// An item's position in this array is the column it uses. For example, Legs is index 2, so
+    /// MoveIntoSlot puts legs at column 2 of SlotRow.
     /// </summary>
     public static readonly ItemDrop.ItemData.ItemType[] SlotTypes =
     {
-        ItemDrop.ItemData.ItemType.Shield,
-        ItemDrop.ItemData.ItemType.Trinket,
-        ItemDrop.ItemData.ItemType.Ring,
-        ItemDrop.ItemData.ItemType.Utility,
-        ItemDrop.ItemData.ItemType.Shoulder,
-        ItemDrop.ItemData.ItemType.Torch,
         ItemDrop.ItemData.ItemType.Helmet,
         ItemDrop.ItemData.ItemType.Chest,
         ItemDrop.ItemData.ItemType.Legs,
-        ItemDrop.ItemData.ItemType.Hands,
-        ItemDrop.ItemData.ItemType.Tabard,
-        ItemDrop.ItemData.ItemType.Feet,
+        ItemDrop.ItemData.ItemType.Shoulder,
+        ItemDrop.ItemData.ItemType.Utility,
+        ItemDrop.ItemData.ItemType.Trinket,
     };
 
     /// <summary>The label each cell wears when its type wears the game's icon instead of the mod's own.</summary>
     public static readonly string[] SlotLabelKeys =
     {
-        "qol_slot_shield", "qol_slot_amulet", "qol_slot_ring", "qol_slot_belt", "qol_slot_cape", "qol_slot_torch",
-        "qol_slot_helmet", "qol_slot_chest", "qol_slot_legs", "qol_slot_clothing", "qol_slot_gloves", "qol_slot_boots",
+        "qol_slot_helmet", "qol_slot_chest", "qol_slot_legs", "qol_slot_cape", "qol_slot_utility", "qol_slot_trinket",
     };
 
     /// <summary>
@@ -62,10 +54,10 @@ public static class EquipmentSlots
     public static bool Active =>
         _player != null && _player == Player.m_localPlayer && Plugin.ModEnabled.Value && Plugin.EquipmentSlots.Value;
 
-    /// <summary>Row of the shield, amulet, ring, belt, cape and torch cells.</summary>
+    /// <summary>Row of the gear cells.</summary>
     public static int SlotRow => _baseRows;
 
-    /// <summary>Row of the head, chest, legs, clothing, gloves and boots cells.</summary>
+    /// <summary>Row of the look cells.</summary>
     public static int LookRow => _baseRows + 1;
 
     /// <summary>Whether the slot row belongs to this inventory, that is, to the local player it was made for.</summary>
@@ -91,7 +83,7 @@ public static class EquipmentSlots
         IsSlotInventory(inventory) ? _baseRows : inventory.GetHeight();
 
     /// <summary>
-    /// Example: a Ring gives 2, and any item whose type is not listed gives -1.
+    /// Example: Legs gives 2, and any item whose type is not listed gives -1.
     /// </summary>
     public static int SlotIndex(ItemDrop.ItemData item) =>
         item == null ? -1 : System.Array.IndexOf(SlotTypes, item.m_shared.m_itemType);
