@@ -107,6 +107,7 @@ public class ItemDrop : MonoBehaviour
         public int m_stack = 1;
         public int m_quality = 1;
         public int m_variant;
+        public bool m_cheated;
         public int m_worldLevel;
         public Dictionary<string, string> m_customData = new();
         public bool IsSameType(ItemData other) => other != null && m_shared.m_name == other.m_shared.m_name && m_quality == other.m_quality && m_worldLevel == other.m_worldLevel;
@@ -513,7 +514,15 @@ public class Container : MonoBehaviour
     public void Save() => SavedCount++;
     public void Load() { }
     public void CheckForChanges() { }
-    public void RPC_TakeAllResponse(long uid, bool granted)
+    /// <summary>The owner's answer to a stack request: when granted, the player's items the chest already holds go in.</summary>
+    public void RPC_StackResponse(long uid, bool granted)
+    {
+        if (!granted || Player.m_localPlayer == null) return;
+        var from = Player.m_localPlayer.GetInventory();
+        foreach (var item in from.GetAllItems().Where(i => GetInventory().CountItems(i.m_shared.m_name) > 0).ToList())
+            GetInventory().MoveItemToThis(from, item);
+    }
+        public void RPC_TakeAllResponse(long uid, bool granted)
     {
         if (granted && Player.m_localPlayer != null) Player.m_localPlayer.GetInventory().MoveAll(GetInventory());
     }
@@ -707,6 +716,8 @@ public class ZDO
     public void Set(string name, bool value) => _values[name.GetStableHashCode()] = value;
     public Vector3 GetVec3(string name, Vector3 defaultValue) => _values.TryGetValue(name.GetStableHashCode(), out var v) ? (Vector3)v : defaultValue;
     public void Set(string name, Vector3 value) => _values[name.GetStableHashCode()] = value;
+    public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
+    public void Set(string name, string value) => _values[name.GetStableHashCode()] = value;
     public long m_owner;
     public long GetOwner() => m_owner;
 }
@@ -904,6 +915,8 @@ public class PlayerProfile
     public long GetPlayerID() => m_playerID;
 }
 
+public class Switch : MonoBehaviour { }
+
 public class PrivateArea : MonoBehaviour
 {
     public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false) => true;
@@ -916,6 +929,17 @@ public class Fireplace : MonoBehaviour
     public bool m_infiniteFuel;
     public float m_secPerFuel = 3f;
     public float m_maxFuel = 10f;
+
+    /// <summary>The game's own use: one fuel from the inventory, sent to the fire's owner.</summary>
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        string fuel = m_fuelItem.m_itemData.m_shared.m_name;
+        if (user.GetInventory().CountItems(fuel) == 0) return false;
+        user.GetInventory().RemoveItem(fuel, 1);
+        m_nview.InvokeRPC("RPC_AddFuel");
+        return true;
+    }
+    public string GetHoverText() => "Fire";
 
     public void UpdateFireplace()
     {
@@ -933,6 +957,35 @@ public class CookingStation : MonoBehaviour
     public float m_secPerFuel = 5000f;
     public List<ItemConversion> m_conversion = new();
     [Serializable] public class ItemConversion { public ItemDrop m_from; public ItemDrop m_to; public float m_cookTime = 10f; }
+    public int m_maxFuel = 10;
+    public Transform[] m_slots = new Transform[4];
+    public float m_fuel;
+    public bool m_doneItem;
+    public float GetFuel() => m_fuel;
+    public bool HaveDoneItem() => m_doneItem;
+    public bool IsItemAllowed(ItemDrop.ItemData item) => m_conversion.Any(c => c.m_from.m_itemData.m_shared.m_name == item.m_shared.m_name);
+    public ItemDrop.ItemData FindCookableItem(Inventory inventory) => inventory.GetAllItems().FirstOrDefault(IsItemAllowed);
+    /// <summary>The game's own adds: one fuel or one food into the first empty slot.</summary>
+    public bool OnAddFuelSwitch(Switch sw, Humanoid user, ItemDrop.ItemData item)
+    {
+        string fuel = m_fuelItem.m_itemData.m_shared.m_name;
+        if (GetFuel() >= m_maxFuel || user.GetInventory().CountItems(fuel) == 0) return false;
+        user.GetInventory().RemoveItem(fuel, 1);
+        m_nview.InvokeRPC("RPC_AddFuel");
+        return true;
+    }
+    public bool OnAddFoodSwitch(Switch caller, Humanoid user, ItemDrop.ItemData item)
+    {
+        item ??= FindCookableItem(user.GetInventory());
+        int slot;
+        for (slot = 0; slot < m_slots.Length && m_nview.GetZDO().GetString("slot" + slot) != ""; slot++) { }
+        if (item == null || slot == m_slots.Length) return false;
+        user.GetInventory().RemoveItem(item, 1);
+        m_nview.InvokeRPC("RPC_AddItem", item.m_dropPrefab.name, item.m_cheated);
+        return true;
+    }
+    public string OnHoverFuelSwitch() => "Fuel";
+    public string GetHoverText() => "Cooking station";
 
     public void UpdateFuel(float dt)
     {
@@ -951,6 +1004,33 @@ public class Smelter : MonoBehaviour
     public List<ItemConversion> m_conversion = new();
     [Serializable] public class ItemConversion { public ItemDrop m_from; public ItemDrop m_to; }
     public void Awake() { }
+    public float m_addedOreTime, m_addOreAnimationDuration, m_fuel;
+    public int m_queueSize;
+    public int GetQueueSize() => m_queueSize;
+    public float GetFuel() => m_fuel;
+    public void SetAnimation(bool active) { }
+    public bool IsItemAllowed(string itemName) => m_conversion.Any(c => c.m_from.gameObject.name == itemName);
+    public ItemDrop.ItemData FindCookableItem(Inventory inventory) =>
+        inventory.GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && IsItemAllowed(i.m_dropPrefab.name));
+    /// <summary>The game's own adds: one ore or one fuel from the inventory.</summary>
+    public bool OnAddOre(Switch sw, Humanoid user, ItemDrop.ItemData item)
+    {
+        item ??= FindCookableItem(user.GetInventory());
+        if (item == null || GetQueueSize() >= m_maxOre) return false;
+        user.GetInventory().RemoveItem(item, 1);
+        m_nview.InvokeRPC("RPC_AddOre", item.m_dropPrefab.name, item.m_cheated);
+        return true;
+    }
+    public bool OnAddFuel(Switch sw, Humanoid user, ItemDrop.ItemData item)
+    {
+        string fuel = m_fuelItem.m_itemData.m_shared.m_name;
+        if (GetFuel() >= m_maxFuel || user.GetInventory().CountItems(fuel) == 0) return false;
+        user.GetInventory().RemoveItem(fuel, 1);
+        m_nview.InvokeRPC("RPC_AddFuel");
+        return true;
+    }
+    public string OnHoverAddOre() => "Add ore";
+    public string OnHoverAddFuel() => "Add fuel";
 }
 
 public class WearNTear : MonoBehaviour

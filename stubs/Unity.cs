@@ -218,10 +218,18 @@ namespace UnityEngine
             GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)
                 ?.Invoke(this, null);
 
+        static readonly List<System.Collections.IEnumerator> Running = new();
+        /// <summary>Runs to the first yield, as the engine does; the rest goes a step a frame.</summary>
         public Coroutine StartCoroutine(System.Collections.IEnumerator routine)
         {
-            while (routine.MoveNext()) { }
+            if (routine.MoveNext()) Running.Add(routine);
             return new Coroutine();
+        }
+        /// <summary>The host calls this once a frame, as the engine's loop would.</summary>
+        public static void RunCoroutines()
+        {
+            foreach (var routine in Running.ToArray())
+                if (!routine.MoveNext()) Running.Remove(routine);
         }
         public void StopCoroutine(Coroutine routine) { }
         public void Invoke(string methodName, float time) => RunMessage(methodName);
