@@ -100,6 +100,7 @@ public class ItemDrop : MonoBehaviour
             public float m_maxDurability = 100f;
             public Sprite[] m_icons = Array.Empty<Sprite>();
             public float m_foodBurnTime = 1800f;
+            public float m_useDurabilityDrain = 1f, m_durabilityDrain = 1f;
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
         }
 
@@ -177,6 +178,7 @@ public class Inventory
     public int FindFreeStackSpace(string name, float worldLevel) =>
         m_inventory.Where(i => i.m_shared.m_name == name && i.m_worldLevel == (int)worldLevel).Sum(i => i.m_shared.m_maxStackSize - i.m_stack);
 
+    public bool CanAddItem(GameObject prefab, int stack = -1) => CanAddItem(prefab.GetComponent<ItemDrop>().m_itemData, stack);
     public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
     {
         if (stack <= 0) stack = item.m_stack;
@@ -316,6 +318,30 @@ public class Character : MonoBehaviour
     public bool IsSwimming() => m_swimming;
     public bool m_dead;
     public bool IsDead() => m_dead;
+    public float m_health = 100f;
+    public void Damage(HitData hit) => m_health -= hit.m_damage;
+}
+
+public class HitData
+{
+    public float m_damage = 10f;
+}
+
+/// <summary>An attack with the held weapon: each kind wears the weapon by its drain; a swing hurts its target.</summary>
+public class Attack
+{
+    public Humanoid m_character;
+    public ItemDrop.ItemData m_weapon;
+    public Character m_hitTarget;
+    void Wear() => m_weapon.m_durability -= m_weapon.m_shared.m_useDurabilityDrain;
+    public void DoMeleeAttack()
+    {
+        Wear();
+        m_hitTarget?.Damage(new HitData());
+    }
+    public void ProjectileAttackTriggered() => Wear();
+    public void DoAreaAttack() => Wear();
+    public void DoNonAttack() => Wear();
 }
 
 public class Humanoid : Character
@@ -325,6 +351,16 @@ public class Humanoid : Character
     public ItemDrop.ItemData m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_trinketItem;
 
     public Inventory GetInventory() => m_inventory;
+    public ItemDrop.ItemData GetCurrentBlocker() => m_leftItem ?? m_rightItem;
+    /// <summary>Wear as the game takes it: the blocker per block, a held item over time.</summary>
+    public bool BlockAttack(HitData hit, Character attacker)
+    {
+        var blocker = GetCurrentBlocker();
+        if (blocker == null) return false;
+        blocker.m_durability -= blocker.m_shared.m_useDurabilityDrain;
+        return true;
+    }
+    public void DrainEquipedItemDurability(ItemDrop.ItemData item, float dt) => item.m_durability -= item.m_shared.m_durabilityDrain * dt;
 
     public virtual bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
@@ -431,6 +467,24 @@ public class Player : Humanoid
     public Heightmap.Biome GetCurrentBiome() => m_currentBiome;
     public Ship GetControlledShip() => m_controlledShip;
     public bool IsRiding() => m_riding;
+    public ItemDrop.ItemData GetRightItem() => m_rightItem;
+    /// <summary>Placing and repairing wear the tool in hand; a hit wears every armour piece worn.</summary>
+    public void UpdatePlacement(bool takeInput, float dt)
+    {
+        if (m_placeMode && takeInput) m_rightItem.m_durability -= m_rightItem.m_shared.m_useDurabilityDrain;
+    }
+    public void Repair(ItemDrop.ItemData toolItem, Piece repairPiece) => toolItem.m_durability -= toolItem.m_shared.m_useDurabilityDrain;
+    public void DamageArmorDurability(HitData hit)
+    {
+        foreach (var armor in new[] { m_helmetItem, m_chestItem, m_legItem, m_shoulderItem }.Where(a => a != null))
+            armor.m_durability -= 1f;
+    }
+    public CraftingStation m_currentStation;
+    public bool m_noCost;
+    public CraftingStation GetCurrentCraftingStation() => m_currentStation;
+    public bool NoCostCheat() => m_noCost;
+    public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel, int amount = 1) =>
+        recipe.m_resources.All(r => m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) >= r.m_amount * amount);
     /// <summary>What the game takes and raises, applied as asked.</summary>
     public float m_stamina = 100f, m_eitr = 100f, m_maxCarryWeight = 300f;
     public void UseStamina(float v) => m_stamina -= v;
@@ -554,7 +608,7 @@ public class InventoryGui : MonoBehaviour
     public SplitDialog m_splitDialog;
     public void SetActiveGroup(UIGroupHandler group, bool gamepad) { }
     public void OnCloseAchievements() => m_achievementsPanel?.gameObject.SetActive(false);
-    public void UpdateCraftingPanel(bool focusView = false) { }
+    public void UpdateCraftingPanel(bool focusView = false) => UpdateRecipeList(new List<Recipe>(m_availableRecipes));
     public InventoryGrid m_containerGrid;
     public Container m_currentContainer;
     public GameObject m_dragGo;
@@ -596,11 +650,97 @@ public class InventoryGui : MonoBehaviour
         SetupDragItem(null, null, 1);
     }
 
+    /// <summary>The crafting side: the selected recipe, and the craft running on its timer (-1 when idle).</summary>
+    public class RecipeDataPair { public Recipe Recipe; public ItemDrop.ItemData ItemData; }
+    public RecipeDataPair m_selectedRecipe = new();
+    public int m_selectedVariant, m_craftVariant, m_multiCraftAmount = 1;
+    public float m_craftTimer = -1f, m_craftDuration = 2f, m_recipeListBaseSize;
+    public Recipe m_craftRecipe;
+    public ItemDrop.ItemData m_craftUpgradeItem;
+    public bool m_multiCrafting;
+    public EffectList m_craftItemEffects = new();
+    public Button m_craftButton;
+    public RectTransform m_craftProgressPanel, m_recipeListRoot;
+    public Scrollbar m_recipeListScroll;
+    public List<Recipe> m_availableRecipes = new(), m_recipeList = new();
+    public void Awake() { }
+    public void UpdateRecipe(Player player, float dt)
+    {
+        if (m_craftTimer < 0f || (m_craftTimer += dt) < m_craftDuration) return;
+        m_craftTimer = -1f;
+        int quality = m_craftUpgradeItem == null ? 1 : m_craftUpgradeItem.m_quality + 1;
+        int times = m_multiCrafting ? m_multiCraftAmount : 1;
+        if (!player.HaveRequirements(m_craftRecipe, false, quality, times)) return;
+        foreach (var need in m_craftRecipe.m_resources)
+            player.GetInventory().RemoveItem(need.m_resItem.m_itemData.m_shared.m_name, need.m_amount * times);
+        if (m_craftUpgradeItem != null) { m_craftUpgradeItem.m_quality = quality; return; }
+        var made = m_craftRecipe.m_item.m_itemData.Clone();
+        made.m_stack = m_craftRecipe.m_amount * times;
+        player.GetInventory().AddItem(made);
+    }
+    public void OnCraftCancelPressed() => m_craftTimer = -1f;
+    /// <summary>The repair button mends one worn item while the player stands at a station.</summary>
+    public bool HaveRepairableItems() => Player.m_localPlayer?.GetCurrentCraftingStation() != null && Player.m_localPlayer.GetInventory().GetAllItems().Any(Worn);
+    static bool Worn(ItemDrop.ItemData item) => item.m_shared.m_useDurability && item.m_durability < item.m_shared.m_maxDurability;
+    public void RepairOneItem()
+    {
+        if (!HaveRepairableItems()) return;
+        var item = Player.m_localPlayer.GetInventory().GetAllItems().First(Worn);
+        item.m_durability = item.m_shared.m_maxDurability;
+    }
+    public void UpdateRecipeList(List<Recipe> recipes) => m_recipeList = recipes;
+
     public void OnTakeAll()
     {
         if (m_currentContainer != null && Player.m_localPlayer != null)
             m_currentContainer.RPC_TakeAllResponse(0L, true);
     }
+}
+
+public class EffectList
+{
+    public int m_created;
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
+    {
+        m_created++;
+        return Array.Empty<GameObject>();
+    }
+}
+
+public class Recipe
+{
+    public ItemDrop m_item;
+    public int m_amount = 1;
+    public CraftingStation m_craftingStation;
+    public Piece.Requirement[] m_resources = Array.Empty<Piece.Requirement>();
+    public CraftingStation GetRequiredStation(int quality) => m_craftingStation;
+    public int GetAmount(int quality, out int need, out ItemDrop.ItemData singleReqItem, int craftMultiplier = 1)
+    {
+        need = 0;
+        singleReqItem = null;
+        return m_amount * craftMultiplier;
+    }
+}
+
+public class CraftingStation : MonoBehaviour
+{
+    public EffectList m_craftItemEffects = new();
+    public bool m_upgrader, m_usable = true;
+    public bool CheckUsable(Player player, bool showMessage) => m_usable;
+}
+
+public enum GlobalKeys { NoWorkbench }
+
+public class ZoneSystem : MonoBehaviour
+{
+    public static ZoneSystem instance;
+    public HashSet<GlobalKeys> m_globalKeys = new();
+    public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key);
+}
+
+public class BuildUi : MonoBehaviour
+{
+    public TMPro.TMP_InputField m_searchField;
 }
 
 public class InventoryGrid : MonoBehaviour
@@ -804,6 +944,8 @@ public class StoreGui : MonoBehaviour
 public class Hud : MonoBehaviour
 {
     public static bool s_pieceSelection;
+    public static Hud instance;
+    public BuildUi m_buildUi;
     public static bool IsPieceSelectionVisible() => s_pieceSelection;
 }
 
@@ -1288,6 +1430,8 @@ public class TextInput : MonoBehaviour
 public static class ZInput
 {
     public static Vector3 pointerPosition => Input.mousePosition;
+    public static readonly HashSet<string> s_held = new();
+    public static bool GetButton(string name) => s_held.Contains(name);
 }
 
 public class UIGamePad : MonoBehaviour
@@ -1297,6 +1441,13 @@ public class UIGamePad : MonoBehaviour
 
 public class Piece : MonoBehaviour
 {
+    [Serializable]
+    public class Requirement
+    {
+        public ItemDrop m_resItem;
+        public int m_amount = 1;
+    }
+
     public static void GetAllPiecesInRadius(Vector3 p, float radius, List<Piece> pieces) =>
         pieces.AddRange(FindObjectsByType<Piece>(FindObjectsSortMode.None).Where(x => Vector3.Distance(x.transform.position, p) < radius));
 }

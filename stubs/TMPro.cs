@@ -34,7 +34,13 @@ namespace TMPro
     {
         public class SubmitEvent : UnityEngine.Events.UnityEvent<string> { }
         public class OnChangeEvent : UnityEngine.Events.UnityEvent<string> { }
-        public string text { get; set; } = "";
+        public class SelectionEvent : UnityEngine.Events.UnityEvent<string> { }
+        public SelectionEvent onSelect { get; set; } = new();
+        public SelectionEvent onDeselect { get; set; } = new();
+        string _text = "";
+        /// <summary>Typing goes through text and tells the listeners; SetTextWithoutNotify does not.</summary>
+        public string text { get => _text; set { _text = value; onValueChanged.Invoke(value); } }
+        public void SetTextWithoutNotify(string value) => _text = value;
         public TMP_Text textComponent { get; set; }
         public Graphic placeholder { get; set; }
         public OnChangeEvent onValueChanged { get; set; } = new();

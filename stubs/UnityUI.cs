@@ -66,7 +66,11 @@ namespace UnityEngine.UI
         public Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform => (RectTransform)transform;
+        public CanvasRenderer canvasRenderer { get; } = new();
+        public void SetAllDirty() { }
     }
+
+    public sealed class CanvasRenderer { public bool cull { get; set; } }
 
     public class MaskableGraphic : Graphic { }
 
@@ -236,5 +240,6 @@ namespace UnityEngine.UI
     public static class LayoutRebuilder
     {
         public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
+        public static void MarkLayoutForRebuild(RectTransform rect) { }
     }
 }
