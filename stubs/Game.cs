@@ -20,6 +20,7 @@ public struct Vector2i : IEquatable<Vector2i>
 
 public static class Utils
 {
+    public static string GetPrefabName(string name) => name.Replace("(Clone)", "").Trim();
     public static Transform FindChild(Transform aParent, string aName)
     {
         foreach (Transform child in aParent)
@@ -38,6 +39,9 @@ public class Game : MonoBehaviour
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
     public static Game instance;
     public static bool isModded = true;
+    public static int m_worldLevel;
+    public static float m_durabilityRate = 1f;
+    public GameObject CheckDropConversion(HitData hitData, ItemDrop itemDrop, GameObject dropPrefab, ref int dropCount) => dropPrefab;
     public int m_profileSaves;
     public void SavePlayerProfile(bool setLogoutPoint) => m_profileSaves++;
 }
@@ -67,6 +71,8 @@ public class ItemDrop : MonoBehaviour
     public int SavedCount { get; private set; }
     public void Save() => SavedCount++;
 
+    public void SetStack(int amount) => m_itemData.m_stack = Math.Clamp(amount, 1, m_itemData.m_shared.m_maxStackSize);
+    public static void OnCreateNew(ItemDrop item) { }
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
     {
         var drop = new GameObject(item.m_shared.m_name).AddComponent<ItemDrop>();
@@ -101,6 +107,7 @@ public class ItemDrop : MonoBehaviour
             public Sprite[] m_icons = Array.Empty<Sprite>();
             public float m_foodBurnTime = 1800f;
             public float m_useDurabilityDrain = 1f, m_durabilityDrain = 1f;
+            public Attack m_attack = new();
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
         }
 
@@ -178,6 +185,8 @@ public class Inventory
     public int FindFreeStackSpace(string name, float worldLevel) =>
         m_inventory.Where(i => i.m_shared.m_name == name && i.m_worldLevel == (int)worldLevel).Sum(i => i.m_shared.m_maxStackSize - i.m_stack);
 
+    public bool ItemCheated(Piece.Requirement[] requirements) =>
+        m_inventory.Any(i => i.m_cheated && requirements.Any(r => r.m_resItem.m_itemData.m_shared.m_name == i.m_shared.m_name));
     public bool CanAddItem(GameObject prefab, int stack = -1) => CanAddItem(prefab.GetComponent<ItemDrop>().m_itemData, stack);
     public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
     {
@@ -313,7 +322,7 @@ public class Character : MonoBehaviour
     public string m_name = "";
     public static List<Character> GetAllCharacters() => s_characters;
     public virtual bool IsPlayer() => false;
-    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
+    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool sound = false) { }
     public bool m_swimming;
     public bool IsSwimming() => m_swimming;
     public bool m_dead;
@@ -333,6 +342,8 @@ public class Attack
     public Humanoid m_character;
     public ItemDrop.ItemData m_weapon;
     public Character m_hitTarget;
+    public float m_attackStamina = 10f, m_attackEitr;
+    public string m_attackAnimation = "swing";
     void Wear() => m_weapon.m_durability -= m_weapon.m_shared.m_useDurabilityDrain;
     public void DoMeleeAttack()
     {
@@ -480,9 +491,55 @@ public class Player : Humanoid
             armor.m_durability -= 1f;
     }
     public CraftingStation m_currentStation;
-    public bool m_noCost;
+    public bool m_noPlacementCost;
     public CraftingStation GetCurrentCraftingStation() => m_currentStation;
-    public bool NoCostCheat() => m_noCost;
+    public bool NoCostCheat() => m_noPlacementCost;
+    public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
+    public bool HaveRequirements(Piece piece, RequirementMode mode) =>
+        piece.m_resources.All(r => m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) >= r.m_amount);
+    public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel = 0, int itemQuality = -1, int multiplier = 1)
+    {
+        foreach (var r in requirements) m_inventory.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.m_amount * multiplier);
+    }
+    public void ShowPickupMessage(ItemDrop.ItemData item, int amount) => Message(MessageHud.MessageType.TopLeft, "$msg_added " + item.m_shared.m_name, amount);
+
+    /// <summary>Building: the aimed piece is removed, a piece is placed where asked.</summary>
+    public int m_removeRayMask;
+    public Transform m_eye;
+    public float m_maxPlaceDistance = 8f;
+    public Piece m_selectedPiece;
+    public GameObject m_placementGhost;
+    public bool m_placementGhostValid;
+    public ZSyncAnimation m_zanim = new();
+    public Piece GetSelectedPiece() => m_selectedPiece;
+    public bool HaveStamina(float amount = 0f) => m_stamina >= amount;
+    public float GetBuildStamina() => 10f;
+    public void SetPlacementGhostValid(bool valid) => m_placementGhostValid = valid;
+    public bool RemovePiece()
+    {
+        var eye = GameCamera.instance.transform;
+        if (!Physics.Raycast(eye.position, eye.forward, out var hit, 50f, m_removeRayMask)) return false;
+        var piece = hit.collider.GetComponentInParent<Piece>();
+        if (piece == null || !piece.m_canBeRemoved || !piece.CanBeRemoved()) return false;
+        piece.GetComponent<WearNTear>().Remove();
+        return true;
+    }
+    public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack, bool keepItem = false)
+    {
+        var placed = UnityEngine.Object.Instantiate(piece.gameObject, pos, rot);
+        placed.name = piece.gameObject.name;
+        placed.GetComponent<Piece>().SetCreator(GetPlayerID());
+        return true;
+    }
+
+    /// <summary>No season is running: the season's pieces and recipes are known only while one is set.</summary>
+    public List<SeasonalItemGroup> m_seasonalItemGroups = new();
+    public SeasonalItemGroup m_currentSeason;
+    public List<Recipe> m_knownRecipes = new();
+    public List<GameObject> m_availablePieces = new();
+    public void UpdateCurrentSeason() => m_currentSeason = null;
+    public void UpdateKnownRecipesList() => m_knownRecipes = m_currentSeason?.Recipes.ToList() ?? new();
+    public void UpdateAvailablePiecesList() => m_availablePieces = m_currentSeason?.Pieces.ToList() ?? new();
     public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel, int amount = 1) =>
         recipe.m_resources.All(r => m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) >= r.m_amount * amount);
     /// <summary>What the game takes and raises, applied as asked.</summary>
@@ -503,7 +560,7 @@ public class Player : Humanoid
     public Skills GetSkills() => m_skills;
     public bool RemoveEquipAction(ItemDrop.ItemData item) => false;
     public static List<Player> GetAllPlayers() => s_players;
-    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) => Messages.Add((type, msg));
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool sound = false) => Messages.Add((type, msg));
 
     public void SetInventorySize(int rows)
     {
@@ -726,10 +783,14 @@ public class CraftingStation : MonoBehaviour
 {
     public EffectList m_craftItemEffects = new();
     public bool m_upgrader, m_usable = true;
+    public string m_name = "";
+    public float m_rangeBuild = 20f;
+    public static CraftingStation HaveBuildStationInRange(string name, Vector3 point) =>
+        FindObjectsByType<CraftingStation>(FindObjectsSortMode.None).FirstOrDefault(s => s.m_name == name && Vector3.Distance(s.transform.position, point) < s.m_rangeBuild);
     public bool CheckUsable(Player player, bool showMessage) => m_usable;
 }
 
-public enum GlobalKeys { NoWorkbench }
+public enum GlobalKeys { NoWorkbench, NoBuildCost }
 
 public class ZoneSystem : MonoBehaviour
 {
@@ -833,6 +894,13 @@ public class ZNetView : MonoBehaviour
 {
     public ZDO m_zdo = new();
     public bool m_isOwner = true;
+    /// <summary>Each new instance gets its own ZDO.</summary>
+    internal override Component CloneFor(GameObject owner)
+    {
+        var copy = (ZNetView)base.CloneFor(owner);
+        copy.m_zdo = new ZDO();
+        return copy;
+    }
     public bool IsValid() => m_zdo != null;
     public bool IsOwner() => m_isOwner;
     public void ClaimOwnership() => m_isOwner = true;
@@ -843,6 +911,9 @@ public class ZNetView : MonoBehaviour
 
 public class ZDO
 {
+    static uint s_lastID;
+    public ZDOID m_uid = new() { UserID = 1, ID = ++s_lastID };
+    public bool GetBool(int hash, bool defaultValue = false) => _values.TryGetValue(hash, out var v) ? (bool)v : defaultValue;
     readonly Dictionary<int, object> _values = new();
     public float GetFloat(int hash, float defaultValue = 0f) => _values.TryGetValue(hash, out var v) ? (float)v : defaultValue;
     public void Set(int hash, float value) => _values[hash] = value;
@@ -944,6 +1015,9 @@ public class StoreGui : MonoBehaviour
 public class Hud : MonoBehaviour
 {
     public static bool s_pieceSelection;
+    public static bool InRadial() => false;
+    public int m_staminaFlashes;
+    public void StaminaBarEmptyFlash() => m_staminaFlashes++;
     public static Hud instance;
     public BuildUi m_buildUi;
     public static bool IsPieceSelectionVisible() => s_pieceSelection;
@@ -958,6 +1032,7 @@ public class Menu : MonoBehaviour
 public static class ZDOVars
 {
     public static readonly int s_fuel = "fuel".GetStableHashCode();
+    public static readonly int s_cheated = "cheated".GetStableHashCode();
     public static readonly int s_tag = "tag".GetStableHashCode();
     public static readonly int s_inUse = "InUse".GetStableHashCode();
 }
@@ -1058,6 +1133,49 @@ public class PlayerProfile
 }
 
 public class Switch : MonoBehaviour { }
+
+public class SeasonalItemGroup : ScriptableObject
+{
+    public List<GameObject> Pieces = new();
+    public List<Recipe> Recipes = new();
+}
+
+public class ZSyncAnimation
+{
+    public readonly List<string> m_triggers = new();
+    public void SetTrigger(string name) => m_triggers.Add(name);
+}
+
+public class Vagon : MonoBehaviour
+{
+    public bool m_attached;
+    public bool IsAttached() => m_attached;
+}
+
+public interface IRemoved
+{
+    void OnRemoved();
+}
+
+public class Feast : MonoBehaviour
+{
+    public float m_stackPercentage = 1f;
+    public float GetStackPercentige() => m_stackPercentage;
+}
+
+public static class ShaderProps
+{
+    public static readonly int _Color = "_Color".GetStableHashCode();
+    public static readonly int _EmissionColor = "_EmissionColor".GetStableHashCode();
+}
+
+/// <summary>Keeps the colours set on each object; nothing is drawn.</summary>
+public class MaterialMan
+{
+    public static MaterialMan instance = new();
+    public readonly Dictionary<(GameObject, int), Color> m_values = new();
+    public void SetValue(GameObject go, int nameID, Color value) => m_values[(go, nameID)] = value;
+}
 
 public class PrivateArea : MonoBehaviour
 {
@@ -1179,8 +1297,27 @@ public class WearNTear : MonoBehaviour
 {
     public ZNetView m_nview;
     public float m_rainTimer;
-    public float m_health = 100f;
+    public float m_health = 100f, m_healthMax = 100f;
     public bool m_underWater;
+    /// <summary>Support comes from the fields; a piece rests on another at that one's position.</summary>
+    public bool m_supports = true, m_forceCorrectCOMCalculation;
+    public float m_support = 100f, m_maxSupport = 100f, m_minSupport = 10f, m_horizontalLoss = 0.1f, m_verticalLoss = 0.1f;
+    public void GetMaterialProperties(out float maxSupport, out float minSupport, out float horizontalLoss, out float verticalLoss) =>
+        (maxSupport, minSupport, horizontalLoss, verticalLoss) = (m_maxSupport, m_minSupport, m_horizontalLoss, m_verticalLoss);
+    public Vector3 GetCOM() => transform.position;
+    public float GetSupport() => m_support;
+    public static Vector3 FindSupportPoint(Vector3 com, WearNTear wnt, Collider otherCollider) => wnt.transform.position;
+    public bool Repair()
+    {
+        if (m_health >= m_healthMax) return false;
+        m_health = m_healthMax;
+        return true;
+    }
+    public void Remove(bool blockDrop = false)
+    {
+        if (!blockDrop) GetComponent<Piece>()?.DropResources();
+        Destroy(gameObject);
+    }
     public bool IsUnderWater() => m_underWater;
 
     public void UpdateWear(float time)
@@ -1343,6 +1480,17 @@ public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new();
+    public GameObject GetPrefab(string name) => m_prefabs.FirstOrDefault(p => p.name == name);
+    public GameObject FindInstance(ZDOID id) =>
+        FindObjectsByType<ZNetView>(FindObjectsSortMode.None).FirstOrDefault(v => v.GetZDO().m_uid.Equals(id))?.gameObject;
+}
+
+public struct ZDOID
+{
+    public long UserID;
+    public uint ID;
+    public static ZDOID None => default;
+    public bool IsNone() => UserID == 0 && ID == 0;
 }
 
 public class CharacterDrop : MonoBehaviour
@@ -1441,11 +1589,30 @@ public class UIGamePad : MonoBehaviour
 
 public class Piece : MonoBehaviour
 {
+    public string m_name = "";
+    public ZNetView m_nview;
+    public Requirement[] m_resources = Array.Empty<Requirement>();
+    public CraftingStation m_craftingStation;
+    public bool m_canBeRemoved = true, m_repairPiece;
+    public float m_returnResourceHeightOffset = 1f;
+    public long m_creator;
+    public GlobalKeys FreeBuildKey() => GlobalKeys.NoBuildCost;
+    public bool IsPlacedByPlayer() => m_creator != 0;
+    public bool CanBeRemoved() => true;
+    public void SetCreator(long uid) => m_creator = uid;
+    /// <summary>The resources fall at the piece's foot.</summary>
+    public void DropResources(HitData hitData = null)
+    {
+        foreach (var r in m_resources.Where(r => r.m_recover))
+            ItemDrop.DropItem(r.m_resItem.m_itemData, r.m_amount, transform.position, Quaternion.identity);
+    }
+
     [Serializable]
     public class Requirement
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
+        public bool m_recover = true;
     }
 
     public static void GetAllPiecesInRadius(Vector3 p, float radius, List<Piece> pieces) =>

@@ -171,12 +171,18 @@ namespace UnityEngine
             copy.Components.Clear();
             copy.transform = transform.CloneFor(copy);
             copy.Components.Add(copy.transform);
+            var clones = new Dictionary<Component, Component>();
             foreach (var c in Components)
                 if (c is not Transform)
                 {
                     var cc = c.CloneFor(copy);
                     copy.Components.Add(cc);
+                    clones[c] = cc;
                 }
+            // As in Unity, a reference to a component of the same object points at the copy's own.
+            foreach (var cc in clones.Values)
+                foreach (var field in cc.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                    if (field.GetValue(cc) is Component c && clones.TryGetValue(c, out var own)) field.SetValue(cc, own);
             foreach (var child in transform.Children)
                 child.gameObject.Clone(copy.transform);
             copy.transform.SetParent(parent, false);
@@ -261,6 +267,7 @@ namespace UnityEngine
         public Vector3 localEulerAngles { get => eulerAngles; set => eulerAngles = value; }
         public Vector3 localScale { get; set; } = Vector3.one;
         public Vector3 lossyScale => localScale;
+        public Vector3 TransformVector(Vector3 v) => rotation * new Vector3(v.x * localScale.x, v.y * localScale.y, v.z * localScale.z);
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
@@ -343,7 +350,35 @@ namespace UnityEngine
 
 namespace UnityEngine
 {
-    public class Collider : Component { }
+    public class Collider : Component
+    {
+        public bool isTrigger;
+        public bool enabled { get; set; } = true;
+        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
+        public virtual Bounds bounds => new(transform.position, Vector3.zero);
+    }
+
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
+    }
+
+    /// <summary>An axis-aligned box around its transform; rotation is not applied.</summary>
+    public class BoxCollider : Collider
+    {
+        public Vector3 center, size = Vector3.one;
+        public override Bounds bounds => new(transform.position + center, Max - Min);
+        internal Vector3 Min => transform.position + center - Half;
+        internal Vector3 Max => transform.position + center + Half;
+        Vector3 Half => new(size.x * transform.lossyScale.x / 2f, size.y * transform.lossyScale.y / 2f, size.z * transform.lossyScale.z / 2f);
+    }
+
+    public struct RaycastHit
+    {
+        public Vector3 point;
+        public float distance;
+        public Collider collider;
+    }
 
     public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
 
@@ -361,11 +396,60 @@ namespace UnityEngine
     public static class LayerMask
     {
         public static int GetMask(params string[] layerNames) => 0;
+        static readonly List<string> Names = new() { "Default" };
+        /// <summary>Layers get their numbers as they are first named.</summary>
+        public static int NameToLayer(string layerName)
+        {
+            if (!Names.Contains(layerName)) Names.Add(layerName);
+            return Names.IndexOf(layerName);
+        }
     }
 
     public static class Physics
     {
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask) =>
             Object.FindObjectsByType<Collider>(FindObjectsSortMode.None).Where(c => Vector3.Distance(c.transform.position, position) <= radius).ToArray();
+
+        static IEnumerable<BoxCollider> Boxes() => Object.FindObjectsByType<BoxCollider>(FindObjectsSortMode.None).Where(b => b.enabled && b.gameObject.activeInHierarchy);
+
+        /// <summary>The nearest box the ray enters within the distance.</summary>
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
+        {
+            hitInfo = default;
+            float best = maxDistance;
+            foreach (var box in Boxes())
+            {
+                float near = 0f, far = best;
+                bool miss = false;
+                for (int axis = 0; axis < 3 && !miss; axis++)
+                {
+                    float o = origin[axis], d = direction[axis], lo = box.Min[axis], hi = box.Max[axis];
+                    if (Math.Abs(d) < 1e-6f) { miss = o < lo || o > hi; continue; }
+                    float t1 = (lo - o) / d, t2 = (hi - o) / d;
+                    near = Math.Max(near, Math.Min(t1, t2));
+                    far = Math.Min(far, Math.Max(t1, t2));
+                    miss = near > far;
+                }
+                if (miss) continue;
+                best = near;
+                hitInfo = new RaycastHit { point = origin + direction * near, distance = near, collider = box };
+            }
+            return hitInfo.collider != null;
+        }
+
+        /// <summary>The boxes touching the given box, as many as fit.</summary>
+        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int mask)
+        {
+            int count = 0;
+            foreach (var box in Boxes())
+            {
+                if (count == results.Length) break;
+                bool touches = true;
+                for (int axis = 0; axis < 3; axis++)
+                    touches &= box.Min[axis] <= center[axis] + halfExtents[axis] && box.Max[axis] >= center[axis] - halfExtents[axis];
+                if (touches) results[count++] = box;
+            }
+            return count;
+        }
     }
 }
