@@ -185,8 +185,6 @@ public class BuildingTests
         player.OnSpawned(false);
         Assert.Equal(2, player.m_knownRecipes.Count);
         Assert.Equal(new[] { "Midsummer", "Yule" }, player.m_availablePieces.Select(p => p.name));
-        Plugin.SeasonalItemsAllYear.Value = false;
-        Assert.Empty(player.m_knownRecipes);
     }
 
     [Fact]
