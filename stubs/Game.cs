@@ -51,6 +51,8 @@ public class UnifiedPopup : MonoBehaviour
 {
     public static UnifiedPopup instance;
     public static readonly Stack<PopupBase> s_popups = new();
+    public TMPro.TMP_Text buttonRightText, buttonLeftText;
+    public string okText = "$menu_ok", cancelText = "$menu_cancel";
     public static bool IsAvailable() => instance != null;
     public static void Push(PopupBase popup) => s_popups.Push(popup);
     public static void Pop() => s_popups.Pop();

@@ -12,7 +12,7 @@ namespace ValheimPureQoLModPack.Utils
         private const string ContactForm = "https://tally.so/r/YOUR_FORM_ID";
         private const string Kofi = "https://ko-fi.com/velvanix";
 
-        public static string Version() => Plugin.Version;
+        public static string Version() => Plugin.PluginVersion;
         public static string AuthorName() => Author;
         public static bool Always() => true;
 
@@ -25,7 +25,7 @@ namespace ValheimPureQoLModPack.Utils
             // reserved characters in the version or the language name can't break the query
             // string.
             string url = ContactForm +
-                         "?version=" + Uri.EscapeDataString(Plugin.Version) +
+                         "?version=" + Uri.EscapeDataString(Plugin.PluginVersion) +
                          "&language=" + Uri.EscapeDataString(Localization.instance.GetSelectedLanguage());
             AskOpen("qol_about_contact_title", "qol_about_contact_text", url, done);
         }

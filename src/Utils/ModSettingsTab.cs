@@ -146,7 +146,18 @@ namespace ValheimPureQoLModPack.Utils
         }
 
         // Action rows, in tab order, for the features that have any.
-        static readonly Dictionary<string, ActionRow[]> Actions = new Dictionary<string, ActionRow[]>();
+        static readonly Dictionary<string, ActionRow[]> Actions = new Dictionary<string, ActionRow[]>
+        {
+            { "cheats", new[] { new ActionRow { LabelKey = "qol_cfg_cheats_clearcheatflag", ButtonKey = "qol_cheatflag_clear", Run = CheatFlag.AskClear, Available = CheatFlag.CanClear } } },
+            { "about", new[]
+                {
+                    new ActionRow { LabelKey = "qol_cfg_about_version", Value = About.Version },
+                    new ActionRow { LabelKey = "qol_cfg_about_author", Value = About.AuthorName },
+                    new ActionRow { ButtonKey = "qol_cfg_about_contact", Link = true, Run = About.AskContact, Available = About.Always },
+                    new ActionRow { ButtonKey = "qol_about_kofi", Link = true, Run = About.AskKofi, Available = About.Always },
+                }
+            },
+        };
 
         // Each feature's header image.
         static readonly Dictionary<string, Func<Sprite>> HeaderImages = new Dictionary<string, Func<Sprite>>
