@@ -21,6 +21,7 @@ public struct Vector2i : IEquatable<Vector2i>
 public static class Utils
 {
     public static string GetPrefabName(string name) => name.Replace("(Clone)", "").Trim();
+    public static string GetPrefabName(GameObject go) => GetPrefabName(go.name);
     public static Transform FindChild(Transform aParent, string aName)
     {
         foreach (Transform child in aParent)
@@ -331,6 +332,95 @@ public class Character : MonoBehaviour
     public bool IsDead() => m_dead;
     public float m_health = 100f;
     public void Damage(HitData hit) => m_health -= hit.m_damage;
+    public bool m_tamed;
+    public int m_level = 1;
+    public bool IsTamed() => m_tamed;
+    public void SetTamed(bool tamed) => m_tamed = tamed;
+    public int GetLevel() => m_level;
+    public void SetLevel(int level) => m_level = level;
+    public string GetHoverName() => m_name;
+    public virtual string GetHoverText() => "";
+}
+
+/// <summary>Sight and hearing reach as far as their ranges; a monster goes for the nearest other creature in sight.</summary>
+public class BaseAI : MonoBehaviour
+{
+    public Character m_character;
+    public float m_viewRange = 30f, m_hearRange = 20f;
+    public DateTime m_spawnTime = new(2026, 1, 1);
+    bool m_alerted;
+    public bool IsAlerted() => m_alerted;
+    public void SetAlerted(bool alert) => m_alerted = alert;
+    public TimeSpan GetTimeSinceSpawned() => ZNet.instance.GetTime() - m_spawnTime;
+    public bool CanSenseTarget(Character target) =>
+        Vector3.Distance(transform.position, target.transform.position) <= Math.Max(m_viewRange, m_hearRange);
+}
+
+public class MonsterAI : BaseAI
+{
+    public GameObject m_follow;
+    public Character m_targetCreature;
+    public GameObject GetFollowTarget() => m_follow;
+    public bool UpdateAI(float dt)
+    {
+        m_targetCreature = Character.GetAllCharacters().Where(c => c != m_character && CanSenseTarget(c))
+            .OrderBy(c => Vector3.Distance(c.transform.position, transform.position)).FirstOrDefault();
+        SetAlerted(m_targetCreature != null);
+        return true;
+    }
+}
+
+/// <summary>Taming time runs down while fed; the hover names the creature.</summary>
+public class Tameable : MonoBehaviour
+{
+    public Character m_character;
+    public MonsterAI m_monsterAI;
+    public ZNetView m_nview;
+    public float m_tamingTime = 1800f, m_tamingSpeedMultiplierRange = 60f, m_tamingBoostMultiplier = 2f, m_unsummonDistance;
+    public bool m_hungry;
+    public bool IsHungry() => m_hungry;
+    public bool IsTamed() => m_character.IsTamed();
+    public float GetRemainingTime() => m_nview.GetZDO().GetFloat(ZDOVars.s_tameTimeLeft, m_tamingTime);
+    public void DecreaseRemainingTime(float time) => m_nview.GetZDO().Set(ZDOVars.s_tameTimeLeft, Math.Max(0f, GetRemainingTime() - time));
+    public string GetHoverText() => m_character.GetHoverName() + "\n[E] Pet";
+}
+
+/// <summary>One love point per call; at the required number the creature gets pregnant.</summary>
+public class Procreation : MonoBehaviour
+{
+    public ZNetView m_nview;
+    public BaseAI m_baseAI;
+    public GameObject m_offspring, m_seperatePartner, m_noPartnerOffspring;
+    public float m_pregnancyDuration = 60f, m_totalCheckRange = 10f, m_partnerCheckRange = 3f;
+    public int m_maxCreatures = 4, m_requiredLovePoints = 4;
+    public bool IsPregnant() => m_nview.GetZDO().GetLong(ZDOVars.s_pregnant, 0L) != 0L;
+    public int GetLovePoints() => m_nview.GetZDO().GetInt(ZDOVars.s_lovePoints);
+    public void MakePregnant() => m_nview.GetZDO().Set(ZDOVars.s_pregnant, ZNet.instance.GetTime().Ticks);
+    public void Procreate()
+    {
+        if (!m_nview.IsOwner() || IsPregnant()) return;
+        int love = GetLovePoints() + 1;
+        m_nview.GetZDO().Set(ZDOVars.s_lovePoints, love >= m_requiredLovePoints ? 0 : love);
+        if (love >= m_requiredLovePoints) MakePregnant();
+    }
+}
+
+/// <summary>Once older than its grow time, the young is replaced by its adult.</summary>
+public class Growup : MonoBehaviour
+{
+    public ZNetView m_nview;
+    public BaseAI m_baseAI;
+    public float m_growTime = 3000f;
+    public bool m_inheritTame = true;
+    public GameObject m_grownPrefab;
+    public GameObject GetPrefab() => m_grownPrefab;
+    public void GrowUpdate()
+    {
+        if (!m_nview.IsOwner() || m_baseAI.GetTimeSinceSpawned().TotalSeconds <= m_growTime) return;
+        var adult = Instantiate(m_grownPrefab, transform.position, transform.rotation).GetComponent<Character>();
+        adult.SetTamed(m_inheritTame && GetComponent<Character>().IsTamed());
+        m_nview.Destroy();
+    }
 }
 
 public class HitData
@@ -432,6 +522,10 @@ public class Player : Humanoid
     public readonly List<(MessageHud.MessageType type, string text)> Messages = new();
 
     public long m_playerID = 1;
+    public SEMan m_seman = new();
+    public SEMan GetSEMan() => m_seman;
+    public static void GetPlayersInRange(Vector3 point, float range, List<Player> players) =>
+        players.AddRange(s_players.Where(p => Vector3.Distance(p.transform.position, point) < range));
     public Skills m_skills = new();
     public override bool IsPlayer() => true;
     public bool m_riding;
@@ -906,6 +1000,7 @@ public class ZNetView : MonoBehaviour
     public bool IsValid() => m_zdo != null;
     public bool IsOwner() => m_isOwner;
     public void ClaimOwnership() => m_isOwner = true;
+    public void Destroy() => UnityEngine.Object.Destroy(gameObject);
     public ZDO GetZDO() => m_zdo;
     public readonly List<(string method, object[] args)> SentRPCs = new();
     public void InvokeRPC(string method, params object[] parameters) => SentRPCs.Add((method, parameters));
@@ -933,12 +1028,17 @@ public class ZDO
     public void Set(string name, string value) => _values[name.GetStableHashCode()] = value;
     public long m_owner;
     public long GetOwner() => m_owner;
+    public int m_prefab;
+    public int GetPrefab() => m_prefab;
 }
 
-public static class ZNet
+public class ZNet : MonoBehaviour
 {
+    public static ZNet instance;
     public static long s_uid = 1;
     public static long GetUID() => s_uid;
+    public DateTime m_time = new(2026, 1, 1);
+    public DateTime GetTime() => m_time;
 }
 
 public class Ship : MonoBehaviour
@@ -1035,6 +1135,9 @@ public static class ZDOVars
 {
     public static readonly int s_fuel = "fuel".GetStableHashCode();
     public static readonly int s_cheated = "cheated".GetStableHashCode();
+    public static readonly int s_pregnant = "pregnant".GetStableHashCode();
+    public static readonly int s_lovePoints = "lovePoints".GetStableHashCode();
+    public static readonly int s_tameTimeLeft = "TameTimeLeft".GetStableHashCode();
     public static readonly int s_tag = "tag".GetStableHashCode();
     public static readonly int s_inUse = "InUse".GetStableHashCode();
 }
@@ -1459,6 +1562,7 @@ public class Skills : MonoBehaviour
 
 public class StatusEffect : MonoBehaviour
 {
+    public enum StatusAttribute { None, ColdResistance, DoubleImpactDamage, SailingPower, TamingBoost }
     public string m_name = "";
     public Sprite m_icon;
 }
@@ -1466,6 +1570,8 @@ public class StatusEffect : MonoBehaviour
 public class SEMan
 {
     public static readonly int s_statusEffectRested = "Rested".GetStableHashCode();
+    public readonly HashSet<StatusEffect.StatusAttribute> m_attributes = new();
+    public bool HaveStatusAttribute(StatusEffect.StatusAttribute value) => m_attributes.Contains(value);
 }
 
 public class ObjectDB : MonoBehaviour
@@ -1483,6 +1589,8 @@ public class ZNetScene : MonoBehaviour
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new();
     public GameObject GetPrefab(string name) => m_prefabs.FirstOrDefault(p => p.name == name);
+    public GameObject GetPrefab(int hash) => m_prefabs.FirstOrDefault(p => p.name.GetStableHashCode() == hash);
+    public void Destroy(GameObject go) => UnityEngine.Object.Destroy(go);
     public GameObject FindInstance(ZDOID id) =>
         FindObjectsByType<ZNetView>(FindObjectsSortMode.None).FirstOrDefault(v => v.GetZDO().m_uid.Equals(id))?.gameObject;
 }
@@ -1513,6 +1621,9 @@ public class CharacterDrop : MonoBehaviour
 /// <summary>Each spawn entry that has waited its interval adds its largest group, up to its cap.</summary>
 public class SpawnSystem : MonoBehaviour
 {
+    /// <summary>Creatures of the prefab within range.</summary>
+    public static int GetNrOfInstances(GameObject prefab, Vector3 center, float maxRange, bool eventCreaturesOnly = false, bool procreationOnly = false) =>
+        Character.GetAllCharacters().Count(c => Utils.GetPrefabName(c.gameObject) == prefab.name && Vector3.Distance(c.transform.position, center) <= maxRange);
     public class SpawnData
     {
         public float m_spawnInterval = 100f, m_waited;
