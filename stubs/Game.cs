@@ -41,6 +41,8 @@ public class Game : MonoBehaviour
     public static Game instance;
     public static bool isModded = true;
     public static int m_worldLevel;
+    /// <summary>A kill the server tells about; the game counts it in the profile's stats.</summary>
+    public void RPC_RegisterKill(long sender, string enemyName) => m_playerProfile.m_playerStats[0][PlayerStatType.EnemyKills]++;
     public static float m_durabilityRate = 1f;
     public GameObject CheckDropConversion(HitData hitData, ItemDrop itemDrop, GameObject dropPrefab, ref int dropCount) => dropPrefab;
     public int m_profileSaves;
@@ -675,6 +677,17 @@ public class Player : Humanoid
     public bool TryGetUniqueKeyValue(string key, out string value) => m_customData.TryGetValue(key, out value);
 
     public void OnSpawned(bool spawnValkyrie) { }
+    public bool m_intro, m_teleporting;
+    public bool InIntro() => m_intro;
+    public bool IsTeleporting() => m_teleporting;
+    /// <summary>Called by the game each frame and on a skill's level-up; nothing of its own here.</summary>
+    public void UpdateStats(float dt) { }
+    public void OnSkillLevelup(Skills.SkillType skill, float level) { }
+    public void OnDeath()
+    {
+        m_dead = true;
+        CreateTombStone();
+    }
     public void OnInventoryChanged() { }
     public void CreateTombStone()
     {
@@ -761,6 +774,10 @@ public class InventoryGui : MonoBehaviour
     public SplitDialog m_splitDialog;
     public void SetActiveGroup(UIGroupHandler group, bool gamepad) { }
     public void OnCloseAchievements() => m_achievementsPanel?.gameObject.SetActive(false);
+    public void OnOpenSkills() => m_skillsDialog?.gameObject.SetActive(true);
+    public void OnOpenTexts() => m_textsDialog?.gameObject.SetActive(true);
+    public void OnOpenTrophies() => m_trophiesPanel?.SetActive(true);
+    public void OnOpenAchievements() => m_achievementsPanel?.gameObject.SetActive(true);
     public void UpdateCraftingPanel(bool focusView = false) => UpdateRecipeList(new List<Recipe>(m_availableRecipes));
     public InventoryGrid m_containerGrid;
     public Container m_currentContainer;
@@ -1221,6 +1238,12 @@ public class PlayerProfile
 {
     public static bool s_bypassCheatChecks;
     public bool m_usedCheats;
+    public int m_saves;
+    public bool Save()
+    {
+        m_saves++;
+        return true;
+    }
 
     public class PlayerStats
     {
@@ -1691,7 +1714,9 @@ public class TextInput : MonoBehaviour
 public static class ZInput
 {
     public static Vector3 pointerPosition => Input.mousePosition;
-    public static readonly HashSet<string> s_held = new();
+    public static readonly HashSet<string> s_held = new(), s_pressed = new();
+    public static bool GetButtonDown(string name) => s_pressed.Contains(name);
+    public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
     public static bool GetButton(string name) => s_held.Contains(name);
 }
 

@@ -164,14 +164,26 @@ namespace UnityEngine
 
         internal GameObject Clone(Transform parent)
         {
+            var clones = new Dictionary<Object, Object>();
+            var copy = Clone(parent, clones);
+            // As in Unity, a reference to an object inside the copied hierarchy points at its copy.
+            foreach (var cc in clones.Values.OfType<Component>())
+                foreach (var field in cc.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                    if (field.GetValue(cc) is Object o && clones.TryGetValue(o, out var own)) field.SetValue(cc, own);
+            return copy;
+        }
+
+        GameObject Clone(Transform parent, Dictionary<Object, Object> clones)
+        {
             var copy = new GameObject(name);
+            clones[this] = copy;
             copy._active = _active;
             copy.layer = layer;
             copy.tag = tag;
             copy.Components.Clear();
             copy.transform = transform.CloneFor(copy);
             copy.Components.Add(copy.transform);
-            var clones = new Dictionary<Component, Component>();
+            clones[transform] = copy.transform;
             foreach (var c in Components)
                 if (c is not Transform)
                 {
@@ -179,12 +191,8 @@ namespace UnityEngine
                     copy.Components.Add(cc);
                     clones[c] = cc;
                 }
-            // As in Unity, a reference to a component of the same object points at the copy's own.
-            foreach (var cc in clones.Values)
-                foreach (var field in cc.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-                    if (field.GetValue(cc) is Component c && clones.TryGetValue(c, out var own)) field.SetValue(cc, own);
             foreach (var child in transform.Children)
-                child.gameObject.Clone(copy.transform);
+                child.gameObject.Clone(copy.transform, clones);
             copy.transform.SetParent(parent, false);
             return copy;
         }

@@ -17,9 +17,10 @@ namespace UnityEngine.Events
         public void RemoveListener(UnityAction call) => _listeners.Remove(call);
         public void RemoveAllListeners() => _listeners.Clear();
         public void Invoke() { foreach (var l in _listeners.ToArray()) l(); }
-        /// <summary>Listeners wired in the editor; the stand-in only has runtime ones.</summary>
-        public int GetPersistentEventCount() => 0;
-        public string GetPersistentMethodName(int index) => "";
+        /// <summary>Listeners wired in the editor, by method name; the scene's builder lists them.</summary>
+        public readonly List<string> m_persistentCalls = new();
+        public int GetPersistentEventCount() => m_persistentCalls.Count;
+        public string GetPersistentMethodName(int index) => m_persistentCalls[index];
     }
 
     public class UnityEvent<T0>
