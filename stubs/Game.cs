@@ -907,6 +907,8 @@ public enum GlobalKeys { NoWorkbench, NoBuildCost }
 
 public class ZoneSystem : MonoBehaviour
 {
+    /// <summary>The world is cut into zones of 64 metres.</summary>
+    public static Vector2s GetZone(Vector3 point) => new(Mathf.FloorToInt((point.x + 32f) / 64f), Mathf.FloorToInt((point.z + 32f) / 64f));
     public static ZoneSystem instance;
     public HashSet<GlobalKeys> m_globalKeys = new();
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key);
@@ -1049,8 +1051,66 @@ public class ZDO
     public int GetPrefab() => m_prefab;
 }
 
+/// <summary>A connection's keep-alive: a ping goes out each interval, and its answer resets the time since the last one.</summary>
+public class ZRpc
+{
+    public float m_pingTimer, m_timeSinceLastPing, m_pingInterval = 1f;
+    public void UpdatePing(float dt)
+    {
+        m_timeSinceLastPing += dt;
+        m_pingTimer += dt;
+        if (m_pingTimer > m_pingInterval) m_pingTimer = 0f;
+    }
+    public void ReceivePing(ZPackage package) => m_timeSinceLastPing = 0f;
+}
+
+public class ZPackage { }
+
+public interface ISocket
+{
+    void GetConnectionQuality(out float localQuality, out float remoteQuality, out int ping, out float outByteSec, out float inByteSec);
+}
+
+/// <summary>A socket that reports the quality it was given.</summary>
+public class ZPlainSocket : ISocket
+{
+    public float m_localQuality = 1f, m_remoteQuality = 1f;
+    public int m_ping;
+    public void GetConnectionQuality(out float localQuality, out float remoteQuality, out int ping, out float outByteSec, out float inByteSec) =>
+        (localQuality, remoteQuality, ping, outByteSec, inByteSec) = (m_localQuality, m_remoteQuality, m_ping, 0f, 0f);
+}
+
+public class ZNetPeer
+{
+    public ISocket m_socket = new ZPlainSocket();
+    public ZRpc m_rpc = new();
+    public bool m_ready = true;
+    public bool IsReady() => m_ready;
+}
+
+public static class ZDOMan
+{
+    public static long s_sessionID = 1;
+    public static long GetSessionID() => s_sessionID;
+}
+
+public struct Vector2s
+{
+    public short x, y;
+    public Vector2s(int x, int y) { this.x = (short)x; this.y = (short)y; }
+}
+
 public class ZNet : MonoBehaviour
 {
+    public enum ConnectionStatus { None, Connecting, Connected }
+    public static ConnectionStatus s_connectionStatus = ConnectionStatus.Connected;
+    public static ConnectionStatus GetConnectionStatus() => s_connectionStatus;
+    public bool m_isServer, m_badConnection;
+    public List<ZNetPeer> m_peers = new();
+    public bool IsServer() => m_isServer;
+    public List<ZNetPeer> GetPeers() => m_peers;
+    public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.FirstOrDefault();
+    public bool HasBadConnection() => m_badConnection;
     public static ZNet instance;
     public static long s_uid = 1;
     public static long GetUID() => s_uid;
@@ -1139,6 +1199,7 @@ public class Hud : MonoBehaviour
     public void StaminaBarEmptyFlash() => m_staminaFlashes++;
     public static Hud instance;
     public BuildUi m_buildUi;
+    public RectTransform m_statusEffectListRoot;
     public static bool IsPieceSelectionVisible() => s_pieceSelection;
 }
 
@@ -1614,6 +1675,12 @@ public class ZNetScene : MonoBehaviour
     public GameObject GetPrefab(string name) => m_prefabs.FirstOrDefault(p => p.name == name);
     public GameObject GetPrefab(int hash) => m_prefabs.FirstOrDefault(p => p.name.GetStableHashCode() == hash);
     public void Destroy(GameObject go) => UnityEngine.Object.Destroy(go);
+    /// <summary>Zones up to two away from the reference zone are active.</summary>
+    public static bool InActiveArea(Vector3 point, Vector2s refCenterZone)
+    {
+        var zone = ZoneSystem.GetZone(point);
+        return Math.Abs(zone.x - refCenterZone.x) <= 2 && Math.Abs(zone.y - refCenterZone.y) <= 2;
+    }
     public GameObject FindInstance(ZDOID id) =>
         FindObjectsByType<ZNetView>(FindObjectsSortMode.None).FirstOrDefault(v => v.GetZDO().m_uid.Equals(id))?.gameObject;
 }
@@ -1687,6 +1754,12 @@ public class Minimap : MonoBehaviour
 {
     public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4, Shout, None, Boss, Player, RandomEvent, Ping, EventArea, Hildir1, Hildir2, Hildir3 }
     public static Minimap instance;
+    public GameObject m_smallRoot, m_mapSmall;
+    public TMPro.TMP_Text m_biomeNameSmall;
+    public RawImage m_mapImageSmall;
+    /// <summary>The game starts the minimap once and updates it each frame; the map itself is not drawn.</summary>
+    public void Start() { }
+    public void Update() { }
     public Sprite GetSprite(PinType type) => null;
     public static bool s_open;
     public static bool IsOpen() => s_open;
@@ -1764,4 +1837,10 @@ public class GameCamera : MonoBehaviour
     public float m_maxDistanceBoat = 6f;
     /// <summary>Called each frame by the host; the camera is not moved here.</summary>
     public void UpdateCamera(float dt) { }
+}
+
+namespace Splatform
+{
+    /// <summary>The game's platform layer; the plug-in names only its namespace.</summary>
+    public static class PlatformManager { }
 }

@@ -81,4 +81,45 @@ public class InterfaceTests
         InventoryGui.instance = null;
         Game.instance = null;
     }
+
+    [Fact]
+    public void NetInfo_KeepAliveTimedThroughTheRpcHooks_ShownUnderTheMinimapWithItsColours()
+    {
+        using var host = new PluginHost();
+        var znet = new GameObject("ZNet").AddComponent<ZNet>();
+        ZNet.instance = znet;
+        var server = new ZNetPeer();
+        ((ZPlainSocket)server.m_socket).m_remoteQuality = 0.97f;
+        znet.m_peers.Add(server);
+        var local = new GameObject("Player").AddComponent<Player>();
+        Player.m_localPlayer = local;
+        var other = new GameObject("Friend").AddComponent<Player>();
+        other.m_nview = other.gameObject.AddComponent<ZNetView>();
+        other.m_nview.GetZDO().m_owner = 7L;
+        other.m_playerName = "Friend";
+        other.transform.position = new Vector3(40f, 0f, 0f);
+        Player.s_players.AddRange(new[] { local, other });
+        var wolf = new GameObject("Wolf").AddComponent<Character>();
+        wolf.m_nview = wolf.gameObject.AddComponent<ZNetView>();
+        wolf.m_nview.GetZDO().m_owner = 7L;
+        Character.s_characters.Add(wolf);
+        var minimap = new GameObject("Minimap", typeof(RectTransform)).AddComponent<Minimap>();
+        minimap.m_smallRoot = Ui("small", minimap.transform);
+        minimap.m_biomeNameSmall = Ui("biome", minimap.m_smallRoot.transform, typeof(TextMeshProUGUI)).GetComponent<TMP_Text>();
+        minimap.m_mapImageSmall = Ui("map", minimap.m_smallRoot.transform, typeof(RawImage)).GetComponent<RawImage>();
+        minimap.Start();
+
+        server.m_rpc.UpdatePing(1.5f); // the keep-alive goes out
+        Time.realtimeSinceStartup += 0.3f;
+        server.m_rpc.ReceivePing(new ZPackage());
+        Time.unscaledTime += 2f;
+        minimap.Update();
+
+        var line = minimap.m_smallRoot.transform.Find("QoL_NetInfo").GetComponent<TMP_Text>().text;
+        Assert.Equal("<color=#FF5A48>300 ms</color>  ·  1 nearby  ·  Enemies: <noparse>Friend</noparse>", line);
+        Player.s_players.Clear();
+        Character.s_characters.Clear();
+        Player.m_localPlayer = null;
+        ZNet.instance = null;
+    }
 }
