@@ -77,6 +77,7 @@ public class InterfaceTests
         gui.Update();
         Input.Pressed.Clear();
         Assert.False(gui.transform.Find("PlayerStatsDialog").gameObject.activeSelf);
+        Object.Destroy(Object.FindFirstObjectByType<TombStone>().gameObject);
         Player.m_localPlayer = null;
         InventoryGui.instance = null;
         Game.instance = null;
