@@ -22,6 +22,10 @@ public static class Utils
 {
     public static string GetPrefabName(string name) => name.Replace("(Clone)", "").Trim();
     public static string GetPrefabName(GameObject go) => GetPrefabName(go.name);
+    public enum IterativeSearchType { DepthFirst, BreadthFirst }
+    public static Transform FindChild(Transform aParent, string aName, IterativeSearchType searchType) => FindChild(aParent, aName);
+    /// <summary>Nothing is drawn, so nothing leaves the screen.</summary>
+    public static void ClampUIToScreen(RectTransform transform) { }
     public static Transform FindChild(Transform aParent, string aName)
     {
         foreach (Transform child in aParent)
@@ -43,7 +47,7 @@ public class Game : MonoBehaviour
     public static int m_worldLevel;
     /// <summary>A kill the server tells about; the game counts it in the profile's stats.</summary>
     public void RPC_RegisterKill(long sender, string enemyName) => m_playerProfile.m_playerStats[0][PlayerStatType.EnemyKills]++;
-    public static float m_durabilityRate = 1f;
+    public static float m_durabilityRate = 1f, m_skillReductionRate = 1f;
     public GameObject CheckDropConversion(HitData hitData, ItemDrop itemDrop, GameObject dropPrefab, ref int dropCount) => dropPrefab;
     public int m_profileSaves;
     public void SavePlayerProfile(bool setLogoutPoint) => m_profileSaves++;
@@ -113,6 +117,7 @@ public class ItemDrop : MonoBehaviour
             public float m_foodBurnTime = 1800f;
             public float m_useDurabilityDrain = 1f, m_durabilityDrain = 1f;
             public Attack m_attack = new();
+            public float m_placementDurabilityMax;
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
         }
 
@@ -436,7 +441,7 @@ public class Attack
     public Humanoid m_character;
     public ItemDrop.ItemData m_weapon;
     public Character m_hitTarget;
-    public float m_attackStamina = 10f, m_attackEitr;
+    public float m_attackStamina = 10f, m_attackEitr, m_harvestRadius, m_harvestRadiusMaxLevel;
     public string m_attackAnimation = "swing";
     void Wear() => m_weapon.m_durability -= m_weapon.m_shared.m_useDurabilityDrain;
     public void DoMeleeAttack()
@@ -646,7 +651,7 @@ public class Player : Humanoid
     public void UseEitr(float v) => m_eitr -= v;
     public void RaiseSkill(Skills.SkillType skill, float value = 1f)
     {
-        if (!m_skills.m_skillData.TryGetValue(skill, out var s)) m_skills.m_skillData[skill] = s = new Skills.Skill();
+        if (!m_skills.m_skillData.TryGetValue(skill, out var s)) m_skills.m_skillData[skill] = s = new Skills.Skill { m_info = new Skills.SkillDef { m_skill = skill } };
         s.m_level += value;
     }
     public bool IsEncumbered() => m_inventory.GetTotalWeight() > m_maxCarryWeight;
@@ -678,6 +683,7 @@ public class Player : Humanoid
 
     public void OnSpawned(bool spawnValkyrie) { }
     public bool m_intro, m_teleporting;
+    public float m_hardDeathCooldown = 600f, m_timeSinceDeath = 999999f, m_swimStaminaDrainMinSkill = 5f, m_swimStaminaDrainMaxSkill = 2f;
     public bool InIntro() => m_intro;
     public bool IsTeleporting() => m_teleporting;
     /// <summary>Called by the game each frame and on a skill's level-up; nothing of its own here.</summary>
@@ -849,6 +855,8 @@ public class InventoryGui : MonoBehaviour
         player.GetInventory().AddItem(made);
     }
     public void OnCraftCancelPressed() => m_craftTimer = -1f;
+    public GameObject m_recipeElementPrefab;
+    public float m_craftBonusChance = 0.1f, m_craftDurationSkillMaxDecrease = 0.5f;
     /// <summary>The repair button mends one worn item while the player stands at a station.</summary>
     public bool HaveRepairableItems() => Player.m_localPlayer?.GetCurrentCraftingStation() != null && Player.m_localPlayer.GetInventory().GetAllItems().Any(Worn);
     static bool Worn(ItemDrop.ItemData item) => item.m_shared.m_useDurability && item.m_durability < item.m_shared.m_maxDurability;
@@ -903,7 +911,7 @@ public class CraftingStation : MonoBehaviour
     public bool CheckUsable(Player player, bool showMessage) => m_usable;
 }
 
-public enum GlobalKeys { NoWorkbench, NoBuildCost }
+public enum GlobalKeys { NoWorkbench, NoBuildCost, DeathSkillsReset }
 
 public class ZoneSystem : MonoBehaviour
 {
@@ -991,6 +999,17 @@ public class InventoryElement : MonoBehaviour
 
 public class UITooltip : MonoBehaviour
 {
+    /// <summary>The shown tooltip and whose it is; hovering shows this one's text in it.</summary>
+    public static GameObject m_tooltip;
+    public static UITooltip m_current;
+    public void OnHoverStart(GameObject go)
+    {
+        m_current = this;
+        if (m_tooltip == null && m_tooltipPrefab != null) m_tooltip = Instantiate(m_tooltipPrefab);
+        var text = m_tooltip != null ? Utils.FindChild(m_tooltip.transform, "Text") : null;
+        if (text != null) text.GetComponent<TMPro.TMP_Text>().text = m_text;
+    }
+    public void LateUpdate() { }
     public GameObject m_tooltipPrefab;
     public RectTransform m_anchor;
     public Vector2 m_fixedPosition;
@@ -1199,7 +1218,11 @@ public class Hud : MonoBehaviour
     public void StaminaBarEmptyFlash() => m_staminaFlashes++;
     public static Hud instance;
     public BuildUi m_buildUi;
-    public RectTransform m_statusEffectListRoot;
+    public RectTransform m_statusEffectListRoot, m_staminaBar2Root, m_eitrBarRoot, m_adrenalineBarRoot;
+    public GameObject m_rootObject, m_shipHudRoot, m_buildHud;
+    public TMPro.TMP_Text m_hoverName;
+    /// <summary>Called each frame by the game; nothing of its own is drawn here.</summary>
+    public void Update() { }
     public static bool IsPieceSelectionVisible() => s_pieceSelection;
 }
 
@@ -1322,6 +1345,16 @@ public class PlayerProfile
 }
 
 public class Switch : MonoBehaviour { }
+
+public class Pickable : MonoBehaviour
+{
+    public float m_maxLevelBonusChance = 0.25f;
+}
+
+public class FishingFloat : MonoBehaviour
+{
+    public float m_hookedStaminaPerSec = 1f, m_hookedStaminaPerSecMaxSkill = 0.2f;
+}
 
 public class SeasonalItemGroup : ScriptableObject
 {
@@ -1606,6 +1639,20 @@ public class SkillsDialog : MonoBehaviour
     public float m_spacing = 80f;
     public float m_baseListSize = 400f;
     public TMPro.TMP_Text m_totalSkillText;
+    public List<GameObject> m_elements = new();
+    /// <summary>One row per skill, copied from the element prefab.</summary>
+    public void Setup(Player player)
+    {
+        foreach (var element in m_elements) Destroy(element);
+        m_elements.Clear();
+        foreach (var skill in player.GetSkills().GetSkillList())
+        {
+            var element = Instantiate(m_elementPrefab, m_listRoot);
+            element.SetActive(true);
+            Utils.FindChild(element.transform, "name").GetComponent<TMPro.TMP_Text>().text = skill.m_info.m_skill.ToString();
+            m_elements.Add(element);
+        }
+    }
 }
 
 public class TextsDialog : MonoBehaviour { }
@@ -1623,20 +1670,26 @@ public class SplitDialog : MonoBehaviour
 
 public class Skills : MonoBehaviour
 {
-    public enum SkillType { None = 0, Swords = 1, Knives = 2, Clubs = 3, Polearms = 4, Spears = 5, Blocking = 6, Axes = 7, Bows = 8, ElementalMagic = 9, BloodMagic = 10, Unarmed = 11, Pickaxes = 12, WoodCutting = 13, Crossbows = 14, Jump = 100, Sneak = 101, Run = 102, Swim = 103, Fishing = 104, Cooking = 105, Farming = 106, Crafting = 107, Ride = 110, All = 999 }
+    public enum SkillType { None = 0, Swords = 1, Knives = 2, Clubs = 3, Polearms = 4, Spears = 5, Blocking = 6, Axes = 7, Bows = 8, ElementalMagic = 9, BloodMagic = 10, Unarmed = 11, Pickaxes = 12, WoodCutting = 13, Crossbows = 14, Jump = 100, Sneak = 101, Run = 102, Swim = 103, Fishing = 104, Cooking = 105, Farming = 106, Crafting = 107, Ride = 110, Dodge = 111, All = 999 }
 
     [Serializable]
     public class SkillDef
     {
         public SkillType m_skill;
         public Sprite m_icon;
+        public string m_description = "";
     }
 
     public class Skill
     {
         public SkillDef m_info;
-        public float m_level;
+        public float m_level, m_accumulator;
+        /// <summary>The share of the way to the next level; the stand-in needs level + 1 points for it.</summary>
+        public float GetLevelPercentage() => Mathf.Clamp01(m_accumulator / (m_level + 1f));
     }
+
+    public float m_DeathLowerFactor = 0.25f;
+    public float GetSkillLevel(SkillType type) => m_skillData.TryGetValue(type, out var skill) ? skill.m_level : 0f;
 
     public List<SkillDef> m_skills = new();
     public readonly Dictionary<SkillType, Skill> m_skillData = new();

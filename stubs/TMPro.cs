@@ -1,5 +1,7 @@
 // Stand-in for TextMeshPro, the text renderer the game uses: only the members the plug-in calls.
 // Text is kept as a string; nothing is drawn.
+using System;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -8,6 +10,7 @@ namespace TMPro
     public enum TextAlignmentOptions { TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516, MidlineLeft = 4097, Midline = 4098, MidlineRight = 4100, BottomLeft = 1025, Bottom = 1026, BottomRight = 1028 }
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate }
     public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
+    public enum HorizontalAlignmentOptions { Left = 1, Center = 2, Right = 4 }
     public enum FontStyles { Normal = 0, Bold = 1, Italic = 2 }
 
     public class TMP_Text : MaskableGraphic
@@ -25,10 +28,17 @@ namespace TMPro
         public float preferredWidth => text.Length * fontSize * 0.5f;
         public float preferredHeight => fontSize * 1.2f * (1 + text.Split('\n').Length - 1);
         public Vector2 GetPreferredValues(string t) => new(t.Length * fontSize * 0.5f, fontSize * 1.2f);
+        /// <summary>Lines wrap at the width, each letter half the font size wide.</summary>
+        public Vector2 GetPreferredValues(string t, float width, float height) =>
+            new(width, fontSize * 1.2f * t.Split('\n').Sum(line => Math.Max(1, (int)Math.Ceiling(line.Length * fontSize * 0.5f / width))));
+        public HorizontalAlignmentOptions horizontalAlignment { get; set; }
+        public TMP_FontAsset font { get; set; }
+        public UnityEngine.Material fontSharedMaterial { get; set; }
         public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) { }
     }
 
     public class TextMeshProUGUI : TMP_Text { }
+    public class TMP_FontAsset : UnityEngine.Object { }
 
     public class TMP_InputField : Selectable
     {

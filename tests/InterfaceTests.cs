@@ -123,4 +123,54 @@ public class InterfaceTests
         Player.m_localPlayer = null;
         ZNet.instance = null;
     }
+
+    [Fact]
+    public void DetailedSkills_RowsGetTheirDetails_AClickTracksASkill_TheTrackerShowsIt()
+    {
+        using var host = new PluginHost();
+        var player = new GameObject("Player").AddComponent<Player>();
+        Player.m_localPlayer = player;
+        player.RaiseSkill(Skills.SkillType.Swords, 10f);
+        var swords = player.GetSkills().m_skillData[Skills.SkillType.Swords];
+        swords.m_accumulator = 5.5f;
+        swords.m_info.m_description = "Swords";
+        var canvas = new GameObject("Canvas", typeof(RectTransform));
+        var dialog = Ui("SkillsDialog", canvas.transform, typeof(SkillsDialog)).GetComponent<SkillsDialog>();
+        dialog.m_listRoot = (RectTransform)Ui("List", dialog.transform).transform;
+        dialog.m_elementPrefab = Ui("SkillElement", dialog.transform, typeof(UITooltip));
+        Ui("name", dialog.m_elementPrefab.transform, typeof(TextMeshProUGUI));
+        Ui("Button", dialog.m_elementPrefab.transform, typeof(Button));
+        var hud = new GameObject("Hud").AddComponent<Hud>();
+        hud.m_rootObject = Ui("Root", canvas.transform);
+        hud.m_hoverName = Ui("HoverName", canvas.transform, typeof(TextMeshProUGUI)).GetComponent<TMP_Text>();
+        hud.m_staminaBar2Root = (RectTransform)Ui("Stamina", hud.m_rootObject.transform).transform;
+
+        dialog.Setup(player);
+        var row = dialog.m_elements.Single();
+        string Tip() => row.GetComponent<UITooltip>().m_text;
+        Assert.StartsWith("Swords\n\n", Tip());
+        Assert.Contains("Progress to level 11: <color=", Tip());
+        Assert.EndsWith("Click to show its progress on screen.</color>", Tip());
+        row.GetComponentInChildren<Button>().onClick.Invoke();
+        Assert.EndsWith("Shown on screen. Click to hide it.</color>", Tip());
+        UITooltip.m_tooltip = new GameObject("Tooltip", typeof(RectTransform));
+        var box = (RectTransform)Ui("Bkg", UITooltip.m_tooltip.transform, typeof(Image)).transform;
+        Ui("Text", UITooltip.m_tooltip.transform, typeof(TextMeshProUGUI));
+        row.GetComponent<UITooltip>().OnHoverStart(row);
+        row.GetComponent<UITooltip>().LateUpdate();
+        Assert.Equal(340f, box.sizeDelta.x); // the details fit a wider box, above the row
+        Assert.Equal(new Vector2(0.5f, 0f), box.pivot);
+        UITooltip.m_tooltip = null;
+
+        Time.unscaledTime += 5f;
+        hud.Update();
+        var tracker = hud.m_rootObject.transform.Find("QoL_SkillTracker");
+        Assert.True(tracker.gameObject.activeSelf);
+        Assert.Contains(tracker.GetComponentsInChildren<TMP_Text>(), t => t.text.Contains("10"));
+        row.GetComponentInChildren<Button>().onClick.Invoke(); // untracked again
+        Time.unscaledTime += 5f;
+        hud.Update();
+        Assert.False(tracker.gameObject.activeSelf);
+        Player.m_localPlayer = null;
+    }
 }
