@@ -5,18 +5,12 @@ using UnityEngine;
 using UnityEngine.UI;
 using ValheimPureQoLModPack.Utils;
 using Xunit;
+using static Tests.SettingsWindow;
 
 namespace Tests;
 
 public class InterfaceTests
 {
-    static GameObject Ui(string name, Transform parent, params System.Type[] components)
-    {
-        var go = new GameObject(name, new[] { typeof(RectTransform) }.Concat(components).ToArray());
-        go.transform.SetParent(parent, false);
-        return go;
-    }
-
     // The inventory screen's side buttons with Skills wired to OnOpenSkills, and the skills dialog
     // whose rows the stats panel copies.
     static InventoryGui Screen()

@@ -15,7 +15,7 @@ public sealed class SettingsWindow : System.IDisposable
     public readonly Settings Settings;
     public readonly TabHandler Tabs;
 
-    static GameObject Ui(string name, Transform parent, params System.Type[] components)
+    internal static GameObject Ui(string name, Transform parent, params System.Type[] components)
     {
         var go = new GameObject(name, new[] { typeof(RectTransform) }.Concat(components).ToArray());
         go.transform.SetParent(parent, false);
