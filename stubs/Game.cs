@@ -21,6 +21,7 @@ public struct Vector2i : IEquatable<Vector2i>
 public static class Utils
 {
     public static string GetPrefabName(string name) => name.Replace("(Clone)", "").Trim();
+    public static float DistanceXZ(Vector3 v0, Vector3 v1) => Vector3.Distance(new Vector3(v0.x, 0f, v0.z), new Vector3(v1.x, 0f, v1.z));
     public static string GetPrefabName(GameObject go) => GetPrefabName(go.name);
     public enum IterativeSearchType { DepthFirst, BreadthFirst }
     public static Transform FindChild(Transform aParent, string aName, IterativeSearchType searchType) => FindChild(aParent, aName);
@@ -45,6 +46,9 @@ public class Game : MonoBehaviour
     public static Game instance;
     public static bool isModded = true;
     public static int m_worldLevel;
+    public static bool m_noMap;
+    public List<int> PortalPrefabHash = new();
+    public void IncrementPlayerStat(PlayerStatType stat, float amount = 1f) => m_playerProfile.m_playerStats[0][stat] += amount;
     /// <summary>A kill the server tells about; the game counts it in the profile's stats.</summary>
     public void RPC_RegisterKill(long sender, string enemyName) => m_playerProfile.m_playerStats[0][PlayerStatType.EnemyKills]++;
     public static float m_durabilityRate = 1f, m_skillReductionRate = 1f;
@@ -118,6 +122,7 @@ public class ItemDrop : MonoBehaviour
             public float m_useDurabilityDrain = 1f, m_durabilityDrain = 1f;
             public Attack m_attack = new();
             public float m_placementDurabilityMax;
+            public bool m_teleportable = true;
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
         }
 
@@ -195,6 +200,7 @@ public class Inventory
     public int FindFreeStackSpace(string name, float worldLevel) =>
         m_inventory.Where(i => i.m_shared.m_name == name && i.m_worldLevel == (int)worldLevel).Sum(i => i.m_shared.m_maxStackSize - i.m_stack);
 
+    public bool IsTeleportable(bool allowAllItems = false) => allowAllItems || m_inventory.All(i => i.m_shared.m_teleportable);
     public bool ItemCheated(Piece.Requirement[] requirements) =>
         m_inventory.Any(i => i.m_cheated && requirements.Any(r => r.m_resItem.m_itemData.m_shared.m_name == i.m_shared.m_name));
     public bool CanAddItem(GameObject prefab, int stack = -1) => CanAddItem(prefab.GetComponent<ItemDrop>().m_itemData, stack);
@@ -341,6 +347,8 @@ public class Character : MonoBehaviour
     public void Damage(HitData hit) => m_health -= hit.m_damage;
     public bool m_tamed;
     public int m_level = 1;
+    public Collider m_collider;
+    public Rigidbody m_body;
     public bool IsTamed() => m_tamed;
     public void SetTamed(bool tamed) => m_tamed = tamed;
     public int GetLevel() => m_level;
@@ -386,6 +394,11 @@ public class Tameable : MonoBehaviour
     public float m_tamingTime = 1800f, m_tamingSpeedMultiplierRange = 60f, m_tamingBoostMultiplier = 2f, m_unsummonDistance;
     public bool m_hungry;
     public bool IsHungry() => m_hungry;
+    public void Awake() { }
+    /// <summary>Petting a tamed creature; saddles and commands are not modelled.</summary>
+    public bool Interact(Humanoid user, bool hold, bool alt) => IsTamed();
+    public void UpdateSummon() { }
+    public Sadle m_saddle;
     public bool IsTamed() => m_character.IsTamed();
     public float GetRemainingTime() => m_nview.GetZDO().GetFloat(ZDOVars.s_tameTimeLeft, m_tamingTime);
     public void DecreaseRemainingTime(float time) => m_nview.GetZDO().Set(ZDOVars.s_tameTimeLeft, Math.Max(0f, GetRemainingTime() - time));
@@ -433,6 +446,9 @@ public class Growup : MonoBehaviour
 public class HitData
 {
     public float m_damage = 10f;
+    public Vector3 m_point;
+    public Character m_attacker;
+    public Character GetAttacker() => m_attacker;
 }
 
 /// <summary>An attack with the held weapon: each kind wears the weapon by its drain; a swing hurts its target.</summary>
@@ -685,6 +701,26 @@ public class Player : Humanoid
     public bool m_intro, m_teleporting;
     public float m_hardDeathCooldown = 600f, m_timeSinceDeath = 999999f, m_swimStaminaDrainMinSkill = 5f, m_swimStaminaDrainMaxSkill = 2f;
     public bool InIntro() => m_intro;
+    /// <summary>A trip fades out, waits for the game's 8 seconds and arrives at the target.</summary>
+    public bool m_distantTeleport;
+    public float m_teleportTimer;
+    public Vector3 m_teleportTargetPos;
+    public Quaternion m_teleportTargetRot = Quaternion.identity;
+    public Rigidbody m_body;
+    public bool IsTeleportable(bool allowAllItems) => allowAllItems || m_inventory.GetAllItems().All(i => i.m_shared.m_teleportable);
+    public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
+    {
+        if (m_teleporting) return false;
+        (m_teleporting, m_distantTeleport, m_teleportTargetPos, m_teleportTargetRot, m_teleportTimer) = (true, distantTeleport, pos, rot, 0f);
+        return true;
+    }
+    public void UpdateTeleport(float dt)
+    {
+        if (!m_teleporting || (m_teleportTimer += dt) <= 8f || !ZNetScene.instance.IsAreaReady(m_teleportTargetPos)) return;
+        transform.position = m_teleportTargetPos;
+        transform.rotation = m_teleportTargetRot;
+        m_teleporting = false;
+    }
     public bool IsTeleporting() => m_teleporting;
     /// <summary>Called by the game each frame and on a skill's level-up; nothing of its own here.</summary>
     public void UpdateStats(float dt) { }
@@ -786,6 +822,7 @@ public class InventoryGui : MonoBehaviour
     public void OnOpenAchievements() => m_achievementsPanel?.gameObject.SetActive(true);
     public void UpdateCraftingPanel(bool focusView = false) => UpdateRecipeList(new List<Recipe>(m_availableRecipes));
     public InventoryGrid m_containerGrid;
+    public TMPro.TMP_Text m_containerName;
     public Container m_currentContainer;
     public GameObject m_dragGo;
     public ItemDrop.ItemData m_dragItem;
@@ -911,7 +948,7 @@ public class CraftingStation : MonoBehaviour
     public bool CheckUsable(Player player, bool showMessage) => m_usable;
 }
 
-public enum GlobalKeys { NoWorkbench, NoBuildCost, DeathSkillsReset }
+public enum GlobalKeys { NoWorkbench, NoBuildCost, DeathSkillsReset, NoPortals, NoBossPortals, TempNoMapAndPortals }
 
 public class ZoneSystem : MonoBehaviour
 {
@@ -920,6 +957,15 @@ public class ZoneSystem : MonoBehaviour
     public static ZoneSystem instance;
     public HashSet<GlobalKeys> m_globalKeys = new();
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key);
+    public Dictionary<GlobalKeys, float> m_globalKeyValues = new();
+    public bool GetGlobalKey(GlobalKeys key, out float value) => m_globalKeyValues.TryGetValue(key, out value);
+    public bool IsZoneLoaded(Vector2s zone) => true;
+    public int m_blockRayMask;
+    public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000)
+    {
+        height = WorldGenerator.instance.GetHeight(p.x, p.z);
+        return true;
+    }
 }
 
 public class BuildUi : MonoBehaviour
@@ -1041,7 +1087,14 @@ public class ZNetView : MonoBehaviour
     public void Destroy() => UnityEngine.Object.Destroy(gameObject);
     public ZDO GetZDO() => m_zdo;
     public readonly List<(string method, object[] args)> SentRPCs = new();
-    public void InvokeRPC(string method, params object[] parameters) => SentRPCs.Add((method, parameters));
+    /// <summary>Sent calls are kept; one this view registered is also run, as its owner's game would.</summary>
+    public void InvokeRPC(string method, params object[] parameters)
+    {
+        SentRPCs.Add((method, parameters));
+        if (m_functions.TryGetValue(method, out var function)) function(ZNet.GetUID());
+    }
+    readonly Dictionary<string, Action<long>> m_functions = new();
+    public void Register(string name, Action<long> f) => m_functions[name] = f;
 }
 
 public class ZDO
@@ -1068,6 +1121,17 @@ public class ZDO
     public long GetOwner() => m_owner;
     public int m_prefab;
     public int GetPrefab() => m_prefab;
+    public Vector3 m_position;
+    public Quaternion m_rotation = Quaternion.identity;
+    public Vector3 GetPosition() => m_position;
+    public Quaternion GetRotation() => m_rotation;
+    public void SetPosition(Vector3 pos) => m_position = pos;
+    public void SetOwner(long uid) => m_owner = uid;
+    public void SetRotation(Quaternion rot) => m_rotation = rot;
+    public bool IsValid() => true;
+    public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
+    public readonly Dictionary<ZDOExtraData.ConnectionType, ZDOID> m_connections = new();
+    public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type) => m_connections.TryGetValue(type, out var id) ? id : ZDOID.None;
 }
 
 /// <summary>A connection's keep-alive: a ping goes out each interval, and its answer resets the time since the last one.</summary>
@@ -1107,10 +1171,64 @@ public class ZNetPeer
     public bool IsReady() => m_ready;
 }
 
-public static class ZDOMan
+/// <summary>The world's objects: those of loaded views and those kept for unloaded places.</summary>
+public class ZDOMan
 {
+    public static ZDOMan instance;
     public static long s_sessionID = 1;
     public static long GetSessionID() => s_sessionID;
+    public readonly List<ZDO> m_unloaded = new();
+    IEnumerable<ZDO> All() => UnityEngine.Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None).Select(v => v.GetZDO()).Concat(m_unloaded);
+    public ZDO GetZDO(ZDOID id) => id.IsNone() ? null : All().FirstOrDefault(z => z.m_uid.Equals(id));
+    public List<ZDO> GetPortalList() => All().Where(z => Game.instance.PortalPrefabHash.Contains(z.GetPrefab())).ToList();
+    public void FindSectorObjects(Vector2s sector, SimulationDistance distance, List<ZDO> sectorObjects, List<ZDO> distantSectorObjects) =>
+        sectorObjects.AddRange(All().Where(z => Math.Abs(ZoneSystem.GetZone(z.GetPosition()).x - sector.x) <= distance.m_area && Math.Abs(ZoneSystem.GetZone(z.GetPosition()).y - sector.y) <= distance.m_area));
+    public void HandleDestroyedZDO(ZDOID uid) => m_unloaded.RemoveAll(z => z.m_uid.Equals(uid));
+}
+
+public struct SimulationDistance
+{
+    public int m_area;
+    public SimulationDistance(int area, int distantArea, bool includeOutOfArea) => m_area = area;
+}
+
+public static class ZDOExtraData
+{
+    public enum ConnectionType { None, Portal }
+}
+
+public class RandEventSystem
+{
+    public static RandEventSystem instance = new();
+    public object m_bossEvent;
+    public object GetBossEvent() => m_bossEvent;
+}
+
+/// <summary>The ground is flat at height 0.</summary>
+public class WorldGenerator
+{
+    public static WorldGenerator instance = new();
+    public float GetHeight(float wx, float wy) => 0f;
+}
+
+/// <summary>A portal: its connection names the other portal, whose exit the trip goes to.</summary>
+public class TeleportWorld : MonoBehaviour
+{
+    public ZNetView m_nview;
+    public float m_exitDistance = 1f;
+    public bool m_allowAllItems;
+    public void Awake() { }
+    public string GetText() => m_nview.GetZDO().GetString(ZDOVars.s_tag, "");
+    public bool HaveTarget() => !m_nview.GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal).IsNone();
+    public string GetHoverText() => "Portal";
+    public bool Interact(Humanoid human, bool hold, bool alt) => false;
+    public void Teleport(Player player)
+    {
+        var target = ZDOMan.instance.GetZDO(m_nview.GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal));
+        if (target == null || !player.IsTeleportable(m_allowAllItems)) return;
+        var rot = target.GetRotation();
+        player.TeleportTo(target.GetPosition() + rot * Vector3.forward * m_exitDistance + Vector3.up, rot, true);
+    }
 }
 
 public struct Vector2s
@@ -1237,6 +1355,7 @@ public static class ZDOVars
     public static readonly int s_fuel = "fuel".GetStableHashCode();
     public static readonly int s_cheated = "cheated".GetStableHashCode();
     public static readonly int s_pregnant = "pregnant".GetStableHashCode();
+    public static readonly int s_follow = "follow".GetStableHashCode();
     public static readonly int s_lovePoints = "lovePoints".GetStableHashCode();
     public static readonly int s_tameTimeLeft = "TameTimeLeft".GetStableHashCode();
     public static readonly int s_tag = "tag".GetStableHashCode();
@@ -1346,6 +1465,21 @@ public class PlayerProfile
 
 public class Switch : MonoBehaviour { }
 
+public class Sadle : MonoBehaviour
+{
+    public Player m_user;
+    public bool HaveValidUser() => m_user != null;
+    public bool IsLocalUser() => m_user != null && m_user == Player.m_localPlayer;
+}
+
+public class DamageText : MonoBehaviour
+{
+    public enum TextType { Normal, Resistant, Weak, Immune, Heal, TooHard, Blocked, Bonus }
+    public static DamageText instance;
+    public readonly List<(TextType type, Vector3 pos)> m_shown = new();
+    public void ShowText(TextType type, Vector3 pos, float dmg, bool player = false) => m_shown.Add((type, pos));
+}
+
 public class Pickable : MonoBehaviour
 {
     public float m_maxLevelBonusChance = 0.25f;
@@ -1368,10 +1502,26 @@ public class ZSyncAnimation
     public void SetTrigger(string name) => m_triggers.Add(name);
 }
 
+/// <summary>A cart: used plainly it is attached to the user, or let go.</summary>
 public class Vagon : MonoBehaviour
 {
-    public bool m_attached;
+    public static readonly List<Vagon> m_instances = new();
+    public ZNetView m_nview;
+    public Container m_container;
+    public Rigidbody m_body;
+    public Rigidbody[] m_bodies = Array.Empty<Rigidbody>();
+    public bool m_attached, m_inUse;
     public bool IsAttached() => m_attached;
+    public Character m_attachedTo;
+    public bool IsAttached(Character character) => m_attached && m_attachedTo == character;
+    public bool InUse() => m_inUse;
+    public string GetHoverName() => "Cart";
+    public string GetHoverText() => "Cart";
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        m_attached = !m_attached;
+        return true;
+    }
 }
 
 public interface IRemoved
@@ -1529,6 +1679,12 @@ public class WearNTear : MonoBehaviour
     public Vector3 GetCOM() => transform.position;
     public float GetSupport() => m_support;
     public static Vector3 FindSupportPoint(Vector3 com, WearNTear wnt, Collider otherCollider) => wnt.transform.position;
+    public void Damage(HitData hit) => ApplyDamage(hit.m_damage, hit);
+    public bool ApplyDamage(float damage, HitData hitData = null)
+    {
+        m_health -= damage;
+        return true;
+    }
     public bool Repair()
     {
         if (m_health >= m_healthMax) return false;
@@ -1728,12 +1884,16 @@ public class ZNetScene : MonoBehaviour
     public GameObject GetPrefab(string name) => m_prefabs.FirstOrDefault(p => p.name == name);
     public GameObject GetPrefab(int hash) => m_prefabs.FirstOrDefault(p => p.name.GetStableHashCode() == hash);
     public void Destroy(GameObject go) => UnityEngine.Object.Destroy(go);
+    public bool m_areaReady = true;
+    public bool IsAreaReady(Vector3 point) => m_areaReady;
     /// <summary>Zones up to two away from the reference zone are active.</summary>
     public static bool InActiveArea(Vector3 point, Vector2s refCenterZone)
     {
         var zone = ZoneSystem.GetZone(point);
         return Math.Abs(zone.x - refCenterZone.x) <= 2 && Math.Abs(zone.y - refCenterZone.y) <= 2;
     }
+    public ZNetView FindInstance(ZDO zdo) =>
+        FindObjectsByType<ZNetView>(FindObjectsSortMode.None).FirstOrDefault(v => v.GetZDO() == zdo);
     public GameObject FindInstance(ZDOID id) =>
         FindObjectsByType<ZNetView>(FindObjectsSortMode.None).FirstOrDefault(v => v.GetZDO().m_uid.Equals(id))?.gameObject;
 }
@@ -1807,6 +1967,35 @@ public class Minimap : MonoBehaviour
 {
     public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4, Shout, None, Boss, Player, RandomEvent, Ping, EventArea, Hildir1, Hildir2, Hildir3 }
     public static Minimap instance;
+    public GameObject m_largeRoot;
+    public enum MapMode { None, Small, Large }
+    public class PinNameData { public TMPro.TMP_Text PinNameText; }
+    public class PinData
+    {
+        public string m_name = "";
+        public PinType m_type;
+        public Vector3 m_pos;
+        public bool m_save, m_checked;
+        public long m_ownerID;
+        public Image m_iconElement;
+        public PinNameData m_NamePinData;
+    }
+    /// <summary>The map's pins; the screen is the world's ground plane here.</summary>
+    public MapMode m_mode = MapMode.Small;
+    public readonly List<PinData> m_pins = new();
+    public float PinInteractRadius = 20f;
+    public void SetMapMode(MapMode mode) => m_mode = mode;
+    public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L, Splatform.PlatformUserID author = default)
+    {
+        var pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save, m_checked = isChecked, m_ownerID = ownerID };
+        m_pins.Add(pin);
+        return pin;
+    }
+    public void RemovePin(PinData pin) => m_pins.Remove(pin);
+    public Vector3 ScreenToWorldPoint(Vector3 mousePos) => new(mousePos.x, 0f, mousePos.y);
+    public void OnMapLeftClick() { }
+    public void ShowPinNameInput(Vector3 pos) { }
+    public void UpdatePins() { }
     public GameObject m_smallRoot, m_mapSmall;
     public TMPro.TMP_Text m_biomeNameSmall;
     public RawImage m_mapImageSmall;
@@ -1896,4 +2085,5 @@ namespace Splatform
 {
     /// <summary>The game's platform layer; the plug-in names only its namespace.</summary>
     public static class PlatformManager { }
+    public struct PlatformUserID { }
 }

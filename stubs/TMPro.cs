@@ -46,6 +46,7 @@ namespace TMPro
         public class OnChangeEvent : UnityEngine.Events.UnityEvent<string> { }
         public class SelectionEvent : UnityEngine.Events.UnityEvent<string> { }
         public SelectionEvent onSelect { get; set; } = new();
+        public SubmitEvent onSubmit { get; set; } = new();
         public SelectionEvent onDeselect { get; set; } = new();
         string _text = "";
         /// <summary>Typing goes through text and tells the listeners; SetTextWithoutNotify does not.</summary>

@@ -382,6 +382,8 @@ namespace UnityEngine
         Vector3 Half => new(size.x * transform.lossyScale.x / 2f, size.y * transform.lossyScale.y / 2f, size.z * transform.lossyScale.z / 2f);
     }
 
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+
     public struct RaycastHit
     {
         public Vector3 point;
@@ -397,6 +399,9 @@ namespace UnityEngine
         public float mass = 1f;
         public Vector3 linearVelocity, angularVelocity;
         public Vector3 position { get => transform.position; set => transform.position = value; }
+        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+        public bool isKinematic;
+        public void WakeUp() { }
         public Vector3 worldCenterOfMass => position;
         public void AddForce(Vector3 force, ForceMode mode) =>
             linearVelocity += mode == ForceMode.Impulse ? force * (1f / mass) : force * Time.fixedDeltaTime * (1f / mass);
@@ -445,6 +450,9 @@ namespace UnityEngine
             }
             return hitInfo.collider != null;
         }
+
+        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layermask, QueryTriggerInteraction queryTriggerInteraction) =>
+            OverlapBoxNonAlloc(center, halfExtents, new Collider[1], orientation, layermask) > 0;
 
         /// <summary>The boxes touching the given box, as many as fit.</summary>
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int mask)

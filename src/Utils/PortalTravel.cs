@@ -64,7 +64,7 @@ namespace ValheimPureQoLModPack.Utils
                     continue;
                 }
 
-                var dist = Utils.DistanceXZ(portal.transform.position, pos);
+                var dist = global::Utils.DistanceXZ(portal.transform.position, pos);
                 if (dist <= bestDist)
                 {
                     best = portal;
@@ -299,7 +299,7 @@ namespace ValheimPureQoLModPack.Utils
                                          Vector3.up;
             player.m_teleportTargetRot = rot;
 
-            var drift = Utils.DistanceXZ(portal.transform.position, _trip.Target);
+            var drift = global::Utils.DistanceXZ(portal.transform.position, _trip.Target);
             Plugin.Log.LogInfo(
                 $"[Portals] Arrived at '{_trip.Pin?.m_name}' after {Time.time - _trip.StartTime:0.0} s; portal {drift:0} m from the marker.");
             _trip = null;
