@@ -1083,7 +1083,11 @@ public class ZNetView : MonoBehaviour
     }
     public bool IsValid() => m_zdo != null;
     public bool IsOwner() => m_isOwner;
-    public void ClaimOwnership() => m_isOwner = true;
+    public void ClaimOwnership()
+    {
+        m_isOwner = true;
+        m_zdo.SetOwner(ZDOMan.GetSessionID());
+    }
     public void Destroy() => UnityEngine.Object.Destroy(gameObject);
     public ZDO GetZDO() => m_zdo;
     public readonly List<(string method, object[] args)> SentRPCs = new();
@@ -1117,7 +1121,7 @@ public class ZDO
     public void Set(string name, Vector3 value) => _values[name.GetStableHashCode()] = value;
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public void Set(string name, string value) => _values[name.GetStableHashCode()] = value;
-    public long m_owner;
+    public long m_owner = ZDOMan.s_sessionID;
     public long GetOwner() => m_owner;
     public int m_prefab;
     public int GetPrefab() => m_prefab;
@@ -1512,6 +1516,8 @@ public class Vagon : MonoBehaviour
     public Rigidbody[] m_bodies = Array.Empty<Rigidbody>();
     public bool m_attached, m_inUse;
     public bool IsAttached() => m_attached;
+    void Awake() => m_instances.Add(this);
+    void OnDestroy() => m_instances.Remove(this);
     public Character m_attachedTo;
     public bool IsAttached(Character character) => m_attached && m_attachedTo == character;
     public bool InUse() => m_inUse;

@@ -182,4 +182,68 @@ public class PortalTests
         Assert.Equal((DamageText.TextType.Immune, Vector3.up), DamageText.instance.m_shown.Single());
         DamageText.instance = null;
     }
+
+    static T Creature<T>(string name, Vector3 pos) where T : Component
+    {
+        var go = new GameObject(name);
+        go.transform.position = pos;
+        go.AddComponent<ZNetView>();
+        go.AddComponent<Rigidbody>();
+        return go.AddComponent<T>();
+    }
+
+    [Fact]
+    public void CartsAndSummons_ComeAlongThroughThePickedPortal_SetDownBesideThePlayer()
+    {
+        using var world = new PortalWorld();
+        world.Portal("home", 0f);
+        world.Portal("mine", 500f).GetHoverText();
+        var cart = Creature<Vagon>("Cart", new Vector3(3f, 0f, 0f));
+        (cart.m_nview, cart.m_body) = (cart.GetComponent<ZNetView>(), cart.GetComponent<Rigidbody>());
+        cart.m_bodies = new[] { cart.m_body };
+        var skeleton = Creature<Character>("Skeleton", new Vector3(2f, 0f, 2f));
+        (skeleton.m_nview, skeleton.m_body, skeleton.m_tamed) = (skeleton.GetComponent<ZNetView>(), skeleton.GetComponent<Rigidbody>(), true);
+        skeleton.m_nview.GetZDO().Set(ZDOVars.s_follow, world.Player.GetPlayerName());
+        skeleton.gameObject.AddComponent<Tameable>().m_unsummonDistance = 30f;
+        Character.s_characters.Add(skeleton);
+
+        Assert.True(cart.Interact(world.Player, false, true));
+        Assert.False(cart.IsAttached());
+        world.Row("mine").onClick.Invoke();
+        world.Step(3f, areaReady: false); // on the way they hang above the destination
+        Assert.Equal(new Vector3(500f, 21.02f, 0f), cart.transform.position);
+        world.Step(6f, areaReady: false);
+        world.Step(0.1f);
+        world.Step(0.1f);
+
+        Assert.InRange(Vector3.Distance(cart.transform.position, world.Player.transform.position), 1f, 6f);
+        Assert.InRange(Vector3.Distance(skeleton.transform.position, world.Player.transform.position), 1f, 6f);
+        Assert.Equal(0.3f, cart.transform.position.y, 3);
+        Assert.False(cart.m_body.isKinematic);
+        Character.s_characters.Clear();
+    }
+
+    [Fact]
+    public void TamedThroughPortals_WithTheKey_ElseThePlainUse()
+    {
+        using var world = new PortalWorld("[8. Portals]\nPortalMap = false\n");
+        var home = world.Portal("home", 0f);
+        var away = world.Portal("away", 300f);
+        home.m_nview.GetZDO().m_connections[ZDOExtraData.ConnectionType.Portal] = away.m_nview.GetZDO().m_uid;
+        var wolf = Creature<Character>("Wolf", new Vector3(4f, 0f, 0f));
+        (wolf.m_nview, wolf.m_body, wolf.m_tamed) = (wolf.GetComponent<ZNetView>(), wolf.GetComponent<Rigidbody>(), true);
+        var tame = wolf.gameObject.AddComponent<Tameable>();
+        tame.m_character = wolf;
+
+        tame.Interact(world.Player, false, false); // a plain use pets it
+        Assert.False(world.Player.IsTeleporting());
+        Input.Held.Add(KeyCode.LeftAlt);
+        Assert.True(tame.Interact(world.Player, false, false));
+        Input.Held.Clear();
+        Assert.True(world.Player.IsTeleporting());
+        world.Step(9f, areaReady: false);
+        world.Step(0.1f);
+        world.Step(0.1f);
+        Assert.InRange(Vector3.Distance(wolf.transform.position, new Vector3(300f, 0f, 1f)), 1f, 8f);
+    }
 }
