@@ -46,6 +46,10 @@ public class Game : MonoBehaviour
     public static Game instance;
     public static bool isModded = true;
     public static int m_worldLevel;
+    public static float m_enemyDamageRate = 1f;
+    public int m_difficultyScaleMaxPlayers = 5;
+    public float m_damageScalePerPlayer = 0.04f;
+    public int GetPlayerDifficulty(Vector3 pos) => 1;
     public static bool m_noMap;
     public List<int> PortalPrefabHash = new();
     public void IncrementPlayerStat(PlayerStatType stat, float amount = 1f) => m_playerProfile.m_playerStats[0][stat] += amount;
@@ -122,6 +126,11 @@ public class ItemDrop : MonoBehaviour
             public float m_useDurabilityDrain = 1f, m_durabilityDrain = 1f;
             public Attack m_attack = new();
             public float m_placementDurabilityMax;
+            public float m_timedBlockBonus = 1.5f, m_perfectBlockStaminaRegen, m_blockPower = 10f;
+            public bool m_blockable = true;
+            public AiTarget m_aiTargetType = AiTarget.Enemy;
+            public HitData.DamageTypes m_damages;
+            public List<HitData.DamageModPair> m_damageModifiers = new();
             public bool m_teleportable = true;
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
         }
@@ -131,6 +140,9 @@ public class ItemDrop : MonoBehaviour
         public int m_quality = 1;
         public int m_variant;
         public bool m_cheated;
+        public enum AiTarget { Enemy, FriendHurt, Friends }
+        public HitData.DamageTypes GetDamage() => m_shared.m_damages;
+        public float GetBlockPower(float skillFactor) => m_shared.m_blockPower * (1f + skillFactor);
         public int m_worldLevel;
         public Dictionary<string, string> m_customData = new();
         public bool IsSameType(ItemData other) => other != null && m_shared.m_name == other.m_shared.m_name && m_quality == other.m_quality && m_worldLevel == other.m_worldLevel;
@@ -344,7 +356,17 @@ public class Character : MonoBehaviour
     public bool m_dead;
     public bool IsDead() => m_dead;
     public float m_health = 100f;
-    public void Damage(HitData hit) => m_health -= hit.m_damage;
+    public void Damage(HitData hit) => m_health -= hit.GetTotalDamage();
+    public float m_maxHealth = 100f, m_staggerDamage;
+    public float GetHealth() => m_health;
+    public float GetMaxHealth() => m_maxHealth;
+    public float GetHealthPercentage() => m_health / m_maxHealth;
+    public float GetStaggerTreshold() => m_maxHealth * 0.4f;
+    public HitData.DamageModifiers m_damageModifiers;
+    public HitData.DamageModifiers GetDamageModifiers() => m_damageModifiers;
+    public SEMan m_seman = new();
+    public SEMan GetSEMan() => m_seman;
+    public float GetSkillFactor(Skills.SkillType skill) => 0f;
     public bool m_tamed;
     public int m_level = 1;
     public Collider m_collider;
@@ -367,6 +389,8 @@ public class BaseAI : MonoBehaviour
     public bool IsAlerted() => m_alerted;
     public void SetAlerted(bool alert) => m_alerted = alert;
     public TimeSpan GetTimeSinceSpawned() => ZNet.instance.GetTime() - m_spawnTime;
+    /// <summary>Players and untamed creatures are each other's enemies.</summary>
+    public static bool IsEnemy(Character a, Character b) => a.IsPlayer() != b.IsPlayer() && !a.IsTamed() && !b.IsTamed();
     public bool CanSenseTarget(Character target) =>
         Vector3.Distance(transform.position, target.transform.position) <= Math.Max(m_viewRange, m_hearRange);
 }
@@ -443,9 +467,86 @@ public class Growup : MonoBehaviour
     }
 }
 
+/// <summary>Damage by type. Armour takes its amount off the total, shared out over the types; a
+/// modifier scales a type (resistant halves, weak adds half, immune drops it).</summary>
 public class HitData
 {
-    public float m_damage = 10f;
+    [Flags] public enum DamageType { Damage = 1, Blunt = 2, Slash = 4, Pierce = 8, Chop = 16, Pickaxe = 32, Fire = 64, Frost = 128, Lightning = 256, Poison = 512, Spirit = 1024 }
+    public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak }
+
+    [Serializable]
+    public struct DamageModPair
+    {
+        public DamageType m_type;
+        public DamageModifier m_modifier;
+    }
+
+    [Serializable]
+    public struct DamageTypes
+    {
+        public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
+        public DamageTypes Clone() => this;
+        public void Modify(float multiplier)
+        {
+            m_damage *= multiplier; m_blunt *= multiplier; m_slash *= multiplier; m_pierce *= multiplier; m_chop *= multiplier;
+            m_pickaxe *= multiplier; m_fire *= multiplier; m_frost *= multiplier; m_lightning *= multiplier; m_poison *= multiplier; m_spirit *= multiplier;
+        }
+        public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_chop + m_pickaxe + m_fire + m_frost + m_lightning + m_poison + m_spirit;
+        public float GetTotalBlockableDamage() => m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
+        public float GetTotalStaggerDamage() => m_blunt + m_slash + m_pierce + m_lightning;
+        public void ApplyArmor(float ac)
+        {
+            float total = GetTotalDamage();
+            if (total > 0f) Modify(Math.Max(0f, total - ac) / total);
+        }
+    }
+
+    [Serializable]
+    public struct DamageModifiers
+    {
+        public DamageModifier m_blunt, m_slash, m_pierce, m_fire, m_frost, m_lightning, m_poison, m_spirit;
+        public void Apply(List<DamageModPair> modifiers)
+        {
+            foreach (var pair in modifiers)
+            {
+                if ((pair.m_type & DamageType.Blunt) != 0) m_blunt = pair.m_modifier;
+                if ((pair.m_type & DamageType.Slash) != 0) m_slash = pair.m_modifier;
+                if ((pair.m_type & DamageType.Pierce) != 0) m_pierce = pair.m_modifier;
+                if ((pair.m_type & DamageType.Fire) != 0) m_fire = pair.m_modifier;
+                if ((pair.m_type & DamageType.Frost) != 0) m_frost = pair.m_modifier;
+                if ((pair.m_type & DamageType.Lightning) != 0) m_lightning = pair.m_modifier;
+                if ((pair.m_type & DamageType.Poison) != 0) m_poison = pair.m_modifier;
+                if ((pair.m_type & DamageType.Spirit) != 0) m_spirit = pair.m_modifier;
+            }
+        }
+    }
+
+    static float Factor(DamageModifier modifier) => modifier switch
+    {
+        DamageModifier.Resistant => 0.5f, DamageModifier.VeryResistant => 0.25f, DamageModifier.Weak => 1.5f,
+        DamageModifier.VeryWeak => 2f, DamageModifier.Immune => 0f, _ => 1f,
+    };
+
+    public DamageTypes m_damage = new() { m_damage = 10f };
+    public float GetTotalDamage() => m_damage.GetTotalDamage();
+    public float GetTotalBlockableDamage() => m_damage.GetTotalBlockableDamage();
+    public void ApplyArmor(float ac) => m_damage.ApplyArmor(ac);
+    public void ApplyResistance(DamageModifiers modifiers, out DamageModifier significantModifier)
+    {
+        m_damage.m_blunt *= Factor(modifiers.m_blunt); m_damage.m_slash *= Factor(modifiers.m_slash); m_damage.m_pierce *= Factor(modifiers.m_pierce);
+        m_damage.m_fire *= Factor(modifiers.m_fire); m_damage.m_frost *= Factor(modifiers.m_frost); m_damage.m_lightning *= Factor(modifiers.m_lightning);
+        m_damage.m_poison *= Factor(modifiers.m_poison); m_damage.m_spirit *= Factor(modifiers.m_spirit);
+        significantModifier = DamageModifier.Normal;
+    }
+    /// <summary>A block takes the blocked amount off the blockable types, shared out over them.</summary>
+    public void BlockDamage(float damage)
+    {
+        float blockable = GetTotalBlockableDamage();
+        if (blockable <= 0f) return;
+        float keep = Math.Max(0f, blockable - damage) / blockable;
+        m_damage.m_blunt *= keep; m_damage.m_slash *= keep; m_damage.m_pierce *= keep; m_damage.m_fire *= keep;
+        m_damage.m_frost *= keep; m_damage.m_lightning *= keep; m_damage.m_poison *= keep; m_damage.m_spirit *= keep;
+    }
     public Vector3 m_point;
     public Character m_attacker;
     public Character GetAttacker() => m_attacker;
@@ -458,6 +559,12 @@ public class Attack
     public ItemDrop.ItemData m_weapon;
     public Character m_hitTarget;
     public float m_attackStamina = 10f, m_attackEitr, m_harvestRadius, m_harvestRadiusMaxLevel;
+    public enum AttackType { Horizontal, Vertical, Projectile, None, Area, TriggerProjectile }
+    public AttackType m_attackType;
+    public float m_staggerMultiplier = 1f, m_burstInterval, m_damageMultiplier = 1f, m_damageMultiplierPerMissingHP,
+        m_damageMultiplierByTotalHealthMissing, m_lastChainDamageMultiplier = 2f;
+    public int m_projectiles = 1, m_projectileBursts = 1, m_attackChainLevels;
+    public GameObject m_attackProjectile, m_spawnOnHit, m_spawnOnTrigger;
     public string m_attackAnimation = "swing";
     void Wear() => m_weapon.m_durability -= m_weapon.m_shared.m_useDurabilityDrain;
     public void DoMeleeAttack()
@@ -478,6 +585,11 @@ public class Humanoid : Character
 
     public Inventory GetInventory() => m_inventory;
     public ItemDrop.ItemData GetCurrentBlocker() => m_leftItem ?? m_rightItem;
+    public float m_perfectBlockStaminaDrain = 0f, m_blockStaminaDrain = 10f;
+    public float GetEquipmentBlockStaminaModifier() => 0f;
+    /// <summary>The armour of the worn pieces.</summary>
+    public float m_bodyArmor;
+    public float GetBodyArmor() => m_bodyArmor;
     /// <summary>Wear as the game takes it: the blocker per block, a held item over time.</summary>
     public bool BlockAttack(HitData hit, Character attacker)
     {
@@ -545,8 +657,7 @@ public class Player : Humanoid
     public readonly List<(MessageHud.MessageType type, string text)> Messages = new();
 
     public long m_playerID = 1;
-    public SEMan m_seman = new();
-    public SEMan GetSEMan() => m_seman;
+    public float GetStamina() => m_stamina;
     public static void GetPlayersInRange(Vector3 point, float range, List<Player> players) =>
         players.AddRange(s_players.Where(p => Vector3.Distance(p.transform.position, point) < range));
     public Skills m_skills = new();
@@ -1249,6 +1360,7 @@ public class ZNet : MonoBehaviour
     public bool m_isServer, m_badConnection;
     public List<ZNetPeer> m_peers = new();
     public bool IsServer() => m_isServer;
+    public int GetNrOfPlayers() => Player.s_players.Count;
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.FirstOrDefault();
     public bool HasBadConnection() => m_badConnection;
@@ -1360,6 +1472,7 @@ public static class ZDOVars
     public static readonly int s_cheated = "cheated".GetStableHashCode();
     public static readonly int s_pregnant = "pregnant".GetStableHashCode();
     public static readonly int s_follow = "follow".GetStableHashCode();
+    public static readonly int s_randomSkillFactor = "RandomSkillFactor".GetStableHashCode();
     public static readonly int s_lovePoints = "lovePoints".GetStableHashCode();
     public static readonly int s_tameTimeLeft = "TameTimeLeft".GetStableHashCode();
     public static readonly int s_tag = "tag".GetStableHashCode();
@@ -1468,6 +1581,38 @@ public class PlayerProfile
 }
 
 public class Switch : MonoBehaviour { }
+
+public interface IProjectile { }
+
+public class Projectile : MonoBehaviour, IProjectile
+{
+    public HitData.DamageTypes m_damage;
+    public bool m_blockable = true, m_onlySpawnedProjectilesDealDamage, m_projectilesInheritHitData, m_divideDamageBetweenProjectiles, m_oneOfEachRandomSpawn;
+    public GameObject m_spawnOnHit;
+    public int m_spawnCount = 1, m_randomSpawnOnHitCount = 1;
+    public List<GameObject> m_randomSpawnOnHit = new();
+}
+
+public class Aoe : MonoBehaviour, IProjectile
+{
+    public HitData.DamageTypes m_damage;
+    public bool m_useAttackSettings = true, m_blockable = true;
+    public HitData.DamageTypes GetDamage(int itemQuality) => m_damage;
+}
+
+/// <summary>The name tags over creatures; the game updates them each frame.</summary>
+public class EnemyHud : MonoBehaviour
+{
+    public class HudData
+    {
+        public Character m_character;
+        public GameObject m_gui;
+        public TMPro.TextMeshProUGUI m_name;
+        public bool m_isMount;
+    }
+    public readonly Dictionary<Character, HudData> m_huds = new();
+    public void UpdateHuds(Player player, Sadle sadle, float dt) { }
+}
 
 public class Sadle : MonoBehaviour
 {
@@ -1685,7 +1830,7 @@ public class WearNTear : MonoBehaviour
     public Vector3 GetCOM() => transform.position;
     public float GetSupport() => m_support;
     public static Vector3 FindSupportPoint(Vector3 com, WearNTear wnt, Collider otherCollider) => wnt.transform.position;
-    public void Damage(HitData hit) => ApplyDamage(hit.m_damage, hit);
+    public void Damage(HitData hit) => ApplyDamage(hit.GetTotalDamage(), hit);
     public bool ApplyDamage(float damage, HitData hitData = null)
     {
         m_health -= damage;
@@ -1871,6 +2016,11 @@ public class SEMan
     public static readonly int s_statusEffectRested = "Rested".GetStableHashCode();
     public readonly HashSet<StatusEffect.StatusAttribute> m_attributes = new();
     public bool HaveStatusAttribute(StatusEffect.StatusAttribute value) => m_attributes.Contains(value);
+    /// <summary>No status effect changes blocks, stagger or attacks here.</summary>
+    public void ModifyTimedBlockBonus(ref float timedBlockBonus) { }
+    public void ModifyStagger(float baseValue, ref float use) { }
+    public void ModifyBlockStaminaUsage(float baseStaminaUse, ref float staminaUse, bool minZero = true) { }
+    public void ModifyAttack(Skills.SkillType skill, ref HitData hitData) { }
 }
 
 public class ObjectDB : MonoBehaviour

@@ -32,6 +32,8 @@ namespace TMPro
         public Vector2 GetPreferredValues(string t, float width, float height) =>
             new(width, fontSize * 1.2f * t.Split('\n').Sum(line => Math.Max(1, (int)Math.Ceiling(line.Length * fontSize * 0.5f / width))));
         public HorizontalAlignmentOptions horizontalAlignment { get; set; }
+        /// <summary>The text's box, from its left edge, half the font size wide per letter.</summary>
+        public Bounds textBounds => new(new Vector3(text.Length * fontSize * 0.25f, 0f, 0f), new Vector3(text.Length * fontSize * 0.5f, fontSize, 0f));
         public TMP_FontAsset font { get; set; }
         public UnityEngine.Material fontSharedMaterial { get; set; }
         public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) { }

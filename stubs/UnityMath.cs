@@ -94,6 +94,8 @@ namespace UnityEngine
         public Vector3 center, size;
         public Bounds(Vector3 center, Vector3 size) { this.center = center; this.size = size; }
         public Vector3 extents => size * 0.5f;
+        public Vector3 max => center + extents;
+        public Vector3 min => center - extents;
     }
 
     public struct Color

@@ -121,4 +121,46 @@ public class CombatTests
         Player.m_localPlayer = null;
         Object.Destroy(player.gameObject);
     }
+
+    [Fact]
+    public void ParryHint_ShieldAfterTheName_CrossedOutForAnAttackTooStrong_NoneForFriends()
+    {
+        using var host = new PluginHost();
+        var player = LocalPlayer();
+        player.m_skills.m_skills.Add(new Skills.SkillDef { m_skill = Skills.SkillType.Blocking, m_icon = new Sprite() });
+        player.m_leftItem = new ItemDrop.ItemData { m_shared = { m_itemType = ItemDrop.ItemData.ItemType.Shield, m_blockPower = 20f, m_timedBlockBonus = 2f } };
+        var hud = new GameObject("EnemyHud").AddComponent<EnemyHud>();
+        Game.instance = new GameObject("Game").AddComponent<Game>();
+        GameObject Tag(string name, float blunt, bool blockable = true, bool tamed = false)
+        {
+            var enemy = new GameObject(name).AddComponent<Humanoid>();
+            enemy.m_tamed = tamed;
+            enemy.GetInventory().AddItem(new ItemDrop.ItemData
+            {
+                m_shared = { m_name = "$item_club", m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon, m_blockable = blockable, m_damages = { m_blunt = blunt } },
+            }, new Vector2i(0, 0));
+            var label = new GameObject("Name", typeof(RectTransform)).AddComponent<TMPro.TextMeshProUGUI>();
+            label.text = name;
+            hud.m_huds[enemy] = new EnemyHud.HudData { m_character = enemy, m_gui = new GameObject("Gui"), m_name = label };
+            return label.gameObject;
+        }
+        var greyling = Tag("Greyling", 10f);
+        var troll = Tag("Troll", 400f);
+        var fire = Tag("Surtling", 5f, blockable: false);
+        var wolf = Tag("Wolf", 10f, tamed: true);
+        GameObject Icon(GameObject label) => label.transform.Find("QoLParryHint")?.gameObject;
+
+        hud.UpdateHuds(player, null, 0.1f);
+
+        Assert.True(Icon(greyling).activeSelf);
+        Assert.False(Icon(greyling).transform.Find("Strike").gameObject.activeSelf);
+        Assert.True(Icon(troll).transform.Find("Strike").gameObject.activeSelf);
+        Assert.True(Icon(fire).transform.Find("Strike").gameObject.activeSelf);
+        Assert.Null(Icon(wolf));
+        player.m_leftItem = null; // nothing to parry with
+        hud.UpdateHuds(player, null, 0.1f);
+        Assert.False(Icon(greyling).activeSelf);
+        Player.m_localPlayer = null;
+        Game.instance = null;
+    }
 }
