@@ -53,6 +53,7 @@ public sealed class BuildWorld : System.IDisposable
         ZInput.s_held.Clear();
         Input.Held.Clear();
         Player.m_localPlayer = null;
+        (GameCamera.instance, ZoneSystem.instance, Game.instance, ObjectDB.instance, ZNetScene.instance) = (null, null, null, null, null);
         Host.Dispose();
     }
 }

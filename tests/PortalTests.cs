@@ -76,6 +76,7 @@ public sealed class PortalWorld : System.IDisposable
         Minimap.instance = null;
         InventoryGui.instance = null;
         Hud.instance = null;
+        (ZNet.instance, ZNetScene.instance, ZDOMan.instance, ZoneSystem.instance, Game.instance) = (null, null, null, null, null);
         Host.Dispose();
     }
 }

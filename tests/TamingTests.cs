@@ -49,6 +49,7 @@ public sealed class Meadow : IDisposable
         Character.s_characters.Clear();
         Player.s_players.Clear();
         Player.m_localPlayer = null;
+        (ZNet.instance, ZNetScene.instance) = (null, null);
         Host.Dispose();
     }
 }
