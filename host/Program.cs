@@ -21,6 +21,7 @@ InventoryGui.instance = gui;
 gui.Show(null);
 Input.Pressed.Add(Plugin.SortKey.Value);
 gui.Update();
+MonoBehaviour.RunCoroutines(); // the frame's coroutine step, as the engine's loop runs it
 Input.Pressed.Clear();
 foreach (var item in inventory.GetAllItems())
     System.Console.WriteLine($"{item.m_shared.m_name} x{item.m_stack} at {item.m_gridPos.x},{item.m_gridPos.y}");
