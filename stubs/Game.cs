@@ -2239,7 +2239,6 @@ public class GameCamera : MonoBehaviour
 
 namespace Splatform
 {
-    /// <summary>The game's platform layer; the plug-in names only its namespace.</summary>
-    public static class PlatformManager { }
+    /// <summary>The game's platform layer: who placed a map pin.</summary>
     public struct PlatformUserID { }
 }
