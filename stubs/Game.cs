@@ -52,7 +52,7 @@ public class Game : MonoBehaviour
     public int GetPlayerDifficulty(Vector3 pos) => 1;
     public static bool m_noMap;
     public List<int> PortalPrefabHash = new();
-    public void IncrementPlayerStat(PlayerStatType stat, float amount = 1f) => m_playerProfile.m_playerStats[0][stat] += amount;
+    public void IncrementPlayerStat(PlayerStatType stat, float amount = 1f, bool cheated = false) => m_playerProfile.m_playerStats[0][stat] += amount;
     /// <summary>A kill the server tells about; the game counts it in the profile's stats.</summary>
     public void RPC_RegisterKill(long sender, string enemyName) => m_playerProfile.m_playerStats[0][PlayerStatType.EnemyKills]++;
     public static float m_durabilityRate = 1f, m_skillReductionRate = 1f;
@@ -133,6 +133,7 @@ public class ItemDrop : MonoBehaviour
             public List<HitData.DamageModPair> m_damageModifiers = new();
             public bool m_teleportable = true;
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
+            public PieceTable m_buildPieces;
         }
 
         public SharedData m_shared = new();
@@ -558,7 +559,14 @@ public class Attack
     public Humanoid m_character;
     public ItemDrop.ItemData m_weapon;
     public Character m_hitTarget;
-    public float m_attackStamina = 10f, m_attackEitr, m_harvestRadius, m_harvestRadiusMaxLevel;
+    public float m_attackStamina = 10f, m_attackEitr, m_harvestRadius, m_harvestRadiusMaxLevel, m_attackHeight = 1f, m_attackOffset, m_attackRange = 1.5f;
+    public bool m_harvest;
+    public static int m_harvestRayMask;
+    public void GetMeleeAttackDir(out Transform originJoint, out Vector3 attackDir)
+    {
+        originJoint = m_character.transform;
+        attackDir = m_character.transform.forward;
+    }
     public enum AttackType { Horizontal, Vertical, Projectile, None, Area, TriggerProjectile }
     public AttackType m_attackType;
     public float m_staggerMultiplier = 1f, m_burstInterval, m_damageMultiplier = 1f, m_damageMultiplierPerMissingHP,
@@ -709,11 +717,26 @@ public class Player : Humanoid
     public Ship GetControlledShip() => m_controlledShip;
     public bool IsRiding() => m_riding;
     public ItemDrop.ItemData GetRightItem() => m_rightItem;
-    /// <summary>Placing and repairing wear the tool in hand; a hit wears every armour piece worn.</summary>
+    /// <summary>Placing and repairing wear the tool in hand; a hit wears every armour piece worn. A press of
+    /// Attack places the chosen piece where its ghost stands.</summary>
     public void UpdatePlacement(bool takeInput, float dt)
     {
-        if (m_placeMode && takeInput) m_rightItem.m_durability -= m_rightItem.m_shared.m_useDurabilityDrain;
+        if (!m_placeMode || !takeInput) return;
+        UpdatePlacementGhost(false);
+        if (m_placementGhost != null && ZInput.GetButtonDown("Attack") && m_buildPieces?.GetSelectedPiece() is Piece piece)
+            PlacePiece(piece, m_placementGhost.transform.position, m_placementGhost.transform.rotation, true);
+        m_rightItem.m_durability -= m_rightItem.m_shared.m_useDurabilityDrain;
     }
+    /// <summary>The ghost is a still copy of the chosen piece; it stays where it is put, as nothing aims here.</summary>
+    public void SetupPlacementGhost()
+    {
+        if (m_placementGhost != null) UnityEngine.Object.Destroy(m_placementGhost);
+        var piece = m_buildPieces?.GetSelectedPiece();
+        if (piece == null) return;
+        m_placementGhost = UnityEngine.Object.Instantiate(piece.gameObject);
+        m_placementGhost.name = piece.gameObject.name;
+    }
+    public void UpdatePlacementGhost(bool flashGuardStone) { }
     public void Repair(ItemDrop.ItemData toolItem, Piece repairPiece) => toolItem.m_durability -= toolItem.m_shared.m_useDurabilityDrain;
     public void DamageArmorDurability(HitData hit)
     {
@@ -721,6 +744,10 @@ public class Player : Humanoid
             armor.m_durability -= 1f;
     }
     public CraftingStation m_currentStation;
+    public PieceTable m_buildPieces;
+    public int m_placeRayMask, m_buildRemoveDebt;
+    public float m_deepSnowBuildHeight = 0.1f, m_scrollCurrAmount, m_scrollAmountThreshold = 0.1f, m_placeRotationDegrees = 22.5f;
+    public float GetPlaceDurability(ItemDrop.ItemData tool) => tool.m_shared.m_useDurabilityDrain;
     public bool m_noPlacementCost;
     public CraftingStation GetCurrentCraftingStation() => m_currentStation;
     public bool NoCostCheat() => m_noPlacementCost;
@@ -759,6 +786,7 @@ public class Player : Humanoid
         var placed = UnityEngine.Object.Instantiate(piece.gameObject, pos, rot);
         placed.name = piece.gameObject.name;
         placed.GetComponent<Piece>().SetCreator(GetPlayerID());
+        foreach (var done in placed.GetComponentsInChildren<IPlaced>()) done.OnPlaced();
         return true;
     }
 
@@ -1072,6 +1100,7 @@ public class ZoneSystem : MonoBehaviour
     public bool GetGlobalKey(GlobalKeys key, out float value) => m_globalKeyValues.TryGetValue(key, out value);
     public bool IsZoneLoaded(Vector2s zone) => true;
     public int m_blockRayMask;
+    public float m_waterLevel = 30f;
     public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000)
     {
         height = WorldGenerator.instance.GetHeight(p.x, p.z);
@@ -1200,6 +1229,7 @@ public class ZNetView : MonoBehaviour
         m_zdo.SetOwner(ZDOMan.GetSessionID());
     }
     public void Destroy() => UnityEngine.Object.Destroy(gameObject);
+    public void SetLocalScale(Vector3 scale) => transform.localScale = scale;
     public ZDO GetZDO() => m_zdo;
     public readonly List<(string method, object[] args)> SentRPCs = new();
     /// <summary>Sent calls are kept; one this view registered is also run, as its owner's game would.</summary>
@@ -1220,6 +1250,7 @@ public class ZDO
     readonly Dictionary<int, object> _values = new();
     public float GetFloat(int hash, float defaultValue = 0f) => _values.TryGetValue(hash, out var v) ? (float)v : defaultValue;
     public void Set(int hash, float value) => _values[hash] = value;
+    public void Set(int hash, bool value) => _values[hash] = value;
     public int GetInt(int hash, int defaultValue = 0) => _values.TryGetValue(hash, out var v) ? (int)v : defaultValue;
     public void Set(int hash, int value) => _values[hash] = value;
     public string GetString(int hash, string defaultValue = "") => _values.TryGetValue(hash, out var v) ? (string)v : defaultValue;
@@ -1400,9 +1431,45 @@ public static class Floating
     public static float GetWaterLevel(Vector3 p, ref WaterVolume previousAndOut) => 30f;
 }
 
-public class Heightmap
+/// <summary>A square of ground of one biome, tilled or not, as wide as m_width around its transform.</summary>
+public class Heightmap : MonoBehaviour
 {
     [Flags] public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512 }
+    static readonly List<Heightmap> s_heightmaps = new();
+    public float m_width = 64f, m_vegetation = 1f, m_snow;
+    public Biome m_biome = Biome.Meadows;
+    public bool m_cultivated;
+    void Awake() => s_heightmaps.Add(this);
+    void OnDestroy() => s_heightmaps.Remove(this);
+    public static Heightmap FindHeightmap(Vector3 point) => s_heightmaps.FirstOrDefault(h =>
+        Math.Abs(point.x - h.transform.position.x) <= h.m_width / 2f && Math.Abs(point.z - h.transform.position.z) <= h.m_width / 2f);
+    public static Biome FindBiome(Vector3 point) => FindHeightmap(point)?.m_biome ?? Biome.None;
+    public Biome GetBiome(Vector3 point) => m_biome;
+    public bool IsCultivated(Vector3 point) => m_cultivated;
+    public float GetVegetationMask(Vector3 point) => m_vegetation;
+    public float GetCultivationMask(Vector3 point) => m_snow;
+}
+
+/// <summary>Shields what lies within its radius.</summary>
+public class ShieldGenerator : MonoBehaviour
+{
+    static readonly List<ShieldGenerator> s_shields = new();
+    public float m_radius = 10f;
+    void Awake() => s_shields.Add(this);
+    void OnDestroy() => s_shields.Remove(this);
+    public static bool IsInsideShield(Vector3 point) => s_shields.Any(s => Vector3.Distance(s.transform.position, point) < s.m_radius);
+}
+
+/// <summary>A place of the world; one marked no-build refuses building within its radius.</summary>
+public class Location : MonoBehaviour
+{
+    static readonly List<Location> s_locations = new();
+    public bool m_noBuild = true;
+    public float m_exteriorRadius = 20f;
+    void Awake() => s_locations.Add(this);
+    void OnDestroy() => s_locations.Remove(this);
+    public static bool IsInsideNoBuildLocation(Vector3 point) =>
+        s_locations.Any(l => l.m_noBuild && Vector3.Distance(l.transform.position, point) < l.m_exteriorRadius);
 }
 
 public class EnvSetup
@@ -1477,6 +1544,8 @@ public static class ZDOVars
     public static readonly int s_tameTimeLeft = "TameTimeLeft".GetStableHashCode();
     public static readonly int s_tag = "tag".GetStableHashCode();
     public static readonly int s_inUse = "InUse".GetStableHashCode();
+    public static readonly int s_picked = "picked".GetStableHashCode();
+    public static readonly int s_pickedTime = "picked_time".GetStableHashCode();
 }
 
 public static class StringExtensionMethods
@@ -1576,6 +1645,8 @@ public class PlayerProfile
     public string m_playerName = "Player";
     public long m_playerID = 1;
 
+    public Dictionary<string, float> m_builds = new();
+    public void IncrementStatBuildPiecePlaced(string name, float amount, bool cheated) => m_builds[name] = m_builds.GetValueOrDefault(name) + amount;
     public string GetName() => m_playerName;
     public long GetPlayerID() => m_playerID;
 }
@@ -1629,9 +1700,92 @@ public class DamageText : MonoBehaviour
     public void ShowText(TextType type, Vector3 pos, float dmg, bool player = false) => m_shown.Add((type, pos));
 }
 
+/// <summary>Gives its item when picked; one that respawns is picked until its time has passed and its
+/// spawn check, if any, allows it.</summary>
 public class Pickable : MonoBehaviour
 {
     public float m_maxLevelBonusChance = 0.25f;
+    public delegate bool SpawnCheck(Pickable p);
+    public SpawnCheck m_spawnCheck;
+    public GameObject m_itemPrefab;
+    public int m_amount = 1;
+    public float m_respawnTimeMinutes;
+    public bool m_harvestable;
+    ZNetView m_nview;
+    void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_respawnTimeMinutes > 0f) InvokeRepeating(nameof(UpdateRespawn), 1f, 1f);
+    }
+    public bool GetPicked() => m_nview.GetZDO().GetBool(ZDOVars.s_picked);
+    public void SetPicked(bool picked)
+    {
+        m_nview.GetZDO().Set(ZDOVars.s_picked, picked);
+        if (picked) m_nview.GetZDO().Set(ZDOVars.s_pickedTime, ZNet.instance.GetTime().Ticks);
+    }
+    public bool CanBePicked() => !GetPicked();
+    void UpdateRespawn()
+    {
+        long picked = m_nview.GetZDO().GetLong(ZDOVars.s_pickedTime);
+        if (GetPicked() && (ZNet.instance.GetTime() - new DateTime(picked)).TotalMinutes >= m_respawnTimeMinutes &&
+            (m_spawnCheck == null || m_spawnCheck(this)))
+            SetPicked(false);
+    }
+    public bool Interact(Humanoid character, bool repeat, bool alt)
+    {
+        if (!CanBePicked()) return false;
+        RPC_Pick(ZNet.GetUID());
+        return true;
+    }
+    /// <summary>The owner drops the item and marks it picked.</summary>
+    public void RPC_Pick(long sender)
+    {
+        if (!m_nview.IsOwner() || GetPicked()) return;
+        ItemDrop.DropItem(m_itemPrefab.GetComponent<ItemDrop>().m_itemData, m_amount, transform.position, Quaternion.identity);
+        SetPicked(true);
+    }
+    public string GetHoverText() => GetPicked() ? "" : Localization.instance.Localize(name);
+}
+
+/// <summary>How a planted piece fares where it stands.</summary>
+public class Plant : MonoBehaviour
+{
+    public enum Status { Healthy, NoSun, NotEnoughSpace, WrongBiome, NotCultivated, NoAttachPiece, TooWet, TooHot, TooCold }
+    public float m_growTime = 10f, m_growTimeMax = 2000f, m_growRadius = 1f, m_attachDistance;
+    public Status m_status;
+    public Status GetStatus() => m_status;
+}
+
+/// <summary>A tree: hits wear it down; the grow call only plays its growing.</summary>
+public class TreeBase : MonoBehaviour
+{
+    public EffectList m_hitEffect = new();
+    public float m_health = 100f;
+    public int m_grown;
+    void Awake() { }
+    public void Grow() => m_grown++;
+    public void Damage(HitData hit) => m_health -= hit.GetTotalDamage();
+}
+
+/// <summary>What a tool builds; the piece at m_selected is the one chosen.</summary>
+public class PieceTable : MonoBehaviour
+{
+    public List<GameObject> m_pieces = new();
+    public Skills.SkillType m_skill;
+    public int m_selected;
+    public Piece GetSelectedPiece() => m_selected < m_pieces.Count ? m_pieces[m_selected]?.GetComponent<Piece>() : null;
+}
+
+/// <summary>A name shown when looked at.</summary>
+public class HoverText : MonoBehaviour
+{
+    public string m_text = "";
+    public string GetHoverText() => Localization.instance.Localize(m_text);
+}
+
+public interface IPlaced
+{
+    void OnPlaced();
 }
 
 public class FishingFloat : MonoBehaviour
@@ -1698,6 +1852,13 @@ public class MaterialMan
     public static MaterialMan instance = new();
     public readonly Dictionary<(GameObject, int), Color> m_values = new();
     public void SetValue(GameObject go, int nameID, Color value) => m_values[(go, nameID)] = value;
+    public readonly Dictionary<(GameObject, int), float> m_floats = new();
+    public void SetValue(GameObject go, int nameID, float value, bool forceOverride) => m_floats[(go, nameID)] = value;
+    public void ResetValue(GameObject go, int nameID)
+    {
+        m_values.Remove((go, nameID));
+        m_floats.Remove((go, nameID));
+    }
 }
 
 public class PrivateArea : MonoBehaviour
@@ -2189,6 +2350,8 @@ public static class ZInput
     public static bool GetButtonDown(string name) => s_pressed.Contains(name);
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
     public static bool GetButton(string name) => s_held.Contains(name);
+    public static float s_scroll;
+    public static float GetMouseScrollWheel() => s_scroll;
 }
 
 public class UIGamePad : MonoBehaviour
@@ -2202,7 +2365,17 @@ public class Piece : MonoBehaviour
     public ZNetView m_nview;
     public Requirement[] m_resources = Array.Empty<Requirement>();
     public CraftingStation m_craftingStation;
-    public bool m_canBeRemoved = true, m_repairPiece;
+    public bool m_canBeRemoved = true, m_repairPiece, m_removePiece;
+    public enum PieceCategory { Misc, Crafting, BuildingWorkbench, BuildingStonecutter, Furniture }
+    public PieceCategory m_category;
+    public string m_description = "";
+    public Sprite m_icon;
+    public EffectList m_placeEffect = new();
+    public bool m_enabled = true, m_groundOnly, m_cultivatedGroundOnly, m_vegetationGroundOnly, m_notOnTiltingSurface, m_noInWater,
+        m_allowedInDeepSnow, m_requireDeepSnow, m_randomInitBuildRotation;
+    public Heightmap.Biome m_onlyInBiome;
+    public float m_blockRadius;
+    public List<Piece> m_blockingPieces = new();
     public float m_returnResourceHeightOffset = 1f;
     public long m_creator;
     public GlobalKeys FreeBuildKey() => GlobalKeys.NoBuildCost;

@@ -171,6 +171,9 @@ namespace UnityEngine
             foreach (var cc in clones.Values.OfType<Component>())
                 foreach (var field in cc.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
                     if (field.GetValue(cc) is Object o && clones.TryGetValue(o, out var own)) field.SetValue(cc, own);
+            // Then, as in Unity, each behaviour of an active copy wakes.
+            foreach (var behaviour in clones.Values.OfType<MonoBehaviour>().ToList())
+                if (behaviour.gameObject.activeInHierarchy) behaviour.RunMessage("Awake");
             return copy;
         }
 
@@ -240,18 +243,29 @@ namespace UnityEngine
             if (routine.MoveNext()) Running.Add(routine);
             return new Coroutine();
         }
-        /// <summary>The host calls this once a frame, as the engine's loop would.</summary>
+        sealed class Repeat { public MonoBehaviour Behaviour; public string Method; public float Next, Rate; }
+        static readonly List<Repeat> Repeating = new();
+        /// <summary>The host calls this once a frame, as the engine's loop would; repeated calls that are
+        /// due by Time.time run too.</summary>
         public static void RunCoroutines()
         {
             foreach (var routine in Running.ToArray())
                 if (!routine.MoveNext()) Running.Remove(routine);
+            Repeating.RemoveAll(r => !r.Behaviour);
+            foreach (var repeat in Repeating.ToArray())
+                if (repeat.Behaviour && Time.time >= repeat.Next)
+                {
+                    repeat.Next = Time.time + repeat.Rate;
+                    repeat.Behaviour.RunMessage(repeat.Method);
+                }
         }
         public void StopCoroutine(Coroutine routine) { }
         public void Invoke(string methodName, float time) => RunMessage(methodName);
         public void CancelInvoke() { }
         public void CancelInvoke(string methodName) { }
         public bool IsInvoking(string methodName) => false;
-        public void InvokeRepeating(string methodName, float time, float repeatRate) { }
+        public void InvokeRepeating(string methodName, float time, float repeatRate) =>
+            Repeating.Add(new Repeat { Behaviour = this, Method = methodName, Next = Time.time + time, Rate = repeatRate });
     }
 
     public sealed class Coroutine { }
@@ -382,11 +396,31 @@ namespace UnityEngine
         Vector3 Half => new(size.x * transform.lossyScale.x / 2f, size.y * transform.lossyScale.y / 2f, size.z * transform.lossyScale.z / 2f);
     }
 
+    public class SphereCollider : Collider
+    {
+        public float radius = 0.5f;
+    }
+
+    public class MeshCollider : Collider
+    {
+        public bool convex;
+    }
+
+    public static class Shader
+    {
+        static readonly List<string> Names = new();
+        public static int PropertyToID(string name)
+        {
+            if (!Names.Contains(name)) Names.Add(name);
+            return Names.IndexOf(name) + 1;
+        }
+    }
+
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 
     public struct RaycastHit
     {
-        public Vector3 point;
+        public Vector3 point, normal;
         public float distance;
         public Collider collider;
     }
@@ -422,7 +456,15 @@ namespace UnityEngine
     public static class Physics
     {
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask) =>
-            Object.FindObjectsByType<Collider>(FindObjectsSortMode.None).Where(c => Vector3.Distance(c.transform.position, position) <= radius).ToArray();
+            Object.FindObjectsByType<Collider>(FindObjectsSortMode.None).Where(c => c.enabled && c.gameObject.activeInHierarchy &&
+                Vector3.Distance(c.transform.position, position) <= radius).ToArray();
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask)
+        {
+            var found = OverlapSphere(position, radius, layerMask);
+            int count = Math.Min(found.Length, results.Length);
+            Array.Copy(found, results, count);
+            return count;
+        }
 
         static IEnumerable<BoxCollider> Boxes() => Object.FindObjectsByType<BoxCollider>(FindObjectsSortMode.None).Where(b => b.enabled && b.gameObject.activeInHierarchy);
 
@@ -434,19 +476,25 @@ namespace UnityEngine
             foreach (var box in Boxes())
             {
                 float near = 0f, far = best;
+                var normal = Vector3.zero;
                 bool miss = false;
                 for (int axis = 0; axis < 3 && !miss; axis++)
                 {
                     float o = origin[axis], d = direction[axis], lo = box.Min[axis], hi = box.Max[axis];
                     if (Math.Abs(d) < 1e-6f) { miss = o < lo || o > hi; continue; }
                     float t1 = (lo - o) / d, t2 = (hi - o) / d;
-                    near = Math.Max(near, Math.Min(t1, t2));
+                    if (Math.Min(t1, t2) > near)
+                    {
+                        near = Math.Min(t1, t2);
+                        float side = d > 0 ? -1f : 1f;
+                        normal = axis == 0 ? new Vector3(side, 0f, 0f) : axis == 1 ? new Vector3(0f, side, 0f) : new Vector3(0f, 0f, side);
+                    }
                     far = Math.Min(far, Math.Max(t1, t2));
                     miss = near > far;
                 }
                 if (miss) continue;
                 best = near;
-                hitInfo = new RaycastHit { point = origin + direction * near, distance = near, collider = box };
+                hitInfo = new RaycastHit { point = origin + direction * near, normal = normal, distance = near, collider = box };
             }
             return hitInfo.collider != null;
         }

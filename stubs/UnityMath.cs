@@ -80,6 +80,17 @@ namespace UnityEngine
                 cx * cy * sz - sx * sy * cz, cx * cy * cz + sx * sy * sz);
         }
         public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
+        /// <summary>The angles Euler takes, each from 0 to 360.</summary>
+        public Vector3 eulerAngles
+        {
+            get
+            {
+                static float Deg(float rad) => (rad * Mathf.Rad2Deg % 360f + 360f) % 360f;
+                return new Vector3(Deg(MathF.Asin(Math.Clamp(2f * (w * x - y * z), -1f, 1f))),
+                    Deg(MathF.Atan2(2f * (w * y + x * z), 1f - 2f * (x * x + y * y))),
+                    Deg(MathF.Atan2(2f * (w * z + x * y), 1f - 2f * (x * x + z * z))));
+            }
+        }
         public static Vector3 operator *(Quaternion q, Vector3 v)
         {
             var u = new Vector3(q.x, q.y, q.z);

@@ -357,7 +357,7 @@ namespace ValheimPureQoLModPack.Utils
                 }
             }
             // Tools marked as protected by `WearPatches` lose no durability.
-            if (tool.m_shared.m_useDurability && !WearPatches.Protected(tool))
+            if (tool.m_shared.m_useDurability && !WearPatches.Protected(tool, false))
                 tool.m_durability -= player.GetPlaceDurability(tool) * Game.m_durabilityRate;
         }
     }

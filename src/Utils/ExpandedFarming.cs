@@ -366,7 +366,7 @@ public static class ExpandedFarming
         zdo.Set(PlantedKey, true);
         // Regrowing pickups get no planting time; their countdown comes from the game's picked
         // time in SecondsToRegrow.
-        if (kind.Growth != FarmingKinds.Growth.Pickup)
+        if (kind.Growth != FarmingKinds.Growth.Bush)
         {
             zdo.Set(PlantedAtKey, ZNet.instance.GetTime().Ticks);
         }
@@ -386,7 +386,7 @@ public static class ExpandedFarming
 
         // A pickup that regrows starts out picked, so it has to grow before
         // the first harvest.
-        if (kind.Growth == FarmingKinds.Growth.Pickup && pickable.m_respawnTimeMinutes > 0f)
+        if (kind.Growth == FarmingKinds.Growth.Bush && pickable.m_respawnTimeMinutes > 0f)
         {
             pickable.SetPicked(true);
         }
