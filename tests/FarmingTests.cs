@@ -147,4 +147,75 @@ public class FarmingTests
         Assert.Equal(3, UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Single(d => d.m_itemData.m_shared.m_name == "$item_mushroomcommon" && d.transform.position == crop.transform.position).m_itemData.m_stack);
         Assert.False(crop);
     }
+
+    [Fact]
+    public void PlantedTree_SaysHowLongLeft_GrowsIntoTheFullTree_YoungOneFallsToOneHit()
+    {
+        using var farm = new Farm();
+        farm.Ground(new Vector3(200f, 0f, 0f), Heightmap.Biome.Swamp, tilled: false);
+        var sapling = farm.Plant("SwampTree1", new Vector3(205f, 0f, 5f));
+        Assert.Equal("Ancient tree\nGrowing: 1h 56m left", sapling.GetComponent<HoverText>().GetHoverText());
+        var other = farm.Plant("SwampTree1", new Vector3(195f, 0f, -5f));
+        other.GetComponent<TreeBase>().Damage(new HitData { m_damage = { m_chop = 10f } });
+        Assert.False(other);
+
+        farm.Pass(7000f);
+        Assert.False(sapling);
+        var grown = UnityEngine.Object.FindObjectsByType<TreeBase>(FindObjectsSortMode.None).Single(t => t.transform.position == new Vector3(205f, 0f, 5f));
+        Assert.Equal(1, grown.m_grown);
+        Assert.InRange(grown.transform.localScale.x, 0.7f, 1.3f);
+    }
+
+    [Fact]
+    public void PlantedBush_StartsPicked_RegrowsOnlyOnItsOwnGround()
+    {
+        using var farm = new Farm();
+        farm.Ground(new Vector3(100f, 0f, 0f), Heightmap.Biome.Mountain, tilled: true);
+        var home = farm.Plant("RaspberryBush", new Vector3(1f, 0f, 0f)).GetComponent<Pickable>();
+        var away = farm.Plant("RaspberryBush", new Vector3(100f, 0f, 0f)).GetComponent<Pickable>();
+        Assert.True(home.GetPicked() && away.GetPicked());
+        Assert.Equal("Raspberry bush\nGrowing: 5h 00m left", home.GetHoverText());
+
+        farm.Pass(300f * 60f);
+        Assert.False(home.GetPicked());
+        Assert.True(away.GetPicked());
+    }
+
+    [Fact]
+    public void BatchPlanting_HoldingTheKey_PlantsTheWholeGridOnTilledGround_ForItsCost()
+    {
+        using var farm = new Farm("[10. Farming]\nExpandedFarming = true\nBatchPlanting = true\n");
+        var player = farm.Player;
+        player.m_inventory.AddItem(new ItemDrop.ItemData { m_shared = { m_name = "$item_mushroomcommon", m_maxStackSize = 50 }, m_stack = 20 }, new Vector2i(0, 0));
+        (player.m_placeMode, player.m_buildPieces) = (true, farm.Cultivator);
+        farm.Cultivator.m_selected = farm.Cultivator.m_pieces.IndexOf(farm.Template("Pickable_Mushroom"));
+        player.SetupPlacementGhost();
+        player.m_placementGhost.transform.position = new Vector3(31.5f, 0f, 0f); // the right-hand column is off the field
+        Input.Held.Add(KeyCode.LeftAlt);
+        ZInput.s_pressed.Add("Attack");
+        try { player.UpdatePlacement(true, 0.02f); }
+        finally { Input.Held.Clear(); ZInput.s_pressed.Clear(); }
+
+        Assert.Equal(6, UnityEngine.Object.FindObjectsByType<GrowingCrop>(FindObjectsSortMode.None).Length);
+        Assert.Equal(15, player.m_inventory.CountItems("$item_mushroomcommon")); // the anchor is the game's to pay
+        Assert.Equal(5f, player.m_skills.m_skillData[Skills.SkillType.Farming].m_level);
+    }
+
+    [Fact]
+    public void ScytheSwing_AlsoHarvestsBushesNearby_NotOtherPickables()
+    {
+        using var farm = new Farm("[10. Farming]\nScytheHarvestsAll = true\n");
+        Pickable Wild(string prefab, Vector3 at)
+        {
+            var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
+            go.AddComponent<BoxCollider>();
+            return go.GetComponent<Pickable>();
+        }
+        var bush = Wild("RaspberryBush", new Vector3(0f, 0f, 2f));
+        var mushroom = Wild("Pickable_Mushroom", new Vector3(0.5f, 0f, 2f));
+        var attack = new Attack { m_character = farm.Player, m_weapon = new ItemDrop.ItemData(), m_harvest = true, m_harvestRadius = 2f };
+        attack.DoMeleeAttack();
+        Assert.True(bush.GetPicked());
+        Assert.False(mushroom.GetPicked());
+    }
 }
