@@ -149,6 +149,23 @@ public class FarmingTests
     }
 
     [Fact]
+    public void Crop_GrowthSpeedShortensItsTime_OnWrongGroundItSaysWhyAndWithersWhenDue()
+    {
+        using var farm = new Farm("[10. Farming]\nExpandedFarming = true\nGrowthSpeed = 2\n");
+        farm.Ground(new Vector3(100f, 0f, 0f), Heightmap.Biome.Mountain, tilled: true);
+        var good = farm.Plant("Pickable_Mushroom", new Vector3(1f, 0f, 0f)).GetComponent<Pickable>();
+        var cold = farm.Plant("Pickable_Mushroom", new Vector3(100f, 0f, 0f));
+        Assert.Equal("Mushroom ( Wrong biome )", cold.GetComponent<Pickable>().GetHoverText());
+
+        farm.Pass(1999f);
+        Assert.False(good.CanBePicked());
+        Assert.True(cold);
+        farm.Pass(5f); // the crop looks again every 5 s
+        Assert.True(good.CanBePicked());
+        Assert.False(cold);
+    }
+
+    [Fact]
     public void PlantedTree_SaysHowLongLeft_GrowsIntoTheFullTree_YoungOneFallsToOneHit()
     {
         using var farm = new Farm();
