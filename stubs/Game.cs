@@ -1435,13 +1435,10 @@ public static class Floating
 public class Heightmap : MonoBehaviour
 {
     [Flags] public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512 }
-    static readonly List<Heightmap> s_heightmaps = new();
     public float m_width = 64f, m_vegetation = 1f, m_snow;
     public Biome m_biome = Biome.Meadows;
     public bool m_cultivated;
-    void Awake() => s_heightmaps.Add(this);
-    void OnDestroy() => s_heightmaps.Remove(this);
-    public static Heightmap FindHeightmap(Vector3 point) => s_heightmaps.FirstOrDefault(h =>
+    public static Heightmap FindHeightmap(Vector3 point) => FindObjectsByType<Heightmap>(FindObjectsSortMode.None).FirstOrDefault(h =>
         Math.Abs(point.x - h.transform.position.x) <= h.m_width / 2f && Math.Abs(point.z - h.transform.position.z) <= h.m_width / 2f);
     public static Biome FindBiome(Vector3 point) => FindHeightmap(point)?.m_biome ?? Biome.None;
     public Biome GetBiome(Vector3 point) => m_biome;
@@ -1453,23 +1450,17 @@ public class Heightmap : MonoBehaviour
 /// <summary>Shields what lies within its radius.</summary>
 public class ShieldGenerator : MonoBehaviour
 {
-    static readonly List<ShieldGenerator> s_shields = new();
     public float m_radius = 10f;
-    void Awake() => s_shields.Add(this);
-    void OnDestroy() => s_shields.Remove(this);
-    public static bool IsInsideShield(Vector3 point) => s_shields.Any(s => Vector3.Distance(s.transform.position, point) < s.m_radius);
+    public static bool IsInsideShield(Vector3 point) => FindObjectsByType<ShieldGenerator>(FindObjectsSortMode.None).Any(s => Vector3.Distance(s.transform.position, point) < s.m_radius);
 }
 
 /// <summary>A place of the world; one marked no-build refuses building within its radius.</summary>
 public class Location : MonoBehaviour
 {
-    static readonly List<Location> s_locations = new();
     public bool m_noBuild = true;
     public float m_exteriorRadius = 20f;
-    void Awake() => s_locations.Add(this);
-    void OnDestroy() => s_locations.Remove(this);
     public static bool IsInsideNoBuildLocation(Vector3 point) =>
-        s_locations.Any(l => l.m_noBuild && Vector3.Distance(l.transform.position, point) < l.m_exteriorRadius);
+        FindObjectsByType<Location>(FindObjectsSortMode.None).Any(l => l.m_noBuild && Vector3.Distance(l.transform.position, point) < l.m_exteriorRadius);
 }
 
 public class EnvSetup
