@@ -869,6 +869,8 @@ public class Player : Humanoid
         m_dead = true;
         CreateTombStone();
     }
+    /// <summary>On waking, the player follows its inventory's changes, as in the game.</summary>
+    void Awake() => m_inventory.m_onChanged += OnInventoryChanged;
     public void OnInventoryChanged() { }
     public void CreateTombStone()
     {
@@ -2057,9 +2059,17 @@ public class Settings : MonoBehaviour
     /// <summary>The game sets up its tabs when the window opens; the patch adds the mod's tab here.</summary>
     public void InitializeTabs()
     {
-        foreach (var tab in GetComponentsInChildren<TabHandler>(true).SelectMany(h => h.m_tabs))
-            tab.m_page?.GetComponent<Valheim.SettingsGui.ISettingsTab>()?.Initialize();
+        // OK and Back reach every tab's page, ours included once the patch adds it.
+        m_okButton?.onClick.RemoveListener(OnOk);
+        m_okButton?.onClick.AddListener(OnOk);
+        m_backButton?.onClick.RemoveListener(OnBack);
+        m_backButton?.onClick.AddListener(OnBack);
+        foreach (var tab in Tabs()) tab.Initialize();
     }
+    IEnumerable<Valheim.SettingsGui.ISettingsTab> Tabs() => GetComponentsInChildren<TabHandler>(true)
+        .SelectMany(h => h.m_tabs).Select(t => t.m_page?.GetComponent<Valheim.SettingsGui.ISettingsTab>()).Where(t => t != null);
+    void OnOk() { foreach (var tab in Tabs()) tab.OnOkAsync(null); }
+    void OnBack() { foreach (var tab in Tabs()) tab.OnBack(); }
 }
 
 namespace Valheim.SettingsGui

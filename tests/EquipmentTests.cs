@@ -121,6 +121,8 @@ public class EquipmentTests
         Assert.Equal(2f, inventory.GetTotalWeight()); // bronze and chest, not the hood
         Drag(gui, grid, bronze, 0, 5); // worn pieces don't go in
         Assert.Equal(new Vector2i(0, 4), bronze.m_gridPos);
+        inventory.RemoveItem(hood); // the inventory's change alone shows the worn helmet again
+        Assert.Equal("HelmetBronze".GetStableHashCode(), look.m_helmetItem);
         Leave(player, gui);
     }
 

@@ -99,8 +99,7 @@ public class PortalTests
         Assert.Equal(Minimap.MapMode.Small, world.Map.m_mode);
         Assert.True(world.Player.IsTeleporting());
 
-        world.Step(9f, areaReady: false);
-        world.Step(0.1f);
+        world.Step(9f); // the area is ready from the start
         Assert.False(world.Player.IsTeleporting());
         Assert.Equal(new Vector3(500f, 1f, 1f), world.Player.transform.position);
     }
@@ -114,7 +113,7 @@ public class PortalTests
         home.Interact(world.Player, false, true);
         world.Row("old").onClick.Invoke();
 
-        world.Step(9f, areaReady: false);
+        world.Step(9f);
         world.Step(1f);
         world.Step(4f); // the grace for a slow portal is over
         world.Step(4f);
@@ -159,8 +158,16 @@ public class PortalTests
         Assert.False(world.Player.IsTeleporting());
         Assert.Equal(new Vector3(800f, 1f, 1f), world.Player.transform.position);
 
+        world.Step(0.1f);
+        away.Interact(world.Player, false, true); // a trip picked on the map is as fast
+        world.Row("home").onClick.Invoke();
+        world.Step(1f, areaReady: false);
+        world.Step(1f);
+        Assert.False(world.Player.IsTeleporting());
+        Assert.Equal(new Vector3(0f, 1f, 1f), world.Player.transform.position);
+
         ZNet.instance.m_isServer = false; // on someone else's server the trip takes its time
-        away.Teleport(world.Player);
+        home.Teleport(world.Player);
         world.Step(1f);
         Assert.True(world.Player.IsTeleporting());
     }

@@ -77,14 +77,14 @@ public class SettingsTests
 
         repairAll.isOn = false;
         Assert.True(Plugin.RepairAll.Value);
-        tab.OnOkAsync(null);
+        window.Settings.m_okButton.onClick.Invoke();
         Assert.False(Plugin.RepairAll.Value);
         Assert.Contains("RepairAll = false", System.IO.File.ReadAllText(window.Host.ConfigFile));
 
         repairAll.isOn = true;
-        tab.OnBack();
+        window.Settings.m_backButton.onClick.Invoke();
         Assert.False(repairAll.isOn);
-        tab.OnOkAsync(null);
+        window.Settings.m_okButton.onClick.Invoke();
         Assert.False(Plugin.RepairAll.Value);
     }
 

@@ -191,6 +191,7 @@ namespace ValheimPureQoLModPack.Utils
                 return false;
             }
 
+            FastPortals.TripStarted();
             _trip = trip;
             _arrival = null;
 
@@ -264,8 +265,9 @@ namespace ValheimPureQoLModPack.Utils
             }
 
             // The grace clock is only worth running once the game agrees the target is
-            // reachable; the point is how long we wait for the arrival after that.
-            if (player.m_teleportTimer <= 8f || !ZNetScene.instance.IsAreaReady(player.m_teleportTargetPos))
+            // reachable; the point is how long we wait for the arrival after that. The timer is
+            // read as it will be after this frame's step, in which the game would arrive.
+            if (player.m_teleportTimer + dt <= 8f || !ZNetScene.instance.IsAreaReady(player.m_teleportTargetPos))
             {
                 return true;
             }
