@@ -162,15 +162,18 @@ public class InventoryTests
     }
 
     [Fact]
-    public void RestockKey_TopsUpConsumablesFromNearbyChests()
+    public void RestockKey_TopsUpConsumablesFromNearbyChests_InItsOwnRange()
     {
-        using var world = new InventoryWorld();
+        using var world = new InventoryWorld("[2. Chests & Stations]\nRestockRange = 20\n");
+        world.Chest.transform.position = new Vector3(15f, 0f, 0f);
         var arrows = InventoryWorld.Add(world.Player.GetInventory(), InventoryWorld.Item("$item_arrow", 45, ItemDrop.ItemData.ItemType.Ammo), 0, 0);
         var wood = world.Carry("$item_wood", 0, 1);
         InventoryWorld.Add(world.Chest.GetInventory(), InventoryWorld.Item("$item_arrow", 20, ItemDrop.ItemData.ItemType.Ammo), 0, 0);
         InventoryWorld.Add(world.Chest.GetInventory(), InventoryWorld.Item("$item_wood", 20), 1, 0);
         world.Gui.Show(null);
-        world.Press(Plugin.RestockKey.Value);
+        QuickStackHelper.DoQuickStack(world.Player); // the chest is out of quick stack's range
+        Assert.Equal(10, wood.m_stack);
+        world.Press(Plugin.RestockKey.Value); // in the same frame, from the same spot
 
         Assert.Equal(50, arrows.m_stack);
         Assert.Equal(10, wood.m_stack); // materials are not restocked

@@ -9,13 +9,13 @@ namespace ValheimPureQoLModPack.Utils
         private static readonly List<Piece> _tempPieces = new List<Piece>();
 
         // Returns nearby containers that are not in use and accessible to the player.
-        // Results are cached for 0.25 s while position and player stay the same.
+        // Results are cached for 0.25 s while position, radius and player stay the same.
         public static List<Container> GetNearbyContainers(Vector3 position, float radius, long playerID)
         {
-            // Within 0.25 s, 0.5 m of the last position and for the same player, the previous list
+            // Within 0.25 s, 0.5 m of the last position and for the same radius and player, the previous list
             // is returned; callers get that same shared list, which the next scan clears and
             // refills.
-            if (Time.time - _lastScanTime < 0.25f && Vector3.Distance(_lastScanPos, position) < 0.5f && _lastPlayerID == playerID)
+            if (Time.time - _lastScanTime < 0.25f && Vector3.Distance(_lastScanPos, position) < 0.5f && _lastPlayerID == playerID && _lastScanRadius == radius)
             {
                 return _cachedContainers;
             }
@@ -23,6 +23,7 @@ namespace ValheimPureQoLModPack.Utils
             _lastScanTime = Time.time;
             _lastScanPos = position;
             _lastPlayerID = playerID;
+            _lastScanRadius = radius;
             _cachedContainers.Clear();
 
             HashSet<Container> found = new HashSet<Container>();
@@ -241,6 +242,7 @@ namespace ValheimPureQoLModPack.Utils
         private static float _lastScanTime = -1f;
         private static Vector3 _lastScanPos = Vector3.negativeInfinity;
         private static long _lastPlayerID = -1L;
+        private static float _lastScanRadius = -1f;
         private static readonly List<Container> _cachedContainers = new List<Container>();
     }
 }

@@ -23,12 +23,13 @@ public static class ContainerHelper
     private static readonly List<Piece> _tempPieces = new();
     
     /// <summary>
-    /// Cache key: the time, position and player of the last scan. Starting values of -1 and
+    /// Cache key: the time, position, radius and player of the last scan. Starting values of -1 and
     /// negative infinity make the first call always scan.
     /// </summary>
     private static float _lastScanTime = -1f;
     private static Vector3 _lastScanPos = Vector3.negativeInfinity;
     private static long _lastPlayerID = -1L;
+    private static float _lastScanRadius = -1f;
     private static readonly List<Container> _cachedContainers = new();
 
     /// <summary>
@@ -36,10 +37,10 @@ public static class ContainerHelper
     /// </summary>
     public static System.Collections.Generic.List<Container> GetNearbyContainers(Vector3 position, float radius, long playerID)
     {
-        // A cache hit needs all three conditions. Example: a scan at t=10.0 at the origin, then a
-        // call at t=10.2 from 0.3 m away with the same id, returns the same list with no query. A
+        // A cache hit needs all four conditions. Example: a scan at t=10.0 at the origin, then a
+        // call at t=10.2 from 0.3 m away with the same radius and id, returns the same list with no query. A
         // call at t=10.3 rescans.
-        if (Time.time - _lastScanTime < 0.25f && Vector3.Distance(_lastScanPos, position) < 0.5f && _lastPlayerID == playerID)
+        if (Time.time - _lastScanTime < 0.25f && Vector3.Distance(_lastScanPos, position) < 0.5f && _lastPlayerID == playerID && _lastScanRadius == radius)
         {
             return _cachedContainers;
         }
@@ -47,6 +48,7 @@ public static class ContainerHelper
         _lastScanTime = Time.time;
         _lastScanPos = position;
         _lastPlayerID = playerID;
+        _lastScanRadius = radius;
         // The same list instance is returned each time, so a previous caller still holding it sees
         // it emptied and refilled.
         _cachedContainers.Clear();
