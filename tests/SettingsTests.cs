@@ -77,8 +77,12 @@ public class SettingsTests
 
         repairAll.isOn = false;
         Assert.True(Plugin.RepairAll.Value);
+        var zoom = Row<Slider>(window, "general", "ZoomOutOnFoot");
+        zoom.value = 1f; // one step of a hundred from 1 to 4
+        Assert.Equal("1.03", zoom.transform.Find("Value").GetComponent<TMP_Text>().text);
         window.Settings.m_okButton.onClick.Invoke();
         Assert.False(Plugin.RepairAll.Value);
+        Assert.Equal(1.03f, Plugin.ZoomOutOnFoot.Value, 4);
         Assert.Contains("RepairAll = false", System.IO.File.ReadAllText(window.Host.ConfigFile));
 
         repairAll.isOn = true;

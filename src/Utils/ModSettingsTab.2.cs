@@ -637,9 +637,9 @@ namespace ValheimPureQoLModPack.Utils
         // The number to the chosen step, with the option's unit
         static string FormatNumber(Range range, float value)
         {
-            // One decimal for steps under 1, whole numbers otherwise; invariant culture keeps a
-            // dot.
-            var number = value.ToString(range.Step < 1f ? "0.0" : "0", CultureInfo.InvariantCulture);
+            // One to four decimals for steps under 1, whole numbers otherwise; invariant culture
+            // keeps a dot.
+            var number = value.ToString(range.Step < 1f ? "0.0###" : "0", CultureInfo.InvariantCulture);
             return range.UnitKey != null ? ModLocalization.Get(range.UnitKey, number) : number;
         }
 

@@ -1326,10 +1326,10 @@ namespace ValheimPureQoLModPack.Utils
 
         static string FormatNumber(Range range, float value)
         {
-            // Fractional steps show one decimal and whole steps none, both in invariant culture.
-            // Example: 448 with unit key qol_unit_px becomes that translation with "448" in place
-            // of its "{0}".
-            string number = value.ToString(range.Step < 1f ? "0.0" : "0", CultureInfo.InvariantCulture);
+            // Fractional steps show one to four decimals and whole steps none, both in invariant
+            // culture. Example: 448 with unit key qol_unit_px becomes that translation with "448"
+            // in place of its "{0}".
+            string number = value.ToString(range.Step < 1f ? "0.0###" : "0", CultureInfo.InvariantCulture);
             return range.UnitKey == null ? number : ModLocalization.Get(range.UnitKey, number);
         }
 
