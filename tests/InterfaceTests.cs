@@ -136,7 +136,6 @@ public class InterfaceTests
         Ui("Button", dialog.m_elementPrefab.transform, typeof(Button));
         var hud = new GameObject("Hud").AddComponent<Hud>();
         hud.m_rootObject = Ui("Root", canvas.transform);
-        hud.m_hoverName = Ui("HoverName", canvas.transform, typeof(TextMeshProUGUI)).GetComponent<TMP_Text>();
         hud.m_staminaBar2Root = (RectTransform)Ui("Stamina", hud.m_rootObject.transform).transform;
 
         dialog.Setup(player);
@@ -157,6 +156,8 @@ public class InterfaceTests
         UITooltip.m_tooltip = null;
 
         Time.unscaledTime += 5f;
+        hud.Update(); // the HUD's layout isn't there yet: no tracker
+        hud.m_hoverName = Ui("HoverName", canvas.transform, typeof(TextMeshProUGUI)).GetComponent<TMP_Text>();
         hud.Update();
         var tracker = hud.m_rootObject.transform.Find("QoL_SkillTracker");
         Assert.True(tracker.gameObject.activeSelf);

@@ -268,11 +268,15 @@ namespace ValheimPureQoLModPack.Utils
             // again.
             if (hud == null || hud.m_rootObject == null || template == null)
             {
-                Plugin.Log.LogWarning("[Skills] HUD layout not found; tracked skills aren't shown.");
+                if (_nextRefresh != float.MaxValue)
+                {
+                    Plugin.Log.LogWarning("[Skills] HUD layout not found; tracked skills aren't shown.");
+                }
                 _nextRefresh = float.MaxValue;
                 return false;
             }
 
+            _nextRefresh = 0f;
             _root = new GameObject("QoL_SkillTracker", typeof(RectTransform)).GetComponent<RectTransform>();
             _root.SetParent(hud.m_rootObject.transform, false);
             // Place sets the pivot and anchors again on each call, so these are only starting
@@ -470,7 +474,7 @@ namespace ValheimPureQoLModPack.Utils
         // back out rather than chased through translations, rotations and scales one at a time
         static Vector3 InParent(RectTransform panel, Vector2 offset, RectTransform parent)
         {
-            Vector3 world = panel.parent.TransformPoint(panel.localPosition + (Vector3)offset);
+            Vector3 world = panel.TransformPoint((Vector3)offset);
             return parent.InverseTransformPoint(world);
         }
 
