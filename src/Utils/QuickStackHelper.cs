@@ -121,7 +121,7 @@ namespace ValheimPureQoLModPack.Utils
 
                 // An item no chest of the run would take stays where it is; saying so is
                 // what tells the player a missing half-stack is "nothing fit" rather than
-                // a failure to register the keypress (issues #16 + #17).
+                // a failure to register the keypress.
                 var held2 = RemainingStack(inventory, item);
                 if (anyAccepted && held2 > 0)
                 {
@@ -130,7 +130,7 @@ namespace ValheimPureQoLModPack.Utils
                 }
             }
 
-            // One line per item name, the vanilla "Added N <item>" shape (issue #16).
+            // One line per item name, the vanilla "Added N <item>" shape.
             foreach (var entry in movedByName)
             {
                 player.Message(MessageHud.MessageType.TopLeft,

@@ -7,7 +7,7 @@ namespace ValheimPureQoLModPack.Utils
 {
     public static class StatCounters
     {
-        // The statistics used to live in the character's own custom data (issue #18);
+        // The statistics used to live in the character's own custom data;
         // the name lives on for the sweep that moves those entries out.
         private const string LegacyPrefix = "qol_stat_";
 
