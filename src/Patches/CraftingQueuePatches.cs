@@ -115,7 +115,7 @@ public static class CraftingQueuePatches
                 ShrinkToLeft(progress);
             }
 
-            var rect = (RectTransform)clone.GetComponent<RectTransform>();
+            var rect = clone.GetComponent<RectTransform>();
             rect.localScale = Vector3.one;
             rect.pivot = new Vector2(0.5f, 0.5f);
             // The clone fills the parent's full height from QueueStart to the right edge, leaving

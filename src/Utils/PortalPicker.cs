@@ -319,7 +319,7 @@ namespace ValheimPureQoLModPack.Utils
                 {
                     text = "<alpha=#70>" + text;
                 }
-                AddRow(text, here ? null : (Action)(() => Travel(pin)), rows++);
+                AddRow(text, here ? null : () => Travel(pin), rows++);
             }
 
             if (rows == 0)
