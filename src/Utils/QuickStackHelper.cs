@@ -122,10 +122,10 @@ namespace ValheimPureQoLModPack.Utils
                 // An item no chest of the run would take stays where it is; saying so is
                 // what tells the player a missing half-stack is "nothing fit" rather than
                 // a failure to register the keypress.
-                var held2 = RemainingStack(inventory, item);
-                if (anyAccepted && held2 > 0)
+                var stillHeld = RemainingStack(inventory, item);
+                if (anyAccepted && stillHeld > 0)
                 {
-                    Add(heldByName, name, held2);
+                    Add(heldByName, name, stillHeld);
                     iconByName[name] = item.GetIcon();
                 }
             }
