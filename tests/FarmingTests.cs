@@ -219,7 +219,7 @@ public class FarmingTests
     }
 
     [Fact]
-    public void ScytheSwing_AlsoHarvestsBushesNearby_NotOtherPickables()
+    public void ScytheSwing_AlsoHarvestsBushesAndMushroomsNearby_NotOtherPickables()
     {
         using var farm = new Farm("[10. Farming]\nScytheHarvestsAll = true\n");
         Pickable Wild(string prefab, Vector3 at)
@@ -230,9 +230,12 @@ public class FarmingTests
         }
         var bush = Wild("RaspberryBush", new Vector3(0f, 0f, 2f));
         var mushroom = Wild("Pickable_Mushroom", new Vector3(0.5f, 0f, 2f));
+        var other = Wild("Pickable_Mushroom", new Vector3(-0.5f, 0f, 2f));
+        other.name = "Pickable_Flint";
         var attack = new Attack { m_character = farm.Player, m_weapon = new ItemDrop.ItemData(), m_harvest = true, m_harvestRadius = 2f };
         attack.DoMeleeAttack();
         Assert.True(bush.GetPicked());
-        Assert.False(mushroom.GetPicked());
+        Assert.True(mushroom.GetPicked());
+        Assert.False(other.GetPicked());
     }
 }

@@ -142,7 +142,9 @@ namespace ValheimPureQoLModPack.Utils
         // Prefabs the scythe harvests besides what the game already lets it.
         public static readonly string[] ScytheExtras = { "RaspberryBush", "BlueberryBush",
                                                          "CloudberryBush", "LingonberryBush",
-                                                         "VineAsh", "VineGreen" };
+                                                         "VineAsh", "VineGreen",
+                                                         "Pickable_Mushroom", "Pickable_Mushroom_yellow",
+                                                         "Pickable_Dandelion", "Pickable_Thistle" };
 
         // Whether the scythe harvests this prefab, judged by the game's own test and what
         // the mod adds to it.
